@@ -1,0 +1,39 @@
+using Brivenia.Optimizely.Extensions;
+using Brivenia.Optimizely.Helpers;
+using Brivenia.Optimizely.Models.Media;
+using EPiServer.ServiceLocation;
+using Microsoft.AspNetCore.Mvc.Rendering;
+
+namespace Brivenia.Optimizely.Factories
+{
+	[ServiceConfiguration(typeof(IAssetPreviewRenderer), Lifecycle = ServiceInstanceScope.Singleton)]
+	public class DocumentRenderer : IAssetPreviewRenderer
+	{
+		/// <inheritdoc />
+		public bool IsSatisfied(IBriveniaContent briveniaContent)
+		{
+			return briveniaContent != null && briveniaContent.AssetType != 4 && briveniaContent.AssetType != 1;
+		}
+
+		/// <inheritdoc />
+		public string RenderThumbnail(IBriveniaContent briveniaContent)
+		{
+			return this.RenderThumbnailMainView(briveniaContent, BriveniaUrlHelper.GetThumbnailLink(briveniaContent));
+		}
+
+		/// <inheritdoc />
+		public string RenderPreview(IBriveniaContent briveniaContent)
+		{
+			return this.RenderThumbnailMainView(briveniaContent, BriveniaUrlHelper.GetPreviewLink(briveniaContent));
+		}
+
+		/// <inheritdoc />
+		public string RenderThumbnailMainView(IBriveniaContent briveniaContent, string url)
+		{
+			var tag = new TagBuilder("image");
+			tag.MergeAttribute("src", url);
+			tag.MergeAttribute("alt", briveniaContent.Name);
+			return tag.ToHtmlString();
+		}
+	}
+}

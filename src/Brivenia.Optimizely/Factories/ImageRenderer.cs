@@ -1,0 +1,38 @@
+using Brivenia.Optimizely.Extensions;
+using Brivenia.Optimizely.Helpers;
+using Brivenia.Optimizely.Models.Media;
+using EPiServer.ServiceLocation;
+using Microsoft.AspNetCore.Mvc.Rendering;
+
+namespace Brivenia.Optimizely.Factories
+{
+	[ServiceConfiguration(typeof(IAssetPreviewRenderer), Lifecycle = ServiceInstanceScope.Singleton)]
+	public class ImageRenderer : IAssetPreviewRenderer
+	{
+		/// <inheritdoc />
+		public bool IsSatisfied(IBriveniaContent briveniaContent)
+		{
+			return briveniaContent != null && briveniaContent.AssetType == 4;
+		}
+
+		/// <inheritdoc />
+		public string RenderThumbnail(IBriveniaContent briveniaContent)
+		{
+			return this.RenderMainView(briveniaContent, BriveniaUrlHelper.GetThumbnailLink(briveniaContent));
+		}
+
+		/// <inheritdoc />
+		public string RenderPreview(IBriveniaContent briveniaContent)
+		{
+			return this.RenderMainView(briveniaContent, BriveniaUrlHelper.GetPreviewLink(briveniaContent));
+		}
+
+		private string RenderMainView(IBriveniaContent briveniaContent, string url)
+		{
+			var tag = new TagBuilder("img");
+			tag.MergeAttribute("src", url);
+			tag.MergeAttribute("alt", briveniaContent.Name);
+			return tag.ToHtmlString();
+		}
+	}
+}
