@@ -14,7 +14,7 @@ namespace EPiServer.Data.Sqlite;
 public sealed class SqliteDbConfiguration : DbConfiguration
 {
     private static readonly object Lock = new();
-    private static IConfiguration? configuration;
+    private static IConfiguration configuration;
     private static string contentRoot = AppContext.BaseDirectory;
     private static bool applied;
 

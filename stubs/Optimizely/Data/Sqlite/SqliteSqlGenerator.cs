@@ -11,7 +11,7 @@ namespace EPiServer.Data.Sqlite;
 
 internal sealed class SqliteSqlGenerator(bool literals)
 {
-    private string? target;
+    private string target;
 
     internal List<SqliteParameter> Parameters { get; } = new();
 
@@ -42,7 +42,7 @@ internal sealed class SqliteSqlGenerator(bool literals)
         }
     }
 
-    private string Returning(DbExpression? returning)
+    private string Returning(DbExpression returning)
     {
         if (returning is null)
         {
@@ -89,7 +89,7 @@ internal sealed class SqliteSqlGenerator(bool literals)
 
     private static string Table(DbExpressionBinding binding) => Quote(((DbScanExpression)binding.Expression).Target.Table ?? ((DbScanExpression)binding.Expression).Target.Name);
 
-    private static string Columns(DbExpression expression, string? variableName) =>
+    private static string Columns(DbExpression expression, string variableName) =>
         string.Join(", ", ElementType(expression.ResultType).Members.Select(member =>
             (variableName is null ? string.Empty : Quote(variableName) + ".") + Quote(member.Name) + " AS " + Quote(member.Name)));
 

@@ -20,17 +20,17 @@ internal sealed class SqliteTypedCommand(SqliteCommand command, Type[] resultTyp
 
     public override UpdateRowSource UpdatedRowSource { get => command.UpdatedRowSource; set => command.UpdatedRowSource = value; }
 
-    protected override DbConnection? DbConnection { get => command.Connection; set => command.Connection = (SqliteConnection?)value; }
+    protected override DbConnection DbConnection { get => command.Connection; set => command.Connection = (SqliteConnection)value; }
 
     protected override DbParameterCollection DbParameterCollection => command.Parameters;
 
-    protected override DbTransaction? DbTransaction { get => command.Transaction; set => command.Transaction = (SqliteTransaction?)value; }
+    protected override DbTransaction DbTransaction { get => command.Transaction; set => command.Transaction = (SqliteTransaction)value; }
 
     public override void Cancel() => command.Cancel();
 
     public override int ExecuteNonQuery() => command.ExecuteNonQuery();
 
-    public override object? ExecuteScalar() => command.ExecuteScalar();
+    public override object ExecuteScalar() => command.ExecuteScalar();
 
     public override void Prepare() => command.Prepare();
 
@@ -69,11 +69,11 @@ internal sealed class SqliteTypedReader(SqliteDataReader reader, Type[] resultTy
 
     public override byte GetByte(int ordinal) => reader.GetByte(ordinal);
 
-    public override long GetBytes(int ordinal, long dataOffset, byte[]? buffer, int bufferOffset, int length) => reader.GetBytes(ordinal, dataOffset, buffer, bufferOffset, length);
+    public override long GetBytes(int ordinal, long dataOffset, byte[] buffer, int bufferOffset, int length) => reader.GetBytes(ordinal, dataOffset, buffer, bufferOffset, length);
 
     public override char GetChar(int ordinal) => reader.GetChar(ordinal);
 
-    public override long GetChars(int ordinal, long dataOffset, char[]? buffer, int bufferOffset, int length) => reader.GetChars(ordinal, dataOffset, buffer, bufferOffset, length);
+    public override long GetChars(int ordinal, long dataOffset, char[] buffer, int bufferOffset, int length) => reader.GetChars(ordinal, dataOffset, buffer, bufferOffset, length);
 
     public override string GetDataTypeName(int ordinal) => reader.GetDataTypeName(ordinal);
 
