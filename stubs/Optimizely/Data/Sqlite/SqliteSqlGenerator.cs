@@ -55,7 +55,7 @@ internal sealed class SqliteSqlGenerator(bool literals)
 
     private string Select(DbExpression expression) => expression switch
     {
-        DbScanExpression scan => $"SELECT {Columns(expression, null)} FROM {Quote(scan.Target.Table ?? scan.Target.Name)}",
+        DbScanExpression scan => $"SELECT {Columns(expression, null)} FROM {Table(scan.Target)}",
         DbFilterExpression filter => $"SELECT {Columns(expression, filter.Input.VariableName)} FROM {From(filter.Input.Expression, filter.Input.VariableName)} WHERE {Scalar(filter.Predicate)}",
         DbProjectExpression project => $"SELECT {Projection(project.Projection)} FROM {From(project.Input.Expression, project.Input.VariableName)}",
         DbSortExpression sort => $"SELECT {Columns(expression, sort.Input.VariableName)} FROM {From(sort.Input.Expression, sort.Input.VariableName)} ORDER BY "
@@ -85,9 +85,12 @@ internal sealed class SqliteSqlGenerator(bool literals)
     }
 
     private string From(DbExpression input, string variableName) =>
-        (input is DbScanExpression scan ? Quote(scan.Target.Table ?? scan.Target.Name) : $"({Select(input)})") + " AS " + Quote(variableName);
+        (input is DbScanExpression scan ? Table(scan.Target) : $"({Select(input)})") + " AS " + Quote(variableName);
 
-    private static string Table(DbExpressionBinding binding) => Quote(((DbScanExpression)binding.Expression).Target.Table ?? ((DbScanExpression)binding.Expression).Target.Name);
+    private static string Table(DbExpressionBinding binding) => Table(((DbScanExpression)binding.Expression).Target);
+
+    // The table without SQL Server's schema ("dbo"), which SQLite would read as a database name.
+    private static string Table(EntitySetBase set) => Quote(set.Table ?? set.Name);
 
     private static string Columns(DbExpression expression, string variableName) =>
         string.Join(", ", ElementType(expression.ResultType).Members.Select(member =>
