@@ -1,0 +1,59 @@
+// Stand-in for Optimizely CMS 12 (EPiServer): content loader/repository interfaces and content events.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using EPiServer.Core;
+using EPiServer.DataAccess;
+using EPiServer.Security;
+
+namespace EPiServer
+{
+    public interface IContentLoader
+    {
+        T Get<T>(ContentReference contentLink) where T : IContentData;
+        T Get<T>(ContentReference contentLink, ILanguageSelector selector) where T : IContentData;
+        T Get<T>(ContentReference contentLink, CultureInfo language) where T : IContentData;
+        T Get<T>(Guid contentGuid) where T : IContentData;
+        bool TryGet<T>(ContentReference contentLink, out T content) where T : IContentData;
+        bool TryGet<T>(ContentReference contentLink, ILanguageSelector selector, out T content) where T : IContentData;
+        IEnumerable<T> GetChildren<T>(ContentReference contentLink) where T : IContentData;
+        IEnumerable<T> GetChildren<T>(ContentReference contentLink, ILanguageSelector selector) where T : IContentData;
+        IEnumerable<IContent> GetItems(IEnumerable<ContentReference> contentLinks, ILanguageSelector selector);
+        IContent GetBySegment(ContentReference parentLink, string urlSegment, ILanguageSelector selector);
+    }
+
+    public interface IContentRepository : IContentLoader
+    {
+        ContentReference Save(IContent content, SaveAction action, AccessLevel access);
+        ContentReference Save(IContent content, SaveAction action);
+        T GetDefault<T>(ContentReference parentLink) where T : IContentData;
+        T GetDefault<T>(ContentReference parentLink, int contentTypeID) where T : IContentData;
+        T GetDefault<T>(ContentReference parentLink, int contentTypeID, ILanguageSelector selector) where T : IContentData;
+        ContentReference Copy(ContentReference source, ContentReference destination, AccessLevel requiredSourceAccess, AccessLevel requiredDestinationAccess, bool publishOnDestination);
+    }
+
+    public class ContentEventArgs : EventArgs
+    {
+        public ContentEventArgs(ContentReference contentLink) { ContentLink = contentLink; }
+        public ContentEventArgs(IContent content) : this(content?.ContentLink) { Content = content; }
+        public IContent Content { get; set; }
+        public ContentReference ContentLink { get; set; }
+        public ContentReference TargetLink { get; set; }
+        public bool CancelAction { get; set; }
+        public string CancelReason { get; set; }
+    }
+
+    public class SaveContentEventArgs : ContentEventArgs
+    {
+        public SaveContentEventArgs(IContent content, SaveAction action) : base(content) { Action = action; }
+        public SaveAction Action { get; }
+    }
+
+    public interface IContentEvents
+    {
+        event EventHandler<ContentEventArgs> SavingContent;
+        event EventHandler<ContentEventArgs> SavedContent;
+        event EventHandler<ContentEventArgs> PublishingContent;
+        event EventHandler<ContentEventArgs> PublishedContent;
+    }
+}
