@@ -3,6 +3,7 @@ using Brivenia.Metadata.RequestModels.UpdateModels;
 using Brivenia.Metadata.ResponseModels;
 using Brivenia.Models.Search;
 using Brivenia.Optimizely.Attributes;
+using Brivenia.Optimizely.BlobHandling;
 using Brivenia.Optimizely.Configuration;
 using Brivenia.Optimizely.Constants;
 using Brivenia.Optimizely.Constants.Enums;
@@ -840,7 +841,7 @@ namespace Brivenia.Optimizely
             RemoveCachedContent(assetReference, bothParent);
         }
 
-        public void DeleteDatabaseEntry(int baseId, int itemTypeId)
+        public void DeleteDatabaseEntry(int baseId, int itemTypeId = 0)
         {
             digiRepo.DeleteBriveniaContent(baseId, itemTypeId);
         }

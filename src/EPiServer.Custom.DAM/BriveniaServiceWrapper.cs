@@ -59,22 +59,22 @@ namespace Brivenia.Optimizely
             var response = await client.PostAsync<MetadataResponse>(request);
             return response.Data;
         }
-        public async Task<SearchResponse<T>?> GetEpiserverAssets<T>(List<int>? sAssetId = null, int sChannelFolderId = -1, int sCatalogFolderId = -1,
-            List<int>? sMenu = null, List<int>? sAssetType = null, string? freetext = null, string? sort = null,
-            string cropname = null, int page = -1, int limit = -1, Dictionary<string, string> OptionalFilters = null,
-            bool IncludeAllCrops = false, int? languageId = null)
+        public async Task<SearchResponse<T>?> GetEpiserverAssets<T>(List<int>? assetIds = null, int episerverMainSearchFolder = -1, int skawMenu = -1,
+            List<int>? sMenu = null, List<int>? assetType = null, string? freetext = null, string? sort = null,
+            string cropname = null, int page = -1, int limit = -1, Dictionary<string, string> optionalFilters = null,
+            bool addAdditionalFields = false, int? languageId = null)
         {
             var parameters = new SearchParameters("GetEpiserverAssets", 1, 12, null);
 
-            parameters.Add("sAssetId", sAssetId ?? new List<int>());
+            parameters.Add("sAssetId", assetIds ?? new List<int>());
             if (languageId.HasValue) parameters.Add("language", languageId.Value);
-            parameters.Add("sChannelFolderId", sChannelFolderId > -1 ? sChannelFolderId.ToString() : null);
-            parameters.Add("sCatalogFolderId", sCatalogFolderId > -1 ? sCatalogFolderId.ToString() : null);
+            parameters.Add("sChannelFolderId", episerverMainSearchFolder > -1 ? episerverMainSearchFolder.ToString() : null);
+            parameters.Add("sCatalogFolderId", skawMenu > -1 ? skawMenu.ToString() : null);
 
-            if (sAssetType != null && sAssetType.Any()) parameters.Add("sAssetType", sAssetType);
-            if (OptionalFilters != null)
+            if (assetType != null && assetType.Any()) parameters.Add("sAssetType", assetType);
+            if (optionalFilters != null)
             {
-                foreach (KeyValuePair<string, string> filter in OptionalFilters)
+                foreach (KeyValuePair<string, string> filter in optionalFilters)
                     parameters.Add(filter.Value, filter.Key);
             }
 
@@ -88,7 +88,7 @@ namespace Brivenia.Optimizely
 
             if (!string.IsNullOrEmpty(cropname)) parameters.Add("CropName", new List<string> {cropname, cropname.Replace(":", "\\:")});
 
-            if (string.IsNullOrEmpty(cropname) && !IncludeAllCrops) parameters.Add("sPrevref", "0");
+            if (string.IsNullOrEmpty(cropname) && !addAdditionalFields) parameters.Add("sPrevref", "0");
 
 
             parameters.Page = page > -1 ? page : 1;

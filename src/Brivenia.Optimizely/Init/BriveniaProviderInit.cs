@@ -37,6 +37,13 @@ public class BriveniaProviderInit : IInitializableModule
 
     public void Initialize(InitializationEngine context)
     {
+        if (ServiceLocator.Current.GetInstance<LocalizationService>() is ProviderBasedLocalizationService localizationService)
+        {
+            var translations = new EPiServer.Framework.Localization.XmlResources.XmlLocalizationProvider { Name = "Brivenia" };
+            translations.Load(new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(Properties.Resources.Brivenia_Episerver_EN)));
+            localizationService.AddProvider(translations);
+        }
+
         if (!ServiceLocator.Current.TryGetExistingInstance(
                 out IOptions<DAMIntegrationConfiguration> settingsOptions))
         {

@@ -151,7 +151,7 @@ namespace Brivenia.Optimizely.Helpers
             return result.RenderPreview(briveniaContent);
         }
 
-        public static AssetInfo ExtractAssetInfo(Uri uri, bool isBuildContent = false)
+        public static AssetInfo ExtractAssetInfo(Uri uri, bool addToCache = false)
         {
             try
             {

@@ -33,6 +33,7 @@ namespace Brivenia.Optimizely.Extensions
             var client = services.BuildServiceProvider().GetService<IOptions<DAMIntegrationConfiguration>>();
             var result = services.AddBrivenia(client.Value.Connection);
 
+            services.AddSingleton(sp => sp.GetRequiredService<IOptions<DAMIntegrationConfiguration>>().Value);
             services.AddSingleton(typeof(BriveniaClientConfiguration));
             services.AddSingleton(typeof(BriveniaServiceWrapper));
             services.AddSingleton(typeof(IBriveniaClient), typeof(BriveniaClient));

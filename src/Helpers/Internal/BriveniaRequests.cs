@@ -12,7 +12,7 @@ using EPiServer.ServiceLocation;
 using EPiServer.Logging;
 
 
-using Brivenia.Optimizely.Helpers.Internal.Models;
+using BriveniaWebhook = Brivenia.Optimizely.Models.Internal.BriveniaWebhook;
 
 namespace Brivenia.Optimizely.Helpers.Internal
 {
@@ -20,7 +20,7 @@ namespace Brivenia.Optimizely.Helpers.Internal
     {
         private static HttpClient _httpClient = null;
 
-        public static bool SetupConnection(Brivenia.Optimizely.Helpers.IBriveniaClient client, string accessKey)
+        public static bool SetupConnection(IBriveniaClient client, string accessKey)
         {
             if (string.IsNullOrEmpty(client.Configuration.BriveniaWebhook.Guid) || string.IsNullOrEmpty(client.Configuration.BriveniaWebhook.SiteUrl))
             {
@@ -53,7 +53,7 @@ namespace Brivenia.Optimizely.Helpers.Internal
 
 
 
-        public static BriveniaWebhook.Endpoint CreateEndpoint(Brivenia.Optimizely.Helpers.IBriveniaClient client, string accessKey,string name, List<int> subscriptions)
+        public static BriveniaWebhook.Endpoint CreateEndpoint(IBriveniaClient client, string accessKey,string name, List<int> subscriptions)
         {
             var requestObject = new StringContent(JsonConvert.SerializeObject(new
             {
@@ -81,7 +81,7 @@ namespace Brivenia.Optimizely.Helpers.Internal
             return null;
         }
 
-        public static BriveniaWebhook.Endpoints GetAllEndpoints( Brivenia.Optimizely.Helpers.IBriveniaClient client, string accessKey)
+        public static BriveniaWebhook.Endpoints GetAllEndpoints( IBriveniaClient client, string accessKey)
         {
             var result = GenericRequest(client.Configuration.Baseurl,accessKey, "/briveniacore/integrationservice/api/v1/IntegrationEndpoints", WebRequestMethod.Get);
             if (result != null && result.StatusCode == HttpStatusCode.OK)

@@ -35,22 +35,22 @@ namespace Brivenia.Optimizely.Helpers.Internal
 
     public static class ConversionHelper
     {
-        public static int GetAssetIdFromReference(EPiServer.Core.ContentReference c)
+        public static int GetAssetIdFromReference(this EPiServer.Core.ContentReference c)
         {
             return c.ID;
         }
 
-        public static int GetFolderIdFromReference(EPiServer.Core.ContentReference c)
+        public static int GetFolderIdFromReference(this EPiServer.Core.ContentReference c)
         {
             return (c.ID * -1);
         }
 
-        public static EPiServer.Core.ContentReference GetReferenceFromAssetId(int AssetId)
+        public static EPiServer.Core.ContentReference GetReferenceFromAssetId(this int AssetId)
         {
             return new EPiServer.Core.ContentReference(AssetId, "DIGI");
         }
 
-        public static EPiServer.Core.ContentReference GetReferenceFromFolderId(int FolderId)
+        public static EPiServer.Core.ContentReference GetReferenceFromFolderId(this int FolderId)
         {
             return new EPiServer.Core.ContentReference(FolderId*-1, "DIGI");
         }
@@ -78,7 +78,7 @@ namespace Brivenia.Optimizely.Helpers.Internal
             return true;
         }
 
-        public static Guid GuidFromId(int Id)
+        public static Guid GuidFromId(this int Id)
         {
             var options = ServiceLocator.Current.GetInstance<IOptions<DAMIntegrationConfiguration>>();
             var guidPrefix = options.Value.BaseGuid;
@@ -114,7 +114,7 @@ namespace Brivenia.Optimizely.Helpers.Internal
             return new Guid(antLayersGuid);
         }
         
-        public static Brivenia.Metadata.RequestModels.UpdateModels.MetadataUpdate GetMetadataValueByTypeId(object value, MetaFieldDataType metaFieldDataType)
+        public static Brivenia.Metadata.RequestModels.UpdateModels.MetadataUpdate GetMetadataValueByTypeId(this object value, MetaFieldDataType metaFieldDataType)
         {
             switch (metaFieldDataType)
             {

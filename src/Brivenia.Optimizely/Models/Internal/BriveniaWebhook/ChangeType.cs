@@ -1,0 +1,7 @@
+namespace Brivenia.Optimizely.Models.Internal.BriveniaWebhook
+{
+	public static class ChangeType
+	{
+		public const int Delete = 1;
+	}
+}

@@ -1,0 +1,8 @@
+namespace Brivenia.Optimizely.Constants.Enums
+{
+    public enum VideoPlaybackType
+    {
+        Dam,
+        Cdn
+    }
+}

@@ -1,0 +1,9 @@
+namespace Brivenia.Optimizely.Constants.Enums
+{
+    public enum WebRequestMethod
+    {
+        Get,
+        Post,
+        Delete
+    }
+}

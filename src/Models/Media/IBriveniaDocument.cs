@@ -1,0 +1,6 @@
+namespace Brivenia.Optimizely.Models.Media
+{
+    public interface IBriveniaDocument : IBriveniaContent
+    {
+    }
+}
