@@ -77,7 +77,6 @@ namespace Brivenia.Models.Metadata
 {
     public enum MetaFieldDataType
     {
-        Int = 1,
         String = 2,
         Note = 3,
         Boolean = 4,

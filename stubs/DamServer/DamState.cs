@@ -7,7 +7,6 @@ namespace DamServer;
 
 public sealed class DamUser { public string Username { get; set; } = ""; public string Password { get; set; } = ""; }
 public sealed class MetafieldLabel { public int LabelId { get; set; } public string Text { get; set; } = ""; }
-public sealed class MetafieldGroup { public int GroupId { get; set; } public string Name { get; set; } = ""; public int SortIndex { get; set; } }
 
 public sealed class Metafield
 {
@@ -56,7 +55,6 @@ public sealed class DamSeed
     public int DefaultLanguageId { get; set; }
     public List<JsonObject> Languages { get; set; } = new();
     public JsonObject SystemConfig { get; set; } = new();
-    public List<MetafieldGroup> MetafieldGroups { get; set; } = new();
     public List<Metafield> Metafields { get; set; } = new();
     public List<Folder> Folders { get; set; } = new();
     public List<JsonObject> MediaFormats { get; set; } = new();
@@ -70,8 +68,6 @@ public sealed class DamState
 {
     /// <summary>Webhook subscription id of "asset deleted" (the notification's ChangeType).</summary>
     public const int AssetDeleted = 1;
-
-    public static readonly Dictionary<string, int> TypeNumbers = new() { ["Int"] = 1, ["String"] = 2, ["Note"] = 3, ["Boolean"] = 4, ["DateTime"] = 5, ["MultiSelection"] = 7, ["Tree"] = 8 };
 
     public DamState(DamSeed seed, string version)
     {
@@ -132,28 +128,14 @@ public sealed class DamState
         foreach (var field in Seed.Metafields)
             if (Value(a, field, language) is { } value) json[field.JsonId] = value.DeepClone();
         var title = Title(a, language);
-        json["ItemId"] = a.AssetId;
-        json["AssetId"] = a.AssetId;
-        json["AssetType"] = a.AssetType;
-        json["Name"] = title;
-        json["name"] = title;
-        json["ImportedBy"] = a.ImportedBy;
-        json["ImportDate"] = a.ImportDate;
-        json["LastChangeDate"] = a.LastChangeDate;
-        json["LastPublished"] = a.LastPublished;
-        json["ParentAssetId"] = a.ParentAssetId;
-        json["Folders"] = new JsonArray(Folders(a).Select(i => (JsonNode)i).ToArray());
-        json["Keywords"] ??= new JsonArray();
-        json["FileSize"] = a.FileSize;
-        json["ImageWidth"] = a.ImageWidth;
-        json["ImageHeight"] = a.ImageHeight;
+        json["ItemId"] = a.AssetId; json["AssetId"] = a.AssetId; json["AssetType"] = a.AssetType; json["Name"] = title; json["name"] = title;
+        json["ImportedBy"] = a.ImportedBy; json["ImportDate"] = a.ImportDate; json["LastChangeDate"] = a.LastChangeDate; json["LastPublished"] = a.LastPublished;
+        json["ParentAssetId"] = a.ParentAssetId; json["Folders"] = new JsonArray(Folders(a).Select(i => (JsonNode)i).ToArray()); json["Keywords"] ??= new JsonArray();
+        json["FileSize"] = a.FileSize; json["ImageWidth"] = a.ImageWidth; json["ImageHeight"] = a.ImageHeight;
         json["DownloadSource"] = FileUrl(baseUrl, key, a.AssetId, 0, a.AssetType, true, Path.GetExtension(a.FileName));
-        var thumb = Seed.MediaFormats.FirstOrDefault(f => f["MediaFormatId"]!.GetValue<int>() == ConfigInt("ThumbFormatId"));
-        if (thumb != null && FormatFits(thumb, a.AssetType))
-            json["Thumb"] = FileUrl(baseUrl, key, a.AssetId, ConfigInt("ThumbFormatId"), a.AssetType, false, "." + thumb["FormatTypeName"]);
-        var preview = Seed.MediaFormats.FirstOrDefault(f => f["MediaFormatId"]!.GetValue<int>() == ConfigInt("PreviewFormatId"));
-        if (preview != null && FormatFits(preview, a.AssetType))
-            json["ImagePreview"] = FileUrl(baseUrl, key, a.AssetId, ConfigInt("PreviewFormatId"), a.AssetType, false, "." + preview["FormatTypeName"]);
+        foreach (var (property, formatId) in new[] { ("Thumb", ConfigInt("ThumbFormatId")), ("ImagePreview", ConfigInt("PreviewFormatId")) })
+            if (Seed.MediaFormats.FirstOrDefault(f => f["MediaFormatId"]!.GetValue<int>() == formatId) is { } format && FormatFits(format, a.AssetType))
+                json[property] = FileUrl(baseUrl, key, a.AssetId, formatId, a.AssetType, false, "." + format["FormatTypeName"]);
         json["Security"] = Seed.SecurityProfiles.GetValueOrDefault(a.Security)?.DeepClone() ?? new JsonArray();
         return json;
     }
@@ -356,7 +338,7 @@ public sealed class DamState
             }
             var fits = (kind, found.field.Type) switch
             {
-                ("String", "String" or "Note" or "Int") or ("Bit", "Boolean") or ("DateTime", "DateTime") or ("EditMultiComboValue", "MultiSelection") or ("Tree", "Tree") => true,
+                ("String", "String" or "Note") or ("Bit", "Boolean") or ("DateTime", "DateTime") or ("EditMultiComboValue", "MultiSelection") or ("Tree", "Tree") => true,
                 _ => false
             };
             if (!fits)
@@ -370,11 +352,6 @@ public sealed class DamState
                 "Tree" => new JsonArray((update["TreeValues"] as JsonArray ?? new JsonArray()).Select(n => (JsonNode?)n?["TreeNodeId"]?.GetValue<int>()).ToArray()),
                 _ => update["Value"]?.DeepClone()
             };
-            if (found.field.Type == "Int" && value != null)
-            {
-                if (!int.TryParse(value.ToString(), out var number)) errors.Add($"'{value}' is not a number.");
-                value = number;
-            }
             if (found.field.Type == "Tree" && Ints(value).FirstOrDefault(id => Seed.Folders.All(f => f.Id != id)) is var missing and not 0)
                 errors.Add($"Folder {missing} does not exist.");
             foreach (var itemId in Ints(update["TargetItemIds"]))
@@ -425,31 +402,6 @@ public sealed class DamState
             }
         }
         return results;
-    }
-
-    public JsonObject EditorMetadata(JsonObject request)
-    {
-        var itemIds = (request["ItemIds"] as JsonArray ?? new JsonArray()).Select(n => int.TryParse(n?.ToString(), out var i) ? i : 0).ToList();
-        var fieldIds = (request["fieldItemIds"] as JsonArray ?? new JsonArray()).Select(n => n?.ToString()).ToList();
-        var guids = (request["fieldItemGuids"] as JsonArray ?? new JsonArray()).Select(n => Guid.TryParse(n?.ToString(), out var g) ? g : Guid.Empty).ToList();
-        var languages = Ints(request["languages"]);
-        if (languages.Count == 0) languages = Seed.Languages.Select(l => l["LanguageId"]!.GetValue<int>()).ToList();
-        var fields = Seed.Metafields.Where(f => (fieldIds.Count == 0 && guids.Count == 0) || fieldIds.Contains(f.MetafieldId.ToString()) || guids.Contains(f.Guid)).ToList();
-        var labels = fields.SelectMany(f => f.Labels.Where(l => languages.Contains(l.Key)).Select(l => (field: f, language: l.Key, label: l.Value))).ToList();
-        return new JsonObject
-        {
-            ["metaGroups"] = new JsonArray(Seed.MetafieldGroups.Where(g => fields.Any(f => f.GroupId == g.GroupId)).Select(g => (JsonNode)new JsonObject
-                { ["name"] = g.Name, ["groupId"] = g.GroupId, ["sortIndex"] = g.SortIndex, ["iterative"] = false }).ToArray()),
-            ["MetafieldValues"] = new JsonArray(itemIds.Select(FindAsset).OfType<Asset>().SelectMany(a => labels.Select(l => (JsonNode)new JsonObject
-            {
-                ["value"] = string.Join(",", Texts(Value(a, l.field, l.language))), ["type"] = TypeNumbers[l.field.Type], ["itemId"] = a.AssetId, ["labelId"] = l.label.LabelId
-            })).ToArray()),
-            ["MetafieldDefs"] = new JsonArray(labels.Select((l, index) => (JsonNode)new JsonObject
-            {
-                ["type"] = TypeNumbers[l.field.Type], ["metafieldId"] = l.field.MetafieldId, ["labelId"] = l.label.LabelId, ["languageId"] = l.language,
-                ["sortIndex"] = index, ["label"] = l.label.Text, ["groupId"] = l.field.GroupId, ["itemId"] = l.field.MetafieldId, ["guid"] = l.field.Guid.ToString()
-            }).ToArray())
-        };
     }
 
     public static JsonObject EndpointJson(Endpoint e) => new()

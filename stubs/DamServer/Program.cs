@@ -80,12 +80,6 @@ public class Program
 
         app.MapGet("/briveniacore/adminservice/api/metafields", () => { lock (dam) return Results.Json(dam.MetaFields()); });
 
-        app.MapPost("/briveniacore/adminservice/api/metadata/editor", async (HttpContext context) =>
-        {
-            var body = await Body(context);
-            lock (dam) return Results.Json(dam.EditorMetadata(body));
-        });
-
         app.MapGet("/briveniacore/adminservice/api/tree/nodes/labelId/{labelId:int}", (int labelId) =>
         {
             lock (dam)
