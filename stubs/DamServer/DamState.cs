@@ -187,6 +187,7 @@ public sealed class DamState
     {
         string? One(string k) => p.TryGetValue(k, out var v) && v.Count > 0 ? v[0] : null;
         List<int> IntsOf(string k) => p.TryGetValue(k, out var v) ? v.SelectMany(x => x.Split(',')).Select(x => int.TryParse(x, out var i) ? i : int.MinValue).ToList() : new List<int>();
+        int IntOf(string k) => IntsOf(k).DefaultIfEmpty(int.MinValue).First();
         var language = Language(One("language"));
         IEnumerable<Asset> assets = Seed.Assets;
         List<JsonNode> Rows(IEnumerable<Asset> list) => list.Select(a => (JsonNode)AssetJson(a, language, baseUrl, key)).ToList();
@@ -194,10 +195,10 @@ public sealed class DamState
         {
             case "GetEpiserverAssets":
                 if (IntsOf("sAssetId") is { Count: > 0 } ids) assets = assets.Where(a => ids.Contains(a.AssetId));
-                if (One("sChannelFolderId") is { } channel) assets = assets.Where(a => a.ChannelFolders.Contains(int.Parse(channel)));
+                if (p.ContainsKey("sChannelFolderId")) assets = assets.Where(a => a.ChannelFolders.Contains(IntOf("sChannelFolderId")));
                 if (IntsOf("sMenu") is { Count: > 0 } menu) assets = assets.Where(a => Folders(a).Intersect(menu).Any());
                 if (IntsOf("sAssetType") is { Count: > 0 } types && !types.Contains(-1)) assets = assets.Where(a => types.Contains(a.AssetType));
-                if (One("sPrevref") is { } prevref) assets = assets.Where(a => a.ParentAssetId == int.Parse(prevref));
+                if (p.ContainsKey("sPrevref")) assets = assets.Where(a => a.ParentAssetId == IntOf("sPrevref"));
                 if (p.TryGetValue("CropName", out var crops))
                     assets = assets.Where(a => Field("Crop_name") is { } f && Value(a, f, language)?.ToString() is { } c && crops.Contains(c, StringComparer.OrdinalIgnoreCase));
                 if (One("freetext") is { Length: > 0 } text)
@@ -224,17 +225,17 @@ public sealed class DamState
                 return Rows(assets.Where(a => Utc(a.LastChangeDate) >= from && Utc(a.LastChangeDate) <= to).OrderBy(a => a.LastChangeDate));
             case "GetAssetsInChannelFolder":
             case "GetAssetsInChannelFolderAndMenu":
-                assets = assets.Where(a => a.ChannelFolders.Contains(IntsOf("channelFolderId").FirstOrDefault()));
+                assets = assets.Where(a => a.ChannelFolders.Contains(IntOf("channelFolderId")));
                 if (name.EndsWith("Menu"))
                 {
-                    var tree = Seed.Metafields.FirstOrDefault(f => f.MetafieldId == IntsOf("metafieldId").FirstOrDefault()) ?? FolderField;
-                    var menuId = IntsOf("menuId").FirstOrDefault();
+                    var tree = Seed.Metafields.FirstOrDefault(f => f.MetafieldId == IntOf("metafieldId")) ?? FolderField;
+                    var menuId = IntOf("menuId");
                     assets = assets.Where(a => Ints(Value(a, tree, language)).Contains(menuId));
                 }
                 return Rows(assets.OrderBy(a => a.AssetId));
             case "GetSiblings":
-                if (One("sLayoutFolderId") is { } layout && int.Parse(layout) > 0) assets = assets.Where(a => a.ChannelFolders.Contains(int.Parse(layout)));
-                var parentId = IntsOf("sParentAssetId").FirstOrDefault();
+                if (IntOf("sLayoutFolderId") is var layout and > 0) assets = assets.Where(a => a.ChannelFolders.Contains(layout));
+                var parentId = IntOf("sParentAssetId");
                 return Rows(assets.Where(a => a.ParentAssetId == parentId && parentId != 0).OrderBy(a => a.AssetId));
             case "GetMediaFormat":
                 var formatIds = IntsOf("mediaFormatId");
