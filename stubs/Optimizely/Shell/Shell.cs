@@ -86,23 +86,12 @@ namespace EPiServer.Shell
         public virtual string SearchArea => null;
     }
 
-    /// <summary>Finds the classes of the loaded assemblies (this one and those that reference it) that carry an attribute.</summary>
+    /// <summary>The classes of the CMS's assemblies (the host's CmsAssemblies) that carry an attribute.</summary>
     internal static class ShellTypes
     {
-        public static IEnumerable<Type> WithAttribute<TAttribute>() where TAttribute : Attribute
-        {
-            var own = typeof(ShellTypes).Assembly;
-            return AppDomain.CurrentDomain.GetAssemblies()
-                .Where(a => !a.IsDynamic && (a == own || a.GetReferencedAssemblies().Any(n => n.Name == own.GetName().Name)))
-                .SelectMany(Types)
+        public static IEnumerable<Type> WithAttribute<TAttribute>() where TAttribute : Attribute =>
+            Microsoft.Extensions.DependencyInjection.CmsAssemblies.Find().SelectMany(Microsoft.Extensions.DependencyInjection.CmsAssemblies.Types)
                 .Where(t => t.IsClass && !t.IsAbstract && t.GetCustomAttribute<TAttribute>(false) != null);
-        }
-
-        private static IEnumerable<Type> Types(Assembly assembly)
-        {
-            try { return assembly.GetTypes(); }
-            catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
-        }
     }
 }
 
