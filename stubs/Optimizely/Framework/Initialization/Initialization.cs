@@ -1,4 +1,4 @@
-// Stand-in for Optimizely CMS 12 (EPiServer.Framework, EPiServer.Framework.Initialization): initialization modules and the initialization engine.
+// Stand-in for Optimizely CMS 12 (EPiServer.Framework, EPiServer.Framework.Initialization): initialization modules, the initialization engine, argument validation.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,6 +17,14 @@ namespace EPiServer.Framework
     {
         public ModuleDependencyAttribute(params Type[] dependencies) { Dependencies = dependencies; }
         public Type[] Dependencies { get; }
+    }
+
+    public static class Validator
+    {
+        public static void ThrowIfNull(string name, object value)
+        {
+            if (value == null) throw new ArgumentNullException(name);
+        }
     }
 
     /// <summary>The framework's own start-up step (modules depend on it to run after the framework).</summary>
