@@ -75,9 +75,10 @@ namespace EPiServer.Enterprise
         public bool Aborted { get; set; }
         public List<Guid> Content { get; } = new List<Guid>();
         public int Blobs { get; set; }
+        public int SkippedBlobs { get; set; }
     }
 
-    /// <summary>Writes a content tree as a JSON package: name, type, simple properties, references as GUIDs, blobs inline.</summary>
+    /// <summary>Writes a content tree as a JSON package: type, simple properties, references as GUIDs, blobs inline, the files of referenced media.</summary>
     public class DataExporter : IDataExportEvents
     {
         private readonly IContentRepository _repository;
@@ -96,6 +97,15 @@ namespace EPiServer.Enterprise
             if (result.Aborted = context.IsAborting) return result;
 
             var items = new JsonArray();
+            var files = new JsonObject();
+            JsonObject ExportBlob(Blob blob)
+            {
+                var args = new FileExportingEventArgs(blob.ID.ToString());
+                BlobExporting?.Invoke(context, args);
+                if (args.Cancel) { result.SkippedBlobs++; return null; }
+                try { using var read = blob.OpenRead(); using var copy = new MemoryStream(); read.CopyTo(copy); result.Blobs++; return new JsonObject { ["blob"] = Convert.ToBase64String(copy.ToArray()), ["ext"] = Path.GetExtension(blob.ID.AbsolutePath) }; }
+                catch (Exception) { return null; }
+            }
             void Add(IContent content, Guid parentGuid)
             {
                 var properties = new JsonObject();
@@ -103,24 +113,22 @@ namespace EPiServer.Enterprise
                 {
                     if (property.Name is nameof(IContent.ContentLink) or nameof(IContent.ParentLink) or nameof(IContent.ContentGuid) or nameof(IContent.ContentTypeID)) continue;
                     var value = property.Value;
-                    if (value is Blob blob)
-                    {
-                        var args = new FileExportingEventArgs(blob.ID.ToString());
-                        BlobExporting?.Invoke(context, args);
-                        if (args.Cancel) continue;
-                        try { using var read = blob.OpenRead(); using var copy = new MemoryStream(); read.CopyTo(copy); properties[property.Name] = new JsonObject { ["blob"] = Convert.ToBase64String(copy.ToArray()), ["ext"] = Path.GetExtension(blob.ID.AbsolutePath) }; result.Blobs++; }
-                        catch (Exception) { }
-                    }
+                    if (value is Blob blob) { if (ExportBlob(blob) is { } exported) properties[property.Name] = exported; }
                     else if (value is ContentReference reference) properties[property.Name] = new JsonObject { ["ref"] = GuidOf(reference) };
                     else if (value is IEnumerable<ContentReference> references) properties[property.Name] = new JsonObject { ["refs"] = new JsonArray(references.Select(r => (JsonNode)GuidOf(r)).ToArray()) };
                     else if (value is string or int or bool or double or DateTime or IEnumerable<string>) properties[property.Name] = JsonSerializer.SerializeToNode(value);
                 }
                 items.Add(new JsonObject { ["guid"] = content.ContentGuid, ["parent"] = parentGuid, ["type"] = content.GetType().AssemblyQualifiedName, ["properties"] = properties });
                 result.Content.Add(content.ContentGuid);
+                // The files of the media the content references go with it.
+                foreach (var link in SoftLinkIndexer.GetLinks(content))
+                    if (_repository.TryGet(link.ReferencedContentLink, out IContentMedia media))
+                        foreach (var file in media.Property.Select(p => p.Value).OfType<Blob>().Where(b => !files.ContainsKey(b.ID.ToString())))
+                            if (ExportBlob(file) is { } exported) files[file.ID.ToString()] = exported;
                 foreach (var child in _repository.GetChildren<IContent>(content.ContentLink)) Add(child, content.ContentGuid);
             }
             foreach (var root in context.SourceRoots) Add(_repository.Get<IContent>(root.ContentLink), Guid.Empty);
-            JsonSerializer.Serialize(stream, items);
+            JsonSerializer.Serialize(stream, new JsonObject { ["content"] = items, ["files"] = files });
             return result;
         }
 
@@ -140,7 +148,7 @@ namespace EPiServer.Enterprise
 
         public TransferResult Import(Stream stream, ContentReference destinationRoot, bool keepIdentity)
         {
-            var items = JsonNode.Parse(stream).AsArray().Select(n => n.AsObject()).ToList();
+            var items = JsonNode.Parse(stream)["content"].AsArray().Select(n => n.AsObject()).ToList();
             var context = new TransferContext { KeepIdentity = keepIdentity };
             var referenced = items.SelectMany(i => i["properties"].AsObject().Select(p => p.Value as JsonObject).Where(v => v != null)
                 .SelectMany(v => v["ref"] != null ? new[] { v["ref"] } : v["refs"]?.AsArray().ToArray() ?? Array.Empty<JsonNode>()))
