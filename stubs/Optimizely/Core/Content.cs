@@ -78,9 +78,7 @@ namespace EPiServer.Core
         public string Name => _info.Name;
         public Type PropertyValueType => _info.PropertyType;
         public object Value { get => _info.GetValue(_owner); set => _info.SetValue(_owner, value); }
-        public bool IsNull => Value == null;
         public virtual string ToWebString() => Value is IEnumerable list && Value is not string ? string.Join(",", list.Cast<object>()) : Value?.ToString();
-        public override string ToString() => ToWebString();
     }
 
     public class PropertyDataCollection : IEnumerable<PropertyData>
@@ -108,7 +106,6 @@ namespace EPiServer.Core
     {
         private PropertyDataCollection _property;
         public PropertyDataCollection Property => _property ??= new PropertyDataCollection(this);
-        public virtual object this[string index] { get => Property[index]?.Value; set { var p = Property[index]; if (p != null) p.Value = value; } }
 
         public bool IsReadOnly { get; private set; }
         public virtual void MakeReadOnly() => IsReadOnly = true;

@@ -38,7 +38,6 @@ namespace EPiServer.Core
     public class CacheSettings
     {
         public bool CancelCaching { get; set; }
-        public TimeSpan SlidingExpiration { get; set; }
     }
 
     public class ContentProviderDependencyHelper
@@ -64,8 +63,6 @@ namespace EPiServer.Core
             if (Parameters["EntryPoint"] is { } entry) EntryPoint = ContentReference.Parse(entry);
             if (Parameters["Capabilities"] is { } capabilities) ProviderCapabilities = Enum.Parse<ContentProviderCapabilities>(capabilities, true);
         }
-
-        public bool HasCapability(ContentProviderCapabilities capability) => (ProviderCapabilities & capability) == capability;
 
         protected internal abstract IContent LoadContent(ContentReference contentLink, ILanguageSelector languageSelector);
 

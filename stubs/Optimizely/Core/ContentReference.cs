@@ -5,10 +5,9 @@ using EPiServer.Web;
 
 namespace EPiServer.Core
 {
-    public class ContentReference : IComparable, IEquatable<ContentReference>
+    public class ContentReference : IEquatable<ContentReference>
     {
         public static readonly ContentReference EmptyReference = new ContentReference();
-        public static readonly ContentReference SelfReference = new ContentReference(-1);
 
         public ContentReference() { }
         public ContentReference(int contentID) { ID = contentID; }
@@ -25,11 +24,8 @@ namespace EPiServer.Core
         public int WorkID { get; set; }
         public string ProviderName { get; set; }
 
-        public static ContentReference RootPage => SiteDefinition.Current.RootPage;
         public static ContentReference StartPage => SiteDefinition.Current.StartPage;
-        public static ContentReference WasteBasket => SiteDefinition.Current.WasteBasket;
         public static ContentReference GlobalBlockFolder => SiteDefinition.Current.GlobalAssetsRoot;
-        public static ContentReference SiteBlockFolder => SiteDefinition.Current.SiteAssetsRoot;
 
         public static bool IsNullOrEmpty(ContentReference contentLink) => contentLink == null || (contentLink.ID == 0 && contentLink.WorkID == 0 && contentLink.ProviderName == null);
 
@@ -64,7 +60,6 @@ namespace EPiServer.Core
         public bool Equals(ContentReference other) => other is not null && other.ID == ID && other.WorkID == WorkID && string.Equals(other.ProviderName, ProviderName, StringComparison.Ordinal);
         public override bool Equals(object obj) => Equals(obj as ContentReference);
         public override int GetHashCode() => HashCode.Combine(ID, WorkID, ProviderName);
-        public int CompareTo(object obj) => obj is ContentReference other ? string.CompareOrdinal(ToString(), other.ToString()) : 1;
 
         public static bool operator ==(ContentReference x, ContentReference y) => x is null ? y is null : x.Equals(y);
         public static bool operator !=(ContentReference x, ContentReference y) => !(x == y);

@@ -73,7 +73,6 @@ namespace EPiServer.Core
 
         public T Get<T>(ContentReference contentLink) where T : IContentData => Get<T>(contentLink, (ILanguageSelector)null);
         public T Get<T>(ContentReference contentLink, ILanguageSelector selector) where T : IContentData => Cast<T>(Load(contentLink, selector), contentLink);
-        public T Get<T>(ContentReference contentLink, CultureInfo language) where T : IContentData => Get<T>(contentLink, new LanguageSelector(language?.Name));
 
         public T Get<T>(Guid contentGuid) where T : IContentData
         {
@@ -104,18 +103,6 @@ namespace EPiServer.Core
             selector = Auto(selector);
             var references = provider.LoadChildrenReferencesAndTypes(contentLink, selector.Language?.Name, out _)?.Select(r => r.ContentLink).ToList() ?? new List<ContentReference>();
             return references.Count == 0 ? new List<T>() : provider.LoadContents(references, selector).OfType<T>().ToList();
-        }
-
-        public IEnumerable<IContent> GetItems(IEnumerable<ContentReference> contentLinks, ILanguageSelector selector)
-        {
-            var result = new List<IContent>();
-            foreach (var group in contentLinks.GroupBy(l => l.ProviderName))
-            {
-                var provider = group.Key == null ? null : Map.GetProvider(group.Key);
-                if (provider != null) result.AddRange(provider.LoadContents(group.ToList(), Auto(selector)));
-                else result.AddRange(group.Select(l => Load(l, selector)).Where(c => c != null));
-            }
-            return result;
         }
 
         public IContent GetBySegment(ContentReference parentLink, string urlSegment, ILanguageSelector selector)

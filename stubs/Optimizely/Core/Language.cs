@@ -57,6 +57,5 @@ namespace EPiServer.Core
     public class EPiServerException : System.Exception
     {
         public EPiServerException(string message) : base(message) { }
-        public EPiServerException(string message, System.Exception innerException) : base(message, innerException) { }
     }
 }

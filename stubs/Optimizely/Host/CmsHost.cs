@@ -221,8 +221,7 @@ namespace Microsoft.AspNetCore.Builder
             context.Features.Set<IContentRouteFeature>(new ContentRouteFeature(new RoutedContentData
             {
                 Content = content,
-                RemainingPath = string.Join("/", segments.Skip(used)),
-                ContentLanguage = (content as ILocalizable)?.Language
+                RemainingPath = string.Join("/", segments.Skip(used))
             }));
             var handlerType = Handlers.Value.Where(h => h.ContentType.IsInstanceOfType(content)).Select(h => h.Handler).FirstOrDefault();
             var handler = handlerType == null ? new BlobHttpHandler() : (BlobHttpHandler)ActivatorUtilities.GetServiceOrCreateInstance(context.RequestServices, handlerType);

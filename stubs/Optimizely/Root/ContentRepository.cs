@@ -1,7 +1,6 @@
 // Stand-in for Optimizely CMS 12 (EPiServer): content loader/repository interfaces and content events.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using EPiServer.Core;
 using EPiServer.DataAccess;
 using EPiServer.Security;
@@ -12,13 +11,11 @@ namespace EPiServer
     {
         T Get<T>(ContentReference contentLink) where T : IContentData;
         T Get<T>(ContentReference contentLink, ILanguageSelector selector) where T : IContentData;
-        T Get<T>(ContentReference contentLink, CultureInfo language) where T : IContentData;
         T Get<T>(Guid contentGuid) where T : IContentData;
         bool TryGet<T>(ContentReference contentLink, out T content) where T : IContentData;
         bool TryGet<T>(ContentReference contentLink, ILanguageSelector selector, out T content) where T : IContentData;
         IEnumerable<T> GetChildren<T>(ContentReference contentLink) where T : IContentData;
         IEnumerable<T> GetChildren<T>(ContentReference contentLink, ILanguageSelector selector) where T : IContentData;
-        IEnumerable<IContent> GetItems(IEnumerable<ContentReference> contentLinks, ILanguageSelector selector);
         IContent GetBySegment(ContentReference parentLink, string urlSegment, ILanguageSelector selector);
     }
 

@@ -44,8 +44,6 @@ namespace EPiServer.Web
     public static class UIHint
     {
         public const string Image = "image";
-        public const string Video = "video";
-        public const string MediaFile = "mediafile";
         public const string Textarea = "textarea";
     }
 }
@@ -55,6 +53,5 @@ namespace EPiServer.DataAbstraction
     public static class SystemTabNames
     {
         public const string Content = "Information";
-        public const string Settings = "Advanced";
     }
 }

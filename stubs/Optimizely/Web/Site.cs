@@ -15,12 +15,10 @@ namespace EPiServer.Web
     {
         public static SiteDefinition Current { get; set; } = new SiteDefinition();
 
-        public string Name { get; set; } = "Site";
         public Uri SiteUrl { get; set; } = new Uri("http://localhost/");
         public ContentReference RootPage { get; set; } = new ContentReference(1);
         public ContentReference WasteBasket { get; set; } = new ContentReference(2);
         public ContentReference GlobalAssetsRoot { get; set; } = new ContentReference(3);
-        public ContentReference SiteAssetsRoot { get; set; } = new ContentReference(3);
         public ContentReference StartPage { get; set; } = new ContentReference(4);
     }
 

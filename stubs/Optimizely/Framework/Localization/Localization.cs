@@ -15,9 +15,6 @@ namespace EPiServer.Framework.Localization
 
         public virtual CultureInfo FallbackCulture { get; set; } = new CultureInfo("en");
 
-        public string GetString(string resourceKey) => GetStringByCulture(resourceKey, CultureInfo.CurrentUICulture);
-        public string GetString(string resourceKey, string fallback) => GetStringByCulture(resourceKey, fallback, CultureInfo.CurrentUICulture);
-
         public string GetStringByCulture(string resourceKey, CultureInfo culture) =>
             GetStringByCulture(resourceKey, $"[Missing text '{resourceKey}' for '{(culture ?? FallbackCulture).EnglishName}']", culture);
 

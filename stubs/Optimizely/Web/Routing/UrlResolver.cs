@@ -73,7 +73,6 @@ namespace EPiServer.Web.Routing
     public interface IContentRouteHelper
     {
         IContent Content { get; }
-        ContentReference ContentLink { get; }
     }
 
     public class ContentRouteHelper : IContentRouteHelper
@@ -81,7 +80,6 @@ namespace EPiServer.Web.Routing
         private readonly IHttpContextAccessor _httpContextAccessor;
         public ContentRouteHelper(IHttpContextAccessor httpContextAccessor) { _httpContextAccessor = httpContextAccessor; }
         public IContent Content => _httpContextAccessor.HttpContext?.Features.Get<IContentRouteFeature>()?.RoutedContentData?.Content;
-        public ContentReference ContentLink => Content?.ContentLink;
     }
 }
 
@@ -91,6 +89,5 @@ namespace EPiServer.Web.Routing.Matching
     {
         public IContent Content { get; set; }
         public string RemainingPath { get; set; }
-        public System.Globalization.CultureInfo ContentLanguage { get; set; }
     }
 }
