@@ -62,8 +62,7 @@ namespace EPiServer.Core
         private IContent Load(ContentReference contentLink, ILanguageSelector selector)
         {
             if (ContentReference.IsNullOrEmpty(contentLink)) return null;
-            var provider = Map.GetProvider(contentLink, false);
-            if (provider != null) return provider.LoadContent(contentLink, Auto(selector));
+            if (contentLink.ProviderName != null) return Map.GetProvider(contentLink, false)?.LoadContent(contentLink, Auto(selector));
             lock (_items) return _items.TryGetValue(contentLink.ID, out var content) ? content : null;
         }
 
@@ -99,7 +98,7 @@ namespace EPiServer.Core
         {
             var provider = Map.GetProvider(contentLink, true);
             if (provider == null)
-                lock (_items) return _items.Values.Where(c => c.ParentLink.CompareToIgnoreWorkID(contentLink)).OfType<T>().ToList();
+                lock (_items) return _items.Values.Where(c => contentLink.ProviderName == null && c.ParentLink.CompareToIgnoreWorkID(contentLink)).OfType<T>().ToList();
             selector = Auto(selector);
             var references = provider.LoadChildrenReferencesAndTypes(contentLink, selector.Language?.Name, out _)?.Select(r => r.ContentLink).ToList() ?? new List<ContentReference>();
             return references.Count == 0 ? new List<T>() : provider.LoadContents(references, selector).OfType<T>().ToList();
