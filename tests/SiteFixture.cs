@@ -10,6 +10,9 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 
+// Collections run one after another: each starts its own site, and the host keeps one ServiceLocator per process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Brivenia.Optimizely.Tests;
 
 public sealed class SiteFixture : IAsyncLifetime
@@ -90,9 +93,6 @@ public sealed class SiteFixture : IAsyncLifetime
         return port;
     }
 }
-
-// Collections run one after another: each starts its own site, and the host keeps one ServiceLocator per process.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 [CollectionDefinition("site")]
 public class SiteCollection : ICollectionFixture<SiteFixture> { }
