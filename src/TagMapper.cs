@@ -6,7 +6,7 @@ using EPiServer.ServiceLocation;
 
 namespace Brivenia.Optimizely
 {
-    [ServiceConfiguration(ServiceType = typeof(TagMapper), Lifecycle = ServiceInstanceScope.Transient)]
+    [ServiceConfiguration(ServiceType = typeof(TagMapper), Lifecycle = ServiceInstanceScope.Singleton)]
     public class TagMapper
     {
         IBriveniaClient _client { get; set; }
