@@ -184,6 +184,7 @@ namespace Microsoft.AspNetCore.Builder
             foreach (var module in app.Services.GetRequiredService<IOptions<ProtectedModuleOptions>>().Value.Items)
                 app.MapControllerRoute("module-" + module.Name, $"{root}/{module.Name}/{{controller}}/{{action=Index}}/{{id?}}");
             app.MapControllers();
+            app.MapCmsOperations();
             app.MapGet("/globalassets/{**path}", MediaRoute.HandleAsync);
             return app;
         }
