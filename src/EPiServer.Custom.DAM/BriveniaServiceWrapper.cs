@@ -75,7 +75,7 @@ namespace Brivenia.Optimizely
             if (optionalFilters != null)
             {
                 foreach (KeyValuePair<string, string> filter in optionalFilters)
-                    parameters.Add(filter.Value, filter.Key);
+                    parameters.Add(filter.Key, filter.Value);
             }
 
       
