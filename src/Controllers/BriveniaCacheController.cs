@@ -36,11 +36,6 @@ namespace Brivenia.Optimizely.Controllers
 			{
 				foreach (int id in body.AssetIds)
 				{
-					if (body.DataCache)
-					{
-						client.RemoveCachedContent(id.GetReferenceFromAssetId(), true);
-					}
-
 					if (body.BlobCache)
 					{
 						client.DeleteBlobs(id);
@@ -49,6 +44,11 @@ namespace Brivenia.Optimizely.Controllers
 					if (body.DatabaseCache)
 					{
 						client.DeleteDatabaseEntry(id);
+					}
+
+					if (body.DataCache)
+					{
+						client.RemoveCachedContent(id.GetReferenceFromAssetId(), true);
 					}
 				}
 			}
@@ -72,11 +72,6 @@ namespace Brivenia.Optimizely.Controllers
 			{
 				foreach (Models.Internal.DigiAsset asset in allAssets)
 				{
-					if (body.DataCache)
-					{
-						client.RemoveCachedContent(asset.AssetId.GetReferenceFromAssetId(), true);
-					}
-
 					if (body.BlobCache)
 					{
 						client.DeleteBlobs(asset.AssetId);
@@ -85,6 +80,11 @@ namespace Brivenia.Optimizely.Controllers
 					if (body.DatabaseCache)
 					{
 						client.DeleteDatabaseEntry(asset.AssetId);
+					}
+
+					if (body.DataCache)
+					{
+						client.RemoveCachedContent(asset.AssetId.GetReferenceFromAssetId(), true);
 					}
 				}
 			}

@@ -34,8 +34,8 @@ namespace Brivenia.Optimizely.Jobs
 
             foreach (var digiAsset in assetIds)
             {
-                digiSdk.RemoveCachedContent(ConversionHelper.GetReferenceFromAssetId(digiAsset.AssetId), true);
                 digiSdk.DeleteBlobs(digiAsset.AssetId);
+                digiSdk.RemoveCachedContent(ConversionHelper.GetReferenceFromAssetId(digiAsset.AssetId), true);
             }
 
             // Clean database
