@@ -38,6 +38,19 @@ public class MediaJobsTests(SiteFixture site)
         return await response.Content.ReadAsStringAsync();
     }
 
+    /// <summary>The crop's metadata reaches the DAM after PerformCrop answers (the wrapper does not wait for it).</summary>
+    private async Task<bool> AtDam(Func<DamState, bool> check)
+    {
+        for (var tries = 0; tries < 50; tries++)
+        {
+            lock (Dam) if (check(Dam)) return true;
+            await Task.Delay(100);
+        }
+        return false;
+    }
+
+    private static string CropName(DamState dam, Asset asset) => dam.Value(asset, dam.Field("Crop_name")!, 3)?.ToString();
+
     private async Task<string> LastNotification() => (string)(await site.Json(site.Client(), "/host/notifications")).AsArray().Last()!["content"];
 
     private static byte[] Icon(string name)
@@ -60,23 +73,25 @@ public class MediaJobsTests(SiteFixture site)
         Assert.Contains("name=\"Crops[2].CropName\" value=\"Portrait\"", view);
 
         Assert.Equal(Success, await PerformCrop(1004, "Square", 100));
-        lock (Dam)
-        {
-            var crop = Dam.Seed.Assets.Single(a => a.ParentAssetId == 1004 && Dam.Value(a, Dam.Field("Crop_name")!, 3)?.ToString() == "Square");
-            Assert.Equal("Team photo-Square", Dam.Title(crop, 3));
-        }
+        Assert.True(await AtDam(d => d.Seed.Assets.Any(a => a.ParentAssetId == 1004 && CropName(d, a) == "Square" && d.Title(a, 3) == "Team photo-Square")));
         Assert.Contains("crops are being made", await LastNotification());
     }
 
     [Fact]
     public async Task PerformCropOverwritesTheCropOfTheSameNameOrTheOriginal()
     {
-        int Count() { lock (Dam) return Dam.Seed.Assets.Count; }
-        var before = Count();
-        Assert.Equal(Success, await PerformCrop(1001, "Wide", 160));
-        Assert.Equal(Success, await PerformCrop(1004, "Wide", 50, original: true));
-        Assert.Equal(before, Count());
-        lock (Dam) Assert.Equal((3200, 600), (Dam.FindAsset(1005)!.ImageWidth, Dam.FindAsset(1004)!.ImageWidth));
+        Asset original = Dam.FindAsset(1004)!, crop = Dam.FindAsset(1005)!;
+        DateTime[] changed; // put back afterwards: other tests list the DAM's changes by date
+        int count;
+        lock (Dam) (changed, count) = (new[] { original.LastChangeDate, crop.LastChangeDate }, Dam.Seed.Assets.Count);
+        try
+        {
+            Assert.Equal(Success, await PerformCrop(1001, "Wide", 160)); // 1005 is 1001's "Wide"
+            Assert.Equal(Success, await PerformCrop(1004, "Banner", 50, original: true));
+            Assert.True(await AtDam(d => CropName(d, original) == "Banner"));
+            lock (Dam) Assert.Equal((count, 3200, 600), (Dam.Seed.Assets.Count, crop.ImageWidth, original.ImageWidth));
+        }
+        finally { lock (Dam) (original.LastChangeDate, crop.LastChangeDate) = (changed[0], changed[1]); }
     }
 
     [Fact]
