@@ -2,11 +2,8 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Brivenia.Optimizely.Database;
-using Brivenia.Optimizely.Database.Models;
-using Brivenia.Optimizely.Database.Repositories;
 using Brivenia.Optimizely.Extensions;
 using Brivenia.Optimizely.Helpers.Internal;
-using Brivenia.Optimizely.Models.Internal;
 using EPiServer.Core;
 using EPiServer.Framework.Cache;
 using Microsoft.Extensions.DependencyInjection;
@@ -21,6 +18,7 @@ public class AdminJobsTests(SiteFixture site)
 {
     private const string Stores = "/episerver/brivenia/stores/", Webhook = "/episerver/brivenia/BriveniaWebhook/";
     private static int[] Rows(int id) { using var db = new BriveniaDatabaseContext(); return db.BriveniaContent.Where(c => c.BaseId == id).Select(c => c.Id).ToArray(); }
+    private void StoreRows(params int[] ids) => site.Site.Services.GetRequiredService<IBriveniaClient>().AddContentToDb(ids.ToList());
     private object Cached(int id) => site.Site.Services.GetRequiredService<ISynchronizedObjectInstanceCache>().Get(id.GetReferenceFromAssetId().ToCacheKey(3));
     private Task<JsonNode> Post(string path, object body = null, string user = "admin") => site.Json(site.Client(user), path, body ?? "{}");
     private async Task<string> Page(int assetId, string action) =>
@@ -64,6 +62,7 @@ public class AdminJobsTests(SiteFixture site)
     public async Task AnEditorClearsTheDataBlobAndTableCachesOfAnAsset()
     {
         await site.Json(site.Client(), "/host/content/1001__DIGI");
+        StoreRows(1001);
         Assert.NotNull(Cached(1001));
         Assert.NotEmpty(Rows(1001));
         var answer = await Post("/episerver/brivenia/BriveniaCache/DeleteCache", new { AssetIds = new[] { 1001 }, DataCache = true, BlobCache = true, DatabaseCache = true }, "editor");
@@ -91,11 +90,10 @@ public class AdminJobsTests(SiteFixture site)
         Assert.Null(Cached(1001));
         await Run("ResetBlobsJob", "Successfully cleaned Brivenia blobs.");
         await Run("ResetCacheJob", "Successfully reset cache");
-        var repository = new DefaultBriveniaContentRepository<DigiAsset>();
-        foreach (var id in new[] { 1004, 1003 }) repository.AddBriveniaContent(new BriveniaContent<DigiAsset> { BaseId = id, ItemId = id, LanguageId = 3, Data = new DigiAsset() });
+        StoreRows(1004, 1003);
         await Run("ResetDatabaseJob", "Successfully reset the database table BriveniaContentItems");
         using (var db = new BriveniaDatabaseContext()) Assert.Empty(db.BriveniaContent);
-        repository.AddBriveniaContent(new BriveniaContent<DigiAsset> { BaseId = 1004, ItemId = 1004, LanguageId = 3, Data = new DigiAsset() });
+        StoreRows(1004);
         Assert.Equal(new[] { 1 }, Rows(1004));
     }
 
