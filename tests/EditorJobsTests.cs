@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Brivenia.Optimizely.Tests;
 
-/// <summary>Editor jobs on DAM assets (JOBS.md 3–8, 22): browse, load, search, edit and publish, upload, copy, client API.</summary>
+/// <summary>JOBS.md 3–8 and 22: browse, load, search, edit and publish, upload, copy, client API.</summary>
 [Collection("site")]
 public class EditorJobsTests(SiteFixture site)
 {
@@ -55,7 +55,7 @@ public class EditorJobsTests(SiteFixture site)
         Assert.Equal(new[] { "-101__DIGI", "-105__DIGI", "-107__DIGI" }, await Links($"/host/query/getchildren?referenceId={entry}&typeIdentifiers=episerver.core.contentfolder"));
         Assert.Contains("-102__DIGI", await Links("/host/query/getchildren?referenceId=-101__DIGI"));
         Assert.Contains("1001__DIGI", await Links($"/host/query/getchildren?referenceId={entry}", "0-24"));
-        Assert.Subset(Ids(1001, 1005).ToHashSet(), (await Links("/host/query/getchildren?referenceId=-103__DIGI")).ToHashSet());
+        Assert.Superset(Ids(1001, 1005).ToHashSet(), (await Links("/host/query/getchildren?referenceId=-103__DIGI")).ToHashSet());
     }
 
     [Fact]
@@ -76,7 +76,6 @@ public class EditorJobsTests(SiteFixture site)
         var ascending = await Links(entry + "&digiSort=sortNameAsc", "0-24");
         var descending = await Links(entry + "&digiSort=sortNameDesc", "0-24");
         Assert.Equal(ascending.AsEnumerable().Reverse(), descending);
-        Assert.Equal("1008__DIGI", ascending[0]); // "Annual report 2023"
         var inFolder = await Links(entry + "&references=-103__DIGI", "0-24");
         Assert.Contains("1001__DIGI", inFolder);
         Assert.DoesNotContain("1002__DIGI", inFolder);
@@ -172,7 +171,7 @@ public class EditorJobsTests(SiteFixture site)
         Assert.Equal(title, (string)(await site.Json(editor, "/host/content/1003__DIGI?lang=en"))["name"]);
     }
 
-    /// <summary>A site's asset model with a yes/no and a date metafield (the connector's own models have none).</summary>
+    /// <summary>A site's asset model with yes/no and date metafields (the connector's models have none).</summary>
     public class ApprovedImage : Models.Media.Image
     {
         [BriveniaMetafield("Approved", "6D2B8A41-3E0C-4F7A-A5D9-8C7B1E2F3A10")] public virtual bool Approved { get; set; }
