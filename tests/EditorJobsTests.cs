@@ -19,6 +19,7 @@ namespace Brivenia.Optimizely.Tests;
 [Collection("site")]
 public class EditorJobsTests(SiteFixture site)
 {
+    private const string CopyRefused = "Brivenia assets can only be copied into a Brivenia folder.", FoldersDropped = "Only DIGI folders can hold a Brivenia asset: other folders were removed";
     private readonly HttpClient editor = site.Client();
     private DamState Dam => site.Dam.Services.GetRequiredService<DamState>();
     private IBriveniaClient Client => site.Site.Services.GetRequiredService<IBriveniaClient>();
@@ -39,7 +40,7 @@ public class EditorJobsTests(SiteFixture site)
     private async Task<int> Notified(string subject) =>
         (await site.Json(editor, "/host/notifications")).AsArray().Count(n => (string)n!["subject"] == subject);
 
-    /// <summary>The connector sends metadata and folder updates without waiting for the DAM's answer.</summary>
+    /// <summary>The connector does not await its metadata and folder updates.</summary>
     private static async Task Eventually(Func<bool> condition)
     {
         for (var i = 0; i < 50 && !condition(); i++) await Task.Delay(100);
@@ -54,6 +55,7 @@ public class EditorJobsTests(SiteFixture site)
         var entry = BriveniaContentProvider.GetEntryPoint();
         Assert.Equal(new[] { "-101__DIGI", "-105__DIGI", "-107__DIGI" }, await Links($"/host/query/getchildren?referenceId={entry}&typeIdentifiers=episerver.core.contentfolder"));
         Assert.Contains("-102__DIGI", await Links("/host/query/getchildren?referenceId=-101__DIGI"));
+        Assert.Equal("Forår 2024", (string)(await site.Json(editor, "/host/content/-103__DIGI?lang=da"))["name"]);
         Assert.Contains("1001__DIGI", await Links($"/host/query/getchildren?referenceId={entry}", "0-24"));
         Assert.Superset(Ids(1001, 1005).ToHashSet(), (await Links("/host/query/getchildren?referenceId=-103__DIGI")).ToHashSet());
     }
@@ -70,7 +72,7 @@ public class EditorJobsTests(SiteFixture site)
         Assert.DoesNotContain("1006__DIGI", images);
         Assert.Equal(Ids(1006), await Links(entry + "&typeIdentifiers=episerver.core.icontentvideo", "0-24"));
         var pdfs = await Links(entry + "&assetTypes=14", "0-24");
-        Assert.Contains("1008__DIGI", pdfs);
+        Assert.Contains("1007__DIGI", pdfs);
         Assert.DoesNotContain("1001__DIGI", pdfs);
         Assert.Equal(Ids(1005), await Links(entry + "&crops=Wide", "0-24"));
         var ascending = await Links(entry + "&digiSort=sortNameAsc", "0-24");
@@ -99,20 +101,20 @@ public class EditorJobsTests(SiteFixture site)
     public async Task LoadTakesTheCacheThenTheTableThenTheDam()
     {
         var table = new DefaultBriveniaContentRepository<DigiAsset>();
-        Client.RemoveCachedContent(Asset(1008));
-        table.DeleteBriveniaContent(1008, 0);
-        Assert.Equal("Årsrapport 2023", (string)(await site.Json(editor, "/host/content/1008__DIGI?lang=da"))["name"]);
-        var stored = table.GetBriveniaContentByBaseIdAndType(1008, 0, 1);
-        Assert.Equal("Årsrapport 2023", stored!.Data.Name);
+        Client.RemoveCachedContent(Asset(1009));
+        table.DeleteBriveniaContent(1009, 0);
+        Assert.Equal("Pressemeddelelse: ny kedel", (string)(await site.Json(editor, "/host/content/1009__DIGI?lang=da"))["name"]);
+        var stored = table.GetBriveniaContentByBaseIdAndType(1009, 0, 1);
+        Assert.Equal("Pressemeddelelse: ny kedel", stored!.Data.Name);
         stored.Data.Name = "From the table";
         table.AddBriveniaContent(stored);
-        Client.RemoveCachedContent(Asset(1008));
-        Assert.Equal("From the table", (string)(await site.Json(editor, "/host/content/1008__DIGI?lang=da"))["name"]);
+        Client.RemoveCachedContent(Asset(1009));
+        Assert.Equal("From the table", (string)(await site.Json(editor, "/host/content/1009__DIGI?lang=da"))["name"]);
         stored.Data.Name = "Not read";
         table.AddBriveniaContent(stored);
-        Assert.Equal("From the table", (string)(await site.Json(editor, "/host/content/1008__DIGI?lang=da"))["name"]);
-        Client.RemoveCachedContent(Asset(1008));
-        table.DeleteBriveniaContent(1008, 0);
+        Assert.Equal("From the table", (string)(await site.Json(editor, "/host/content/1009__DIGI?lang=da"))["name"]);
+        Client.RemoveCachedContent(Asset(1009));
+        table.DeleteBriveniaContent(1009, 0);
     }
 
     [Fact]
@@ -157,12 +159,12 @@ public class EditorJobsTests(SiteFixture site)
         Assert.Equal(editing + 1, await Notified("Editing a Brivenia asset"));
         Assert.Equal("CheckedOut", (string)(await site.Json(editor, "/host/content/1003_1_DIGI?lang=en"))["properties"]!["Status"]);
 
-        var folders = await Notified("Only DIGI folders can hold a Brivenia asset: other folders were removed");
+        var folders = await Notified(FoldersDropped);
         var title = "Product shot " + Guid.NewGuid().ToString("N")[..6];
         var published = await site.Json(editor, "/host/content/1003_1_DIGI/save?action=Publish&lang=en",
             new { Title = title, Keywords = new[] { "product", "steel" }, Folders = new[] { "-105__DIGI", "-106__DIGI", "4" } });
         Assert.Equal("1003__DIGI", (string)published["contentLink"]);
-        Assert.Equal(folders + 1, await Notified("Only DIGI folders can hold a Brivenia asset: other folders were removed"));
+        Assert.Equal(folders + 1, await Notified(FoldersDropped));
         var asset = Dam.FindAsset(1003)!;
         await Eventually(() => Dam.Title(asset, 3) == title);
         Assert.Equal("Draft text", (string)Dam.Value(asset, Dam.Field("Description")!, 3));
@@ -213,7 +215,7 @@ public class EditorJobsTests(SiteFixture site)
     {
         var failed = await Notified("Brivenia upload");
         var count = Dam.Seed.Assets.Count;
-        var response = await Upload("-106__DIGI", "folder/", "%PDF"u8.ToArray()); // the DAM refuses a file without a name
+        var response = await Upload("-106__DIGI", "folder/", "%PDF"u8.ToArray()); // a nameless file: the DAM refuses it
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
         Assert.Equal(failed + 1, await Notified("Brivenia upload"));
         Assert.Equal(count, Dam.Seed.Assets.Count);
@@ -233,7 +235,7 @@ public class EditorJobsTests(SiteFixture site)
         {
             var response = await editor.PostAsync("/host/content/" + copy, null);
             Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
-            Assert.Equal("Brivenia assets can only be copied into a Brivenia folder.", (string)JsonNode.Parse(await response.Content.ReadAsStringAsync())!["error"]);
+            Assert.Equal(CopyRefused, (string)JsonNode.Parse(await response.Content.ReadAsStringAsync())!["error"]);
         }
     }
 
@@ -246,6 +248,6 @@ public class EditorJobsTests(SiteFixture site)
         Assert.Equal(new[] { 1001, 1005 }, Client.GetListItemChanges(new DateTime(2024, 3, 1), new DateTime(2024, 3, 31)).Select(r => r.ID).Order());
         Assert.Equal(new[] { "Marketing/Campaigns/Spring 2024", "Products/Manuals" }, Client.GetFolderBreadcrumbs(new[] { new ContentReference(-103, "DIGI"), new ContentReference(-106, "DIGI") }));
         Assert.Equal("Harbour at dawn", BriveniaExtensions.MediaProperty(null, Asset(1001), "Title").ToString());
-        Assert.Equal("Brivenia assets can only be copied into a Brivenia folder.", BriveniaExtensions.UITranslate((Microsoft.AspNetCore.Mvc.Rendering.IHtmlHelper)null, "/brivenia/messages/exception/copycontent"));
+        Assert.Equal(CopyRefused, BriveniaExtensions.UITranslate((Microsoft.AspNetCore.Mvc.Rendering.IHtmlHelper)null, "/brivenia/messages/exception/copycontent"));
     }
 }
