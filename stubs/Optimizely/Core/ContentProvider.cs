@@ -133,8 +133,22 @@ namespace EPiServer.Core
         ContentProvider GetProvider(string providerName);
     }
 
+    /// <summary>Holds the attached providers; the CMS start-up attaches those configured under "EPiServer:Cms:ContentProviders" (Name, Type, EntryPoint, Capabilities).</summary>
     public class DefaultContentProviderManager : IContentProviderManager
     {
+        public void AttachConfiguredProviders(Microsoft.Extensions.Configuration.IConfiguration configuration)
+        {
+            foreach (var section in configuration.GetSection("EPiServer:Cms:ContentProviders").GetChildren())
+            {
+                var provider = (ContentProvider)Activator.CreateInstance(Type.GetType(section["Type"], true));
+                var parameters = new NameValueCollection();
+                foreach (var key in new[] { "EntryPoint", "Capabilities" })
+                    if (section[key] != null) parameters.Add(key, section[key]);
+                provider.Initialize(section["Name"], parameters);
+                ProviderMap.AddProvider(provider);
+            }
+        }
+
         public ProviderMap ProviderMap { get; } = new ProviderMap();
         public ContentProvider GetProvider(string providerName) => ProviderMap.GetProvider(providerName);
     }

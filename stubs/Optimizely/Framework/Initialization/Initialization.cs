@@ -38,11 +38,13 @@ namespace EPiServer.Framework
 
 namespace EPiServer.Web
 {
-    /// <summary>The CMS's own start-up step (modules depend on it to run after the CMS).</summary>
+    /// <summary>The CMS's own start-up step (modules depend on it to run after the CMS): attaches the configured content providers.</summary>
     [EPiServer.Framework.InitializableModule, EPiServer.Framework.ModuleDependency(typeof(EPiServer.Framework.FrameworkInitialization))]
     public class InitializationModule : IInitializableModule
     {
-        public void Initialize(InitializationEngine context) { }
+        public void Initialize(InitializationEngine context) =>
+            (context.Locate.Advanced.GetInstance<EPiServer.Core.IContentProviderManager>() as EPiServer.Core.DefaultContentProviderManager)
+                ?.AttachConfiguredProviders(context.Locate.Advanced.GetInstance<Microsoft.Extensions.Configuration.IConfiguration>());
         public void Uninitialize(InitializationEngine context) { }
     }
 }
