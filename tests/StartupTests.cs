@@ -97,6 +97,32 @@ public sealed class RestartTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task WithoutAutoAttachTheConfiguredProviderIsUsed()
+    {
+        dam = await starter.StartDam();
+        var settings = new Dictionary<string, string>
+        {
+            ["Brivenia__AutoAttach"] = "false",
+            ["EPiServer__Cms__ContentProviders__0__Name"] = "DIGI",
+            ["EPiServer__Cms__ContentProviders__0__Type"] = typeof(BriveniaContentProvider).AssemblyQualifiedName,
+            ["EPiServer__Cms__ContentProviders__0__EntryPoint"] = ContentReference.GlobalBlockFolder.ToString()
+        };
+        foreach (var setting in settings) Environment.SetEnvironmentVariable(setting.Key, setting.Value);
+        try
+        {
+            using var site = starter.StartSite();
+            Assert.Equal(ContentReference.GlobalBlockFolder, BriveniaContentProvider.GetEntryPoint());
+            var folders = await starter.Json(starter.Client(), $"/host/query/getchildren?referenceId={ContentReference.GlobalBlockFolder}&typeIdentifiers=episerver.core.contentfolder");
+            Assert.Contains(folders.AsArray(), f => (string)f["name"] == "Marketing");
+            Assert.DoesNotContain(folders.AsArray(), f => (string)f["name"] == "Brivenia");
+        }
+        finally
+        {
+            foreach (var setting in settings) Environment.SetEnvironmentVariable(setting.Key, null);
+        }
+    }
+
+    [Fact]
     public async Task WithTheDamDownTheSiteStartsAndTheClientReportsTheConnectionDown()
     {
         using var site = starter.StartSite();
