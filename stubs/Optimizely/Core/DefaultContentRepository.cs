@@ -135,7 +135,7 @@ namespace EPiServer.Core
 
         public ContentReference Save(IContent content, SaveAction action, AccessLevel access)
         {
-            var publish = (action & SaveAction.ActionMask) == SaveAction.Publish;
+            var publish = action == SaveAction.Publish;
             Raise(SavingContent, new SaveContentEventArgs(content, action));
             if (publish) Raise(PublishingContent, new SaveContentEventArgs(content, action));
 

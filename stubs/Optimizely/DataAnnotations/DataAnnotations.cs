@@ -9,18 +9,11 @@ namespace EPiServer.DataAnnotations
         public string DisplayName { get; set; }
         public string Description { get; set; }
         public string GUID { get; set; }
-        public string GroupName { get; set; }
-        public int Order { get; set; }
         public bool AvailableInEditMode { get; set; } = true;
     }
 
     [AttributeUsage(AttributeTargets.Property)]
-    public class CultureSpecificAttribute : Attribute
-    {
-        public CultureSpecificAttribute() : this(true) { }
-        public CultureSpecificAttribute(bool isCultureSpecific) { IsCultureSpecific = isCultureSpecific; }
-        public bool IsCultureSpecific { get; }
-    }
+    public class CultureSpecificAttribute : Attribute { }
 
     [AttributeUsage(AttributeTargets.Property)]
     public class AllowedTypesAttribute : Attribute

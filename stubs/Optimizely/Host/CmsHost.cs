@@ -180,7 +180,7 @@ namespace Microsoft.AspNetCore.Builder
 
             app.UseAuthentication();
             app.UseAuthorization();
-            var root = app.Services.GetRequiredService<IOptions<ProtectedModuleOptions>>().Value.RootPath.Trim('/');
+            var root = EPiServer.Shell.Paths.ProtectedRootPath.Trim('/');
             foreach (var module in app.Services.GetRequiredService<IOptions<ProtectedModuleOptions>>().Value.Items)
                 app.MapControllerRoute("module-" + module.Name, $"{root}/{module.Name}/{{controller}}/{{action=Index}}/{{id?}}");
             app.MapControllers();

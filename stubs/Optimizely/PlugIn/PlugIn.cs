@@ -7,7 +7,6 @@ namespace EPiServer.PlugIn
     public class ScheduledPlugInAttribute : Attribute
     {
         public string DisplayName { get; set; }
-        public string Description { get; set; }
         public int SortIndex { get; set; }
     }
 }

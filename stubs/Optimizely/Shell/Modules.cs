@@ -6,7 +6,6 @@ namespace EPiServer.Shell.Modules
     /// <summary>The protected modules; each gets its routes under /episerver/{module name}/.</summary>
     public class ProtectedModuleOptions
     {
-        public string RootPath { get; set; } = Paths.ProtectedRootPath;
         public IList<ModuleDetails> Items { get; } = new List<ModuleDetails>();
     }
 

@@ -15,11 +15,10 @@ namespace EPiServer.Shell.ObjectEditing
         public object Value { get; set; }
     }
 
-    /// <summary>The metadata of the property being edited; plain: the property's name and its owner.</summary>
+    /// <summary>The metadata of the property being edited; plain: the property's name.</summary>
     public class ExtendedMetadata
     {
         public string PropertyName { get; set; }
-        public object Model { get; set; }
     }
 
     public interface ISelectionFactory
