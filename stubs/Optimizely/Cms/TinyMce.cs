@@ -5,23 +5,18 @@ using EPiServer.Core;
 
 namespace EPiServer.Cms.TinyMce.Core
 {
-    /// <summary>The editor's settings: plain settings, external plug-ins, toolbar entries and custom-settings callbacks.</summary>
+    /// <summary>The editor's settings: external plug-ins, toolbar entries and custom-settings callbacks.</summary>
     public class TinyMceSettings
     {
         private readonly List<Action<IDictionary<string, object>, IContent, string>> _callbacks = new List<Action<IDictionary<string, object>, IContent, string>>();
 
-        public IDictionary<string, object> Settings { get; } = new Dictionary<string, object>();
         public IDictionary<string, string> ExternalPlugins { get; } = new Dictionary<string, string>();
         public IList<string> Toolbar { get; } = new List<string>();
-
-        public object this[string key] { get => Settings.TryGetValue(key, out var value) ? value : null; set => Settings[key] = value; }
-
-        public TinyMceSettings AddExternalPlugin(string pluginName, string url) => AddExternalPlugin(pluginName, url, null);
 
         public TinyMceSettings AddExternalPlugin(string pluginName, string url, Action<IDictionary<string, object>, IContent, string> customSettings)
         {
             ExternalPlugins[pluginName] = url;
-            if (customSettings != null) _callbacks.Add(customSettings);
+            _callbacks.Add(customSettings);
             return this;
         }
 
@@ -31,15 +26,15 @@ namespace EPiServer.Cms.TinyMce.Core
             return this;
         }
 
-        /// <summary>The settings the editor of a property of a content item gets (custom-settings callbacks applied).</summary>
-        public IDictionary<string, object> GetSettings(IContent content, string propertyName)
+        /// <summary>The settings the editor gets (custom-settings callbacks applied).</summary>
+        public IDictionary<string, object> GetSettings()
         {
-            var settings = new Dictionary<string, object>(Settings)
+            var settings = new Dictionary<string, object>
             {
                 ["external_plugins"] = new Dictionary<string, string>(ExternalPlugins),
                 ["toolbar"] = string.Join(" | ", Toolbar),
             };
-            foreach (var callback in _callbacks) callback(settings, content, propertyName);
+            foreach (var callback in _callbacks) callback(settings, null, null);
             return settings;
         }
     }

@@ -136,8 +136,7 @@ namespace Microsoft.AspNetCore.Builder
                 }).ToList(),
                 "views" => context.RequestServices.GetServices<ViewConfiguration>().Cast<object>().ToList(),
                 "descriptors" => Service<UIDescriptorRegistry>(context).UIDescriptors.Cast<object>().ToList(),
-                "tinymce" => Service<IOptions<TinyMceConfiguration>>(context).Value.Default()
-                    .GetSettings(Query(context, "content") is { } content ? Load(context, content) : null, Query(context, "property")),
+                "tinymce" => Service<IOptions<TinyMceConfiguration>>(context).Value.Default().GetSettings(),
                 "selection" => Selections(context),
                 _ => Error(404, $"No UI part '{part}'.")
             }));
