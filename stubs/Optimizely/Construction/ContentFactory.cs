@@ -8,8 +8,7 @@ namespace EPiServer.Construction
 {
     public class BuildingContext
     {
-        public BuildingContext(ContentType contentType) { ContentType = contentType; }
-        public ContentType ContentType { get; }
+        public BuildingContext(ContentType contentType) { }
         public IContent Parent { get; set; }
         public ContentReference ParentLink { get; set; }
         public ILanguageSelector LanguageSelector { get; set; }

@@ -50,11 +50,7 @@ namespace EPiServer.Framework.Serialization
 
 namespace EPiServer.Data
 {
-    public class Identity
-    {
-        public System.Guid ExternalId { get; set; }
-        public long StoreId { get; set; }
-    }
+    public class Identity { }
 }
 
 namespace EPiServer.Data.Dynamic

@@ -11,9 +11,8 @@ namespace EPiServer.Events
 
     public class EventNotificationEventArgs : EventArgs
     {
-        public EventNotificationEventArgs(Guid raiserId, Guid eventId, object param) { RaiserId = raiserId; EventId = eventId; Param = param; }
+        public EventNotificationEventArgs(Guid raiserId, object param) { RaiserId = raiserId; Param = param; }
         public Guid RaiserId { get; }
-        public Guid EventId { get; }
         public object Param { get; }
     }
 }
@@ -22,16 +21,12 @@ namespace EPiServer.Events.Clients
 {
     public class Event
     {
-        public Event(Guid id) { Id = id; }
-        public Guid Id { get; }
         public event EventHandler<EventNotificationEventArgs> Raised;
-
-        public void Raise(Guid raiserId, object param) => Raised?.Invoke(this, new EventNotificationEventArgs(raiserId, Id, param));
 
         /// <summary>One process: the handlers run before the task completes.</summary>
         public Task RaiseAsync(Guid raiserId, object param)
         {
-            Raise(raiserId, param);
+            Raised?.Invoke(this, new EventNotificationEventArgs(raiserId, param));
             return Task.CompletedTask;
         }
     }
@@ -49,6 +44,6 @@ namespace EPiServer.Events.Clients.Internal
     public class EventRegistry : IEventRegistry
     {
         private readonly ConcurrentDictionary<Guid, Event> _events = new ConcurrentDictionary<Guid, Event>();
-        public Event Get(Guid eventId) => _events.GetOrAdd(eventId, id => new Event(id));
+        public Event Get(Guid eventId) => _events.GetOrAdd(eventId, _ => new Event());
     }
 }

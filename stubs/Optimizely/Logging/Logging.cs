@@ -10,7 +10,6 @@ namespace EPiServer.Logging
 
     public interface ILogger
     {
-        bool IsEnabled(Level level);
         void Log(Level level, string message, Exception exception);
     }
 
@@ -34,8 +33,6 @@ namespace EPiServer.Logging
 
             private MsLogging.ILogger Target =>
                 (ServiceLocator.Current?.GetService(typeof(MsLogging.ILoggerFactory)) as MsLogging.ILoggerFactory)?.CreateLogger(_name);
-
-            public bool IsEnabled(Level level) => Target?.IsEnabled((MsLogging.LogLevel)level) ?? level >= Level.Information;
 
             public void Log(Level level, string message, Exception exception)
             {

@@ -1,5 +1,4 @@
 // Stand-in for Optimizely CMS 12 (EPiServer.Notification): the notifier, keeping every notification it is sent.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -25,7 +24,6 @@ namespace EPiServer.Notification
         public IEnumerable<INotificationUser> Recipients { get; set; } = Enumerable.Empty<INotificationUser>();
         public string Subject { get; set; }
         public string Content { get; set; }
-        public DateTime Posted { get; set; }
     }
 
     public interface INotifier
@@ -39,8 +37,6 @@ namespace EPiServer.Notification
 
         public Task PostNotificationAsync(NotificationMessage notification)
         {
-            if (notification == null) throw new ArgumentNullException(nameof(notification));
-            notification.Posted = DateTime.Now;
             lock (_messages) _messages.Add(notification);
             return Task.CompletedTask;
         }

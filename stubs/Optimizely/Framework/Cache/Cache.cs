@@ -4,14 +4,12 @@ using Microsoft.Extensions.Caching.Memory;
 
 namespace EPiServer.Framework.Cache
 {
-    public enum CacheTimeoutType { Undefined, Sliding, Absolute }
+    public enum CacheTimeoutType { Sliding }
 
     public class CacheEvictionPolicy
     {
-        public static readonly CacheEvictionPolicy Empty = new CacheEvictionPolicy(TimeSpan.Zero, CacheTimeoutType.Undefined);
-        public CacheEvictionPolicy(TimeSpan expiration, CacheTimeoutType timeoutType) { Expiration = expiration; TimeoutType = timeoutType; }
+        public CacheEvictionPolicy(TimeSpan expiration, CacheTimeoutType timeoutType) { Expiration = expiration; }
         public TimeSpan Expiration { get; }
-        public CacheTimeoutType TimeoutType { get; }
     }
 
     public interface IObjectInstanceCache
@@ -21,10 +19,7 @@ namespace EPiServer.Framework.Cache
         void Remove(string key);
     }
 
-    public interface ISynchronizedObjectInstanceCache : IObjectInstanceCache
-    {
-        void RemoveLocal(string key);
-    }
+    public interface ISynchronizedObjectInstanceCache : IObjectInstanceCache { }
 
     public static class ObjectInstanceCacheExtensions
     {
@@ -41,15 +36,10 @@ namespace EPiServer.Framework.Cache
         public void Insert(string key, object value, CacheEvictionPolicy evictionPolicy)
         {
             var options = new MemoryCacheEntryOptions();
-            if (evictionPolicy != null && evictionPolicy.Expiration > TimeSpan.Zero)
-            {
-                if (evictionPolicy.TimeoutType == CacheTimeoutType.Sliding) options.SlidingExpiration = evictionPolicy.Expiration;
-                else options.AbsoluteExpirationRelativeToNow = evictionPolicy.Expiration;
-            }
+            if (evictionPolicy.Expiration > TimeSpan.Zero) options.SlidingExpiration = evictionPolicy.Expiration;
             _cache.Set(key, value, options);
         }
 
         public void Remove(string key) => _cache.Remove(key);
-        public void RemoveLocal(string key) => _cache.Remove(key);
     }
 }
