@@ -18,7 +18,7 @@ namespace EPiServer.Core
         public ContentNotFoundException(ContentReference contentLink) : base($"Content with id {contentLink} was not found") { }
     }
 
-    /// <summary>Host content (root, waste basket, global assets folder, start page and what is saved) in memory; provider content through its provider.</summary>
+    /// <summary>Host content (root, global assets folder, start page and what is saved) in memory; provider content through its provider.</summary>
     public class DefaultContentRepository : IContentRepository, IContentEvents
     {
         private readonly Dictionary<int, IContent> _items = new Dictionary<int, IContent>();
@@ -39,7 +39,6 @@ namespace EPiServer.Core
             _providers = providers; _types = types; _factory = factory; _segments = segments; _softLinks = softLinks;
             var site = SiteDefinition.Current;
             Seed<PageData>(site.RootPage, ContentReference.EmptyReference, "Root", "");
-            Seed<ContentFolder>(site.WasteBasket, site.RootPage, "Recycle Bin", "recycle-bin");
             Seed<ContentFolder>(site.GlobalAssetsRoot, site.RootPage, "SysGlobalAssets", "globalassets");
             Seed<PageData>(site.StartPage, site.RootPage, "Start", "start");
         }

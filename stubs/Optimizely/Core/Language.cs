@@ -17,22 +17,18 @@ namespace EPiServer.Core
         public CultureInfo Language => string.IsNullOrEmpty(LanguageBranch) ? null : new CultureInfo(LanguageBranch);
 
         /// <summary>The language of the current request (the content language accessor's).</summary>
-        public static LanguageSelector AutoDetect() => AutoDetect(false);
-        public static LanguageSelector AutoDetect(bool enableMasterLanguageFallback) =>
+        public static LanguageSelector AutoDetect() =>
             new LanguageSelector((ServiceLocator.Current?.GetService(typeof(IContentLanguageAccessor)) as IContentLanguageAccessor)?.Language?.Name ?? ContentLanguageAccessor.DefaultLanguage);
     }
 
-    public class LanguageSelectorFactory
-    {
-        public virtual ILanguageSelector AutoDetect(bool enableMasterLanguageFallback = false) => LanguageSelector.AutoDetect(enableMasterLanguageFallback);
-    }
+    public class LanguageSelectorFactory { }
 
     public interface IContentLanguageAccessor
     {
         CultureInfo Language { get; set; }
     }
 
-    /// <summary>The request's content language: set for the request, else ?epslanguage=xx, else the default language.</summary>
+    /// <summary>The request's content language: set for the request, else the default language.</summary>
     public class ContentLanguageAccessor : IContentLanguageAccessor
     {
         public const string DefaultLanguage = "en";
@@ -43,13 +39,7 @@ namespace EPiServer.Core
 
         public CultureInfo Language
         {
-            get
-            {
-                var context = _httpContextAccessor.HttpContext;
-                if (context?.Items[ItemKey] is CultureInfo culture) return culture;
-                string requested = context?.Request.Query["epslanguage"];
-                return new CultureInfo(string.IsNullOrEmpty(requested) ? DefaultLanguage : requested);
-            }
+            get => _httpContextAccessor.HttpContext?.Items[ItemKey] as CultureInfo ?? new CultureInfo(DefaultLanguage);
             set { if (_httpContextAccessor.HttpContext != null) _httpContextAccessor.HttpContext.Items[ItemKey] = value; }
         }
     }

@@ -11,24 +11,19 @@ namespace EPiServer.DataAbstraction
     {
         public int ID { get; set; }
         public string Name { get; set; }
-        public string DisplayName { get; set; }
-        public Guid GUID { get; set; }
         public Type ModelType { get; set; }
-        public string ModelTypeString => ModelType?.FullName;
     }
 
     public interface IContentTypeRepository<T> where T : ContentType
     {
         T Load(int id);
         T Load(string name);
-        T Load(Guid guid);
         T Load(Type modelType);
-        IEnumerable<T> List();
     }
 
     public interface IContentTypeRepository : IContentTypeRepository<ContentType> { }
 
-    /// <summary>A content type for every concrete IContentData class (GUID and display name from its [ContentType] attribute when it has one).</summary>
+    /// <summary>A content type for every concrete IContentData class.</summary>
     public class DefaultContentTypeRepository : IContentTypeRepository
     {
         private readonly List<ContentType> _types = new List<ContentType>();
@@ -48,22 +43,13 @@ namespace EPiServer.DataAbstraction
 
         private ContentType Add(Type type)
         {
-            var attribute = type.GetCustomAttributes(false).FirstOrDefault(a => a.GetType().Name == "ContentTypeAttribute");
-            var guid = attribute?.GetType().GetProperty("GUID")?.GetValue(attribute) as string;
-            var contentType = new ContentType
-            {
-                ID = _types.Count + 1, Name = type.Name, ModelType = type,
-                DisplayName = attribute?.GetType().GetProperty("DisplayName")?.GetValue(attribute) as string ?? type.Name,
-                GUID = Guid.TryParse(guid, out var g) ? g : Guid.Empty
-            };
+            var contentType = new ContentType { ID = _types.Count + 1, Name = type.Name, ModelType = type };
             _types.Add(contentType);
             return contentType;
         }
 
         public ContentType Load(int id) { lock (_types) return _types.FirstOrDefault(t => t.ID == id); }
         public ContentType Load(string name) { lock (_types) return _types.FirstOrDefault(t => t.Name == name); }
-        public ContentType Load(Guid guid) { lock (_types) return _types.FirstOrDefault(t => t.GUID == guid); }
         public ContentType Load(Type modelType) { lock (_types) return _types.FirstOrDefault(t => t.ModelType == modelType) ?? (typeof(IContentData).IsAssignableFrom(modelType) && !modelType.IsAbstract ? Add(modelType) : null); }
-        public IEnumerable<ContentType> List() { lock (_types) return _types.ToList(); }
     }
 }
