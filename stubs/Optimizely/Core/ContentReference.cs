@@ -12,7 +12,6 @@ namespace EPiServer.Core
         public ContentReference() { }
         public ContentReference(int contentID) { ID = contentID; }
         public ContentReference(int contentID, string providerName) : this(contentID, 0, providerName) { }
-        public ContentReference(int contentID, int versionID) : this(contentID, versionID, null) { }
         public ContentReference(int contentID, int versionID, string providerName)
         {
             ID = contentID;

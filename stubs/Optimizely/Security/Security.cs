@@ -10,9 +10,9 @@ using Microsoft.AspNetCore.Http;
 namespace EPiServer.Security
 {
     [Flags]
-    public enum AccessLevel { NoAccess = 0, Read = 1, Create = 2, Edit = 4, Delete = 8, Publish = 16, Administer = 32, FullAccess = 63, Undefined = 1073741824 }
+    public enum AccessLevel { NoAccess = 0, Read = 1, Create = 2, Edit = 4, Delete = 8, Publish = 16, Administer = 32, FullAccess = 63 }
 
-    public enum SecurityEntityType { User = 0, Role = 1, VisitorGroup = 2 }
+    public enum SecurityEntityType { Role }
 
     public class AccessControlEntry
     {
@@ -40,18 +40,12 @@ namespace EPiServer.Security
     {
         private readonly List<AccessControlEntry> _entries = new List<AccessControlEntry>();
         public IEnumerable<AccessControlEntry> Entries => _entries;
-        public void AddEntry(AccessControlEntry entry) { _entries.RemoveAll(e => e.Name == entry.Name && e.EntityType == entry.EntityType); _entries.Add(entry); }
+        public void AddEntry(AccessControlEntry entry) { _entries.RemoveAll(e => e.Name == entry.Name); _entries.Add(entry); }
         public void RemoveEntry(AccessControlEntry entry) => _entries.Remove(entry);
 
         public bool HasAccess(IPrincipal principal, AccessLevel access) => _entries.Any(e => (e.Access & access) == access && Matches(e, principal));
 
-        private static bool Matches(AccessControlEntry entry, IPrincipal principal)
-        {
-            if (entry.EntityType == SecurityEntityType.User) return principal?.Identity?.Name == entry.Name;
-            if (entry.Name == EveryoneRole.RoleName) return true;
-            if (entry.Name == AuthenticatedRole.RoleName) return principal?.Identity?.IsAuthenticated == true;
-            return principal?.IsInRole(entry.Name) == true;
-        }
+        private static bool Matches(AccessControlEntry entry, IPrincipal principal) => entry.Name == EveryoneRole.RoleName || principal?.IsInRole(entry.Name) == true;
 
         public ContentAccessControlList Copy()
         {
@@ -62,7 +56,6 @@ namespace EPiServer.Security
     }
 
     public static class EveryoneRole { public const string RoleName = "Everyone"; }
-    public static class AuthenticatedRole { public const string RoleName = "Authenticated"; }
 
     public static class PrincipalInfo
     {

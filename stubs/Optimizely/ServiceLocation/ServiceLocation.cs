@@ -1,11 +1,10 @@
 // Stand-in for Optimizely CMS 12 (EPiServer.ServiceLocation): service locator, Injected<T> and [ServiceConfiguration] over Microsoft DI.
 using System;
-using System.Collections.Generic;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace EPiServer.ServiceLocation
 {
-    public enum ServiceInstanceScope { Transient, Singleton, Scoped, HttpContext = Scoped, Hybrid = Scoped }
+    public enum ServiceInstanceScope { Transient, Singleton, Scoped }
 
     public delegate T ServiceAccessor<out T>();
 
@@ -20,9 +19,7 @@ namespace EPiServer.ServiceLocation
 
     public interface IServiceLocator : IServiceProvider
     {
-        object GetInstance(Type serviceType);
         TService GetInstance<TService>();
-        IEnumerable<TService> GetAllInstances<TService>();
         bool TryGetExistingInstance(Type serviceType, out object instance);
     }
 
@@ -46,9 +43,7 @@ namespace EPiServer.ServiceLocation
             (_root.GetService(typeof(Microsoft.AspNetCore.Http.IHttpContextAccessor)) as Microsoft.AspNetCore.Http.IHttpContextAccessor)?.HttpContext?.RequestServices ?? _root;
 
         public object GetService(Type serviceType) => Provider.GetService(serviceType);
-        public object GetInstance(Type serviceType) => Provider.GetRequiredService(serviceType);
-        public TService GetInstance<TService>() => (TService)GetInstance(typeof(TService));
-        public IEnumerable<TService> GetAllInstances<TService>() => Provider.GetServices<TService>();
+        public TService GetInstance<TService>() => Provider.GetRequiredService<TService>();
 
         public bool TryGetExistingInstance(Type serviceType, out object instance)
         {
@@ -65,10 +60,8 @@ namespace EPiServer.ServiceLocation
 
     public struct Injected<T> where T : class
     {
-        private T _service;
-        public Injected(T service) { _service = service; }
-        public T Service => _service ?? ServiceLocator.Current.GetInstance<T>();
-        public ServiceAccessor<T> Accessor { get { var service = _service; return () => service ?? ServiceLocator.Current.GetInstance<T>(); } }
+        public T Service => ServiceLocator.Current.GetInstance<T>();
+        public ServiceAccessor<T> Accessor => () => ServiceLocator.Current.GetInstance<T>();
     }
 
     /// <summary>Context handed to IConfigurableModule.ConfigureContainer.</summary>
