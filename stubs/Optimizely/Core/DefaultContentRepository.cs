@@ -7,7 +7,6 @@ using EPiServer.Construction;
 using EPiServer.DataAbstraction;
 using EPiServer.DataAccess;
 using EPiServer.Security;
-using EPiServer.Data.Entity;
 using EPiServer.Web;
 using EPiServer.Web.Routing;
 
@@ -29,9 +28,6 @@ namespace EPiServer.Core
         private readonly IContentSoftLinkRepository _softLinks;
         private int _nextId;
 
-        public event EventHandler<ContentEventArgs> SavingContent;
-        public event EventHandler<ContentEventArgs> SavedContent;
-        public event EventHandler<ContentEventArgs> PublishingContent;
         public event EventHandler<ContentEventArgs> PublishedContent;
 
         public DefaultContentRepository(IContentProviderManager providers, IContentTypeRepository types, IContentFactory factory, IUrlSegmentGenerator segments, IContentSoftLinkRepository softLinks)
@@ -91,14 +87,12 @@ namespace EPiServer.Core
             return content != null;
         }
 
-        public IEnumerable<T> GetChildren<T>(ContentReference contentLink) where T : IContentData => GetChildren<T>(contentLink, null);
-
-        public IEnumerable<T> GetChildren<T>(ContentReference contentLink, ILanguageSelector selector) where T : IContentData
+        public IEnumerable<T> GetChildren<T>(ContentReference contentLink) where T : IContentData
         {
             var provider = Map.GetProvider(contentLink, true);
             if (provider == null)
                 lock (_items) return _items.Values.Where(c => contentLink.ProviderName == null && c.ParentLink.CompareToIgnoreWorkID(contentLink)).OfType<T>().ToList();
-            selector = Auto(selector);
+            var selector = LanguageSelector.AutoDetect();
             var references = provider.LoadChildrenReferencesAndTypes(contentLink, selector.Language?.Name, out _)?.Select(r => r.ContentLink).ToList() ?? new List<ContentReference>();
             return references.Count == 0 ? new List<T>() : provider.LoadContents(references, selector).OfType<T>().ToList();
         }
@@ -107,8 +101,7 @@ namespace EPiServer.Core
         {
             var provider = Map.GetProvider(parentLink, true);
             if (provider == null)
-                lock (_items) return _items.Values.FirstOrDefault(c => c.ParentLink.CompareToIgnoreWorkID(parentLink) &&
-                    (string.Equals((c as IRoutable)?.RouteSegment, urlSegment, StringComparison.OrdinalIgnoreCase) || string.Equals(c.Name, urlSegment, StringComparison.OrdinalIgnoreCase)));
+                lock (_items) return _items.Values.FirstOrDefault(c => c.ParentLink.CompareToIgnoreWorkID(parentLink) && string.Equals((c as IRoutable)?.RouteSegment, urlSegment, StringComparison.OrdinalIgnoreCase));
             try
             {
                 var match = provider.ListMatchingSegments(parentLink, urlSegment)?.FirstOrDefault(m => !ContentReference.IsNullOrEmpty(m.ContentLink));
@@ -126,7 +119,7 @@ namespace EPiServer.Core
             var parent = Load(parentLink, selector);
             var provider = Map.GetProvider(parentLink, true);
             var content = provider != null ? provider.GetDefaultContent(parent, contentType.ID, Auto(selector))
-                : _factory.CreateContent(contentType, new BuildingContext(contentType) { Parent = parent, ParentLink = parentLink, LanguageSelector = selector, SetPropertyValues = true });
+                : _factory.CreateContent(contentType, new BuildingContext(contentType) { Parent = parent, ParentLink = parentLink, LanguageSelector = selector });
             return content is T typed ? typed : default;
         }
 
@@ -135,14 +128,10 @@ namespace EPiServer.Core
         public ContentReference Save(IContent content, SaveAction action, AccessLevel access)
         {
             var publish = action == SaveAction.Publish;
-            Raise(SavingContent, new SaveContentEventArgs(content, action));
-            if (publish) Raise(PublishingContent, new SaveContentEventArgs(content, action));
-
             var provider = ContentReference.IsNullOrEmpty(content.ContentLink) ? Map.GetProvider(content.ParentLink, true) : Map.GetProvider(content.ContentLink, false);
             var link = provider != null ? provider.Save(content, action) : SaveLocal(content, publish);
 
-            Raise(SavedContent, new SaveContentEventArgs(content, action) { ContentLink = link });
-            if (publish) Raise(PublishedContent, new SaveContentEventArgs(content, action) { ContentLink = link });
+            if (publish) PublishedContent?.Invoke(this, new ContentEventArgs(content) { ContentLink = link });
             return link;
         }
 
@@ -153,7 +142,6 @@ namespace EPiServer.Core
                 if (ContentReference.IsNullOrEmpty(content.ContentLink)) content.ContentLink = new ContentReference(++_nextId);
                 if (content.ContentGuid == Guid.Empty) content.ContentGuid = Guid.NewGuid();
                 if (content is IRoutable routable && string.IsNullOrEmpty(routable.RouteSegment)) routable.RouteSegment = UniqueSegment(content);
-                if (content is IChangeTrackable tracked) tracked.Saved = tracked.Changed = DateTime.Now;
                 if (content is IVersionable versionable) versionable.Status = publish ? VersionStatus.Published : VersionStatus.CheckedOut;
                 _items[content.ContentLink.ID] = content;
             }
@@ -172,20 +160,8 @@ namespace EPiServer.Core
 
         public ContentReference Copy(ContentReference source, ContentReference destination, AccessLevel requiredSourceAccess, AccessLevel requiredDestinationAccess, bool publishOnDestination)
         {
-            var provider = Map.GetProvider(source, false) ?? Map.GetProvider(destination, true);
-            if (provider != null) return provider.Copy(source, destination, publishOnDestination, requiredSourceAccess);
-            var copy = (IContent)((IReadOnly)Get<IContent>(source)).CreateWritableClone();
-            copy.ContentLink = ContentReference.EmptyReference;
-            copy.ContentGuid = Guid.Empty;
-            copy.ParentLink = destination;
-            if (copy is IRoutable routable) routable.RouteSegment = null;
-            return Save(copy, publishOnDestination ? SaveAction.Publish : SaveAction.Save, requiredDestinationAccess);
-        }
-
-        private void Raise(EventHandler<ContentEventArgs> handler, ContentEventArgs args)
-        {
-            handler?.Invoke(this, args);
-            if (args.CancelAction) throw new EPiServerException(args.CancelReason ?? "The action was cancelled by an event handler.");
+            var provider = Map.GetProvider(source, false) ?? Map.GetProvider(destination, true) ?? throw new EPiServerException("Only a content provider copies content here.");
+            return provider.Copy(source, destination, publishOnDestination, requiredSourceAccess);
         }
     }
 }

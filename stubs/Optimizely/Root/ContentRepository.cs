@@ -15,7 +15,6 @@ namespace EPiServer
         bool TryGet<T>(ContentReference contentLink, out T content) where T : IContentData;
         bool TryGet<T>(ContentReference contentLink, ILanguageSelector selector, out T content) where T : IContentData;
         IEnumerable<T> GetChildren<T>(ContentReference contentLink) where T : IContentData;
-        IEnumerable<T> GetChildren<T>(ContentReference contentLink, ILanguageSelector selector) where T : IContentData;
         IContent GetBySegment(ContentReference parentLink, string urlSegment, ILanguageSelector selector);
     }
 
@@ -31,26 +30,13 @@ namespace EPiServer
 
     public class ContentEventArgs : EventArgs
     {
-        public ContentEventArgs(ContentReference contentLink) { ContentLink = contentLink; }
-        public ContentEventArgs(IContent content) : this(content?.ContentLink) { Content = content; }
+        public ContentEventArgs(IContent content) { Content = content; ContentLink = content?.ContentLink; }
         public IContent Content { get; set; }
         public ContentReference ContentLink { get; set; }
-        public ContentReference TargetLink { get; set; }
-        public bool CancelAction { get; set; }
-        public string CancelReason { get; set; }
-    }
-
-    public class SaveContentEventArgs : ContentEventArgs
-    {
-        public SaveContentEventArgs(IContent content, SaveAction action) : base(content) { Action = action; }
-        public SaveAction Action { get; }
     }
 
     public interface IContentEvents
     {
-        event EventHandler<ContentEventArgs> SavingContent;
-        event EventHandler<ContentEventArgs> SavedContent;
-        event EventHandler<ContentEventArgs> PublishingContent;
         event EventHandler<ContentEventArgs> PublishedContent;
     }
 }
