@@ -33,13 +33,8 @@ namespace EPiServer.Construction
                 content.ParentLink = buildingContext?.Parent?.ContentLink ?? buildingContext?.ParentLink ?? ContentReference.EmptyReference;
             }
             if (data is ILocalizable localizable)
-            {
                 localizable.Language = buildingContext?.LanguageSelector?.Language ?? (buildingContext?.Parent as ILocalizable)?.Language ?? LanguageSelector.AutoDetect().Language;
-                localizable.MasterLanguage = localizable.Language;
-                localizable.ExistingLanguages = new[] { localizable.Language };
-            }
             if (data is IVersionable versionable) versionable.Status = VersionStatus.NotCreated;
-            if (data is IChangeTrackable tracked) tracked.Created = tracked.Changed = tracked.Saved = DateTime.Now;
             return data;
         }
     }

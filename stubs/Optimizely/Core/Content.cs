@@ -12,7 +12,7 @@ using EPiServer.Web.Routing;
 
 namespace EPiServer.Core
 {
-    public enum VersionStatus { NotCreated = 0, Rejected = 1, CheckedOut = 2, CheckedIn = 3, Published = 4, PreviouslyPublished = 5, DelayedPublish = 6, AwaitingApproval = 7 }
+    public enum VersionStatus { NotCreated = 0, CheckedOut = 2, Published = 4, PreviouslyPublished = 5 }
 
     public interface IContentData
     {
@@ -26,7 +26,6 @@ namespace EPiServer.Core
         ContentReference ParentLink { get; set; }
         Guid ContentGuid { get; set; }
         int ContentTypeID { get; set; }
-        bool IsDeleted { get; set; }
     }
 
     public interface IVersionable
@@ -34,7 +33,6 @@ namespace EPiServer.Core
         VersionStatus Status { get; set; }
         bool IsPendingPublish { get; set; }
         DateTime? StartPublish { get; set; }
-        DateTime? StopPublish { get; set; }
     }
 
     public interface IChangeTrackable
@@ -44,14 +42,11 @@ namespace EPiServer.Core
         DateTime Created { get; set; }
         string CreatedBy { get; set; }
         DateTime Saved { get; set; }
-        bool IsModified { get; set; }
     }
 
     public interface ILocalizable
     {
         CultureInfo Language { get; set; }
-        CultureInfo MasterLanguage { get; set; }
-        IEnumerable<CultureInfo> ExistingLanguages { get; set; }
     }
 
     public interface IBinaryStorable
@@ -102,7 +97,7 @@ namespace EPiServer.Core
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public abstract class ContentData : IContentData, IReadOnly<ContentData>
+    public abstract class ContentData : IContentData, IReadOnly
     {
         private PropertyDataCollection _property;
         public PropertyDataCollection Property => _property ??= new PropertyDataCollection(this);
@@ -110,7 +105,7 @@ namespace EPiServer.Core
         public bool IsReadOnly { get; private set; }
         public virtual void MakeReadOnly() => IsReadOnly = true;
 
-        public virtual ContentData CreateWritableClone()
+        public virtual object CreateWritableClone()
         {
             var clone = (ContentData)MemberwiseClone();
             clone.IsReadOnly = false;
@@ -119,8 +114,6 @@ namespace EPiServer.Core
             if (clone is IContentSecurable && clone is ContentBase cb) cb.CopySecurityDescriptor();
             return clone;
         }
-
-        object IReadOnly.CreateWritableClone() => CreateWritableClone();
     }
 
     /// <summary>Common base of host content: identity, tracking, language, route segment and access list.</summary>
@@ -133,16 +126,12 @@ namespace EPiServer.Core
         public virtual ContentReference ParentLink { get; set; } = ContentReference.EmptyReference;
         public virtual Guid ContentGuid { get; set; }
         public virtual int ContentTypeID { get; set; }
-        public virtual bool IsDeleted { get; set; }
         public virtual DateTime Changed { get; set; }
         public virtual string ChangedBy { get; set; }
         public virtual DateTime Created { get; set; }
         public virtual string CreatedBy { get; set; }
         public virtual DateTime Saved { get; set; }
-        public virtual bool IsModified { get; set; }
         public virtual CultureInfo Language { get; set; }
-        public virtual CultureInfo MasterLanguage { get; set; }
-        public virtual IEnumerable<CultureInfo> ExistingLanguages { get; set; } = Array.Empty<CultureInfo>();
         public virtual string RouteSegment { get; set; }
 
         public virtual IContentSecurityDescriptor GetContentSecurityDescriptor() => _acl;
@@ -156,7 +145,6 @@ namespace EPiServer.Core
         public virtual VersionStatus Status { get; set; }
         public virtual bool IsPendingPublish { get; set; }
         public virtual DateTime? StartPublish { get; set; }
-        public virtual DateTime? StopPublish { get; set; }
     }
 
     public class MediaData : VersionableContentBase, IContentMedia

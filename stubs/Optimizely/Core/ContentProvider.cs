@@ -12,9 +12,6 @@ using EPiServer.ServiceLocation;
 
 namespace EPiServer.Core
 {
-    [Flags]
-    public enum ContentProviderCapabilities { None = 0, Create = 1, Edit = 2, Delete = 4, Move = 8, Copy = 16, MultiLanguage = 32, Search = 64, Security = 128, Wastebasket = 256, PageFolder = 512 }
-
     public class GetChildrenReferenceResult
     {
         public ContentReference ContentLink { get; set; }
@@ -52,16 +49,12 @@ namespace EPiServer.Core
         public string Name { get; private set; }
         public virtual string ProviderKey => Name;
         public ContentReference EntryPoint { get; protected set; } = ContentReference.EmptyReference;
-        public ContentProviderCapabilities ProviderCapabilities { get; protected set; }
-        public NameValueCollection Parameters { get; private set; } = new NameValueCollection();
         protected ContentProviderDependencyHelper DependencyHelper { get; } = new ContentProviderDependencyHelper();
 
         public virtual void Initialize(string name, NameValueCollection config)
         {
             Name = name;
-            Parameters = config ?? new NameValueCollection();
-            if (Parameters["EntryPoint"] is { } entry) EntryPoint = ContentReference.Parse(entry);
-            if (Parameters["Capabilities"] is { } capabilities) ProviderCapabilities = Enum.Parse<ContentProviderCapabilities>(capabilities, true);
+            if (config?["EntryPoint"] is { } entry) EntryPoint = ContentReference.Parse(entry);
         }
 
         protected internal abstract IContent LoadContent(ContentReference contentLink, ILanguageSelector languageSelector);
@@ -94,7 +87,7 @@ namespace EPiServer.Core
         public virtual IContent GetDefaultContent(IContent parentContent, int contentTypeID, ILanguageSelector languageSelector)
         {
             var contentType = DependencyHelper.ContentTypeRepository.Load(contentTypeID);
-            return DependencyHelper.ContentFactory.CreateContent(contentType, new BuildingContext(contentType) { Parent = parentContent, LanguageSelector = languageSelector, SetPropertyValues = true }) as IContent;
+            return DependencyHelper.ContentFactory.CreateContent(contentType, new BuildingContext(contentType) { Parent = parentContent, LanguageSelector = languageSelector }) as IContent;
         }
     }
 
@@ -133,7 +126,7 @@ namespace EPiServer.Core
         ContentProvider GetProvider(string providerName);
     }
 
-    /// <summary>Holds the attached providers; the CMS start-up attaches those configured under "EPiServer:Cms:ContentProviders" (Name, Type, EntryPoint, Capabilities).</summary>
+    /// <summary>Holds the attached providers; the CMS start-up attaches those configured under "EPiServer:Cms:ContentProviders" (Name, Type, EntryPoint).</summary>
     public class DefaultContentProviderManager : IContentProviderManager
     {
         public void AttachConfiguredProviders(Microsoft.Extensions.Configuration.IConfiguration configuration)
@@ -141,10 +134,7 @@ namespace EPiServer.Core
             foreach (var section in configuration.GetSection("EPiServer:Cms:ContentProviders").GetChildren())
             {
                 var provider = (ContentProvider)Activator.CreateInstance(Type.GetType(section["Type"], true));
-                var parameters = new NameValueCollection();
-                foreach (var key in new[] { "EntryPoint", "Capabilities" })
-                    if (section[key] != null) parameters.Add(key, section[key]);
-                provider.Initialize(section["Name"], parameters);
+                provider.Initialize(section["Name"], new NameValueCollection { { "EntryPoint", section["EntryPoint"] } });
                 ProviderMap.AddProvider(provider);
             }
         }

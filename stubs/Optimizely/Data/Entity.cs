@@ -7,9 +7,4 @@ namespace EPiServer.Data.Entity
         void MakeReadOnly();
         object CreateWritableClone();
     }
-
-    public interface IReadOnly<out T> : IReadOnly
-    {
-        new T CreateWritableClone();
-    }
 }
