@@ -28,7 +28,6 @@ namespace Microsoft.Extensions.DependencyInjection
             services.TryAddEnumerable(ServiceDescriptor.Transient<IContentQuery, GetChildrenQuery>());
             services.TryAddTransient<ContentQueryResolver>();
             services.TryAddTransient<ContentCapabilityResolver>();
-            services.TryAddSingleton<IScheduledJobLogRepository, ScheduledJobLogRepository>();
             services.TryAddTransient<ScheduledJobExecutor>();
             services.TryAddTransient<IContentService, ContentService>();
             services.TryAddTransient<IMetaDataResolver, MetaDataResolver>();
