@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
-using System.Text.RegularExpressions;
 using EPiServer.Core;
 using EPiServer.Shell.ContentQuery;
 using EPiServer.Shell.Rest;
@@ -23,21 +22,12 @@ namespace EPiServer.Cms.Shell.UI.Rest.ContentQuery
         public IEnumerable<SortColumn> SortColumns { get; set; }
 
         /// <summary>As the CMS's content store reads them: query string parameters ("referenceId", "references",
-        /// "typeIdentifiers", ..., "sort(+name)"), the Range header ("items=0-24").</summary>
+        /// "typeIdentifiers", ...), the Range header ("items=0-24").</summary>
         public static ContentQueryParameters FromRequest(HttpRequest request)
         {
             var parameters = new ContentQueryParameters { Range = ItemRange.ReadHeaderFrom(request) };
             foreach (var pair in request.Query)
-            {
-                var sort = Regex.Match(pair.Key, @"^sort\((.*)\)$");
-                if (sort.Success)
-                {
-                    parameters.SortColumns = sort.Groups[1].Value.Split(',', StringSplitOptions.RemoveEmptyEntries)
-                        .Select(c => new SortColumn { ColumnName = c.Trim().TrimStart('+', '-'), SortDescending = c.Trim().StartsWith("-") }).ToList();
-                    continue;
-                }
                 foreach (var value in pair.Value) parameters.AllParameters.Add(pair.Key, value);
-            }
             if (ContentReference.TryParse(parameters.AllParameters["referenceId"], out var referenceId)) parameters.ReferenceId = referenceId;
             var references = parameters.AllParameters.GetValues("references")?.SelectMany(v => v.Split(',')).Select(ContentReference.Parse).ToList();
             parameters.References = references ?? (parameters.ReferenceId == null ? null : new List<ContentReference> { parameters.ReferenceId });
@@ -52,7 +42,7 @@ namespace EPiServer.Cms.Shell.UI.Rest.ContentQuery
 
     public interface IContentQueryHelper
     {
-        /// <summary>The content of the parameters' type identifiers, sorted by the sort columns, in the requested range.</summary>
+        /// <summary>The content of the parameters' type identifiers in the requested range.</summary>
         ContentRange GetRange(IEnumerable<IContent> content, ContentQueryParameters parameters);
     }
 
@@ -63,11 +53,6 @@ namespace EPiServer.Cms.Shell.UI.Rest.ContentQuery
             var items = content.Where(c => c != null);
             var typeIdentifiers = parameters.AllParameters.GetValues("typeIdentifiers");
             if (typeIdentifiers != null) items = items.Where(c => TypeIdentifiers(c.GetType()).Intersect(typeIdentifiers, StringComparer.OrdinalIgnoreCase).Any());
-            foreach (var column in (parameters.SortColumns ?? Enumerable.Empty<SortColumn>()).Reverse())
-            {
-                object Key(IContent c) => (c as IContentData)?.Property[column.ColumnName]?.Value;
-                items = column.SortDescending ? items.OrderByDescending(Key, Comparer<object>.Default) : items.OrderBy(Key, Comparer<object>.Default);
-            }
             var list = items.ToList();
             var start = parameters.Range?.Start ?? 0;
             var page = parameters.Range?.End == null ? list.Skip(start).ToList() : list.Skip(start).Take(parameters.Range.End.Value - start + 1).ToList();
@@ -89,12 +74,10 @@ namespace EPiServer.Cms.Shell.UI.Rest.ContentQuery
         {
             QueryHelper = queryHelper;
             ContentRepository = contentRepository;
-            LanguageSelectorFactory = languageSelectorFactory;
         }
 
         protected IContentQueryHelper QueryHelper { get; }
         protected IContentRepository ContentRepository { get; }
-        protected LanguageSelectorFactory LanguageSelectorFactory { get; }
 
         public virtual string Name => "getchildren";
         public virtual int Rank => 0;
@@ -109,7 +92,7 @@ namespace EPiServer.Cms.Shell.UI.Rest.ContentQuery
             ContentRepository.GetChildren<IContent>(parameters.ReferenceId);
     }
 
-    /// <summary>Chooses the content query of a name (the highest rank among those of that name) and runs it.</summary>
+    /// <summary>Chooses the content query of a name (the highest rank among those of that name).</summary>
     public class ContentQueryResolver
     {
         private readonly IServiceProvider _services;
@@ -117,7 +100,5 @@ namespace EPiServer.Cms.Shell.UI.Rest.ContentQuery
 
         public IContentQuery GetQuery(string name) => _services.GetServices<IContentQuery>()
             .Where(q => string.Equals(q.Name, name, StringComparison.OrdinalIgnoreCase)).OrderByDescending(q => q.Rank).FirstOrDefault();
-
-        public QueryRange<IContent> ExecuteQuery(string name, ContentQueryParameters parameters) => GetQuery(name)?.ExecuteQuery(parameters);
     }
 }

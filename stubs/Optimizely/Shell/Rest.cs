@@ -102,11 +102,7 @@ namespace EPiServer.Shell.Services.Rest
             response.Headers["Content-Range"] = $"items {Start ?? 0}-{End ?? 0}/{Total?.ToString() ?? "*"}";
     }
 
-    public class SortColumn
-    {
-        public string ColumnName { get; set; }
-        public bool SortDescending { get; set; }
-    }
+    public class SortColumn { }
 }
 
 namespace EPiServer.Shell.Rest

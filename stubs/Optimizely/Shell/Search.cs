@@ -30,7 +30,6 @@ namespace EPiServer.Shell.Search
     public interface ISearchProvider
     {
         string Area { get; }
-        string Category { get; }
         IEnumerable<SearchResult> Search(Query query);
     }
 
@@ -45,7 +44,7 @@ namespace EPiServer.Shell.Search
 
         public IEnumerable<ISearchProvider> GetProviders(string area) => ProviderTypes.Value
             .Select(t => (ISearchProvider)ActivatorUtilities.CreateInstance(_services, t))
-            .Where(p => area == null || string.Equals(p.Area, area, StringComparison.OrdinalIgnoreCase));
+            .Where(p => string.Equals(p.Area, area, StringComparison.OrdinalIgnoreCase));
 
         public IEnumerable<SearchResult> Search(string area, Query query) =>
             GetProviders(area).SelectMany(p => p.Search(query).Take(query.MaxResults));

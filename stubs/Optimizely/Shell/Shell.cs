@@ -39,8 +39,6 @@ namespace EPiServer.Shell
             ShellTypes.WithAttribute<UIDescriptorRegistrationAttribute>().Select(t => (UIDescriptor)Activator.CreateInstance(t)).ToList());
 
         public IEnumerable<UIDescriptor> UIDescriptors => _descriptors.Value;
-
-        public IEnumerable<UIDescriptor> GetUIDescriptors(Type type) => UIDescriptors.Where(d => d.ForType.IsAssignableFrom(type));
     }
 
     /// <summary>A view of the edit UI for content of a type.</summary>
@@ -48,7 +46,6 @@ namespace EPiServer.Shell
     {
         public Type ForType { get; protected set; }
         public string Key { get; set; }
-        public string Name { get; set; }
         public string Description { get; set; }
         public string LanguagePath { get; set; }
         public string ControllerType { get; set; }
