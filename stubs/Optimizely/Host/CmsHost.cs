@@ -56,7 +56,7 @@ namespace Microsoft.Extensions.DependencyInjection
             services.AddSingleton<ISynchronizedObjectInstanceCache>(sp => sp.GetRequiredService<MemoryObjectInstanceCache>());
             services.AddSingleton<IObjectInstanceCache>(sp => sp.GetRequiredService<MemoryObjectInstanceCache>());
             services.AddSingleton<IBlobFactory, DefaultBlobFactory>();
-            services.AddBlobProvider<FileBlobProvider>(Blob.DefaultProvider, defaultProvider: true);
+            services.AddBlobProvider<FileBlobProvider>(Blob.DefaultProvider);
             services.AddSingleton<ProviderBasedLocalizationService>();
             services.AddSingleton<LocalizationService>(sp => sp.GetRequiredService<ProviderBasedLocalizationService>());
             services.AddSingleton<IUserInterfaceLanguageAccessor, UserInterfaceLanguageAccessor>();

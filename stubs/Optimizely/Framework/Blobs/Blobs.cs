@@ -36,7 +36,6 @@ namespace EPiServer.Framework.Blobs
 
     public abstract class BlobProvider
     {
-        public string Name { get; set; }
         public abstract Blob GetBlob(Uri id);
         public virtual Blob CreateBlob(Uri id, string extension) => GetBlob(Blob.NewBlobIdentifier(Blob.GetContainerIdentifier(id), extension));
         public abstract void Delete(Uri id);
@@ -52,31 +51,19 @@ namespace EPiServer.Framework.Blobs
     public class BlobProviderOptions
     {
         public Dictionary<string, Type> Providers { get; } = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
-        public string DefaultProvider { get; set; } = Blob.DefaultProvider;
     }
 
     /// <summary>Routes each blob id to the provider named by the id's authority.</summary>
     public class DefaultBlobFactory : IBlobFactory
     {
         private readonly Dictionary<string, BlobProvider> _providers = new Dictionary<string, BlobProvider>(StringComparer.OrdinalIgnoreCase);
-        private readonly BlobProviderOptions _options;
 
         public DefaultBlobFactory(Microsoft.Extensions.Options.IOptions<BlobProviderOptions> options, IServiceProvider services)
         {
-            _options = options.Value;
-            foreach (var (name, type) in _options.Providers)
-            {
-                var provider = (BlobProvider)ActivatorUtilities.CreateInstance(services, type);
-                provider.Name = name;
-                _providers[name] = provider;
-            }
+            foreach (var (name, type) in options.Value.Providers) _providers[name] = (BlobProvider)ActivatorUtilities.CreateInstance(services, type);
         }
 
-        public BlobProvider GetProvider(Uri id)
-        {
-            if (id == null || id.Scheme != Blob.UriScheme) throw new ArgumentException($"'{id}' is not a blob id.");
-            return _providers.TryGetValue(id.Authority, out var provider) ? provider : _providers[_options.DefaultProvider];
-        }
+        public BlobProvider GetProvider(Uri id) => _providers[id.Authority];
 
         public Blob GetBlob(Uri id) => GetProvider(id).GetBlob(id);
         public Blob CreateBlob(Uri id, string extension) => GetProvider(id).CreateBlob(id, extension);
@@ -123,14 +110,7 @@ namespace Microsoft.Extensions.DependencyInjection
 
     public static class BlobServiceCollectionExtensions
     {
-        public static IServiceCollection AddBlobProvider<TProvider>(this IServiceCollection services, string name, bool defaultProvider = false) where TProvider : BlobProvider
-        {
-            services.Configure<BlobProviderOptions>(o =>
-            {
-                o.Providers[name] = typeof(TProvider);
-                if (defaultProvider) o.DefaultProvider = name;
-            });
-            return services;
-        }
+        public static IServiceCollection AddBlobProvider<TProvider>(this IServiceCollection services, string name) where TProvider : BlobProvider =>
+            services.Configure<BlobProviderOptions>(o => o.Providers[name] = typeof(TProvider));
     }
 }
