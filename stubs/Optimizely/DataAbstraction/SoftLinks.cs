@@ -43,16 +43,11 @@ namespace EPiServer.DataAbstraction
 
     public static class SoftLinkIndexer
     {
-        /// <summary>One link per ContentReference (or list of them) in the content's own properties.</summary>
+        /// <summary>One link per ContentReference in the content's own properties.</summary>
         public static IEnumerable<SoftLink> GetLinks(IContent content) =>
             content.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public)
                 .Where(p => p.GetIndexParameters().Length == 0 && p.Name != nameof(IContent.ContentLink) && p.Name != nameof(IContent.ParentLink))
-                .SelectMany(p => p.GetValue(content) switch
-                {
-                    ContentReference single => new[] { single },
-                    IEnumerable<ContentReference> many => many,
-                    _ => Enumerable.Empty<ContentReference>()
-                })
+                .Select(p => p.GetValue(content) as ContentReference)
                 .Where(r => !ContentReference.IsNullOrEmpty(r))
                 .Select(r => new SoftLink { OwnerContentLink = content.ContentLink, ReferencedContentLink = r })
                 .ToList();

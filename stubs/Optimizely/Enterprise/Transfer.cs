@@ -53,11 +53,7 @@ namespace EPiServer.Enterprise
         public string ProviderName { get; }
     }
 
-    public class ContentImportingEventArgs : EventArgs
-    {
-        public ContentImportingEventArgs(Guid contentGuid) { ContentGuid = contentGuid; }
-        public Guid ContentGuid { get; }
-    }
+    public class ContentImportingEventArgs : EventArgs { }
 
     public interface IDataExportEvents
     {
@@ -78,12 +74,11 @@ namespace EPiServer.Enterprise
         public int SkippedBlobs { get; set; }
     }
 
-    /// <summary>Writes a content tree as a JSON package: type, simple properties, references as GUIDs, blobs inline, the files of referenced media.</summary>
+    /// <summary>Writes a content tree as a JSON package: type, simple properties, references as GUIDs, the files of referenced media.</summary>
     public class DataExporter : IDataExportEvents
     {
         private readonly IContentRepository _repository;
-        private readonly IBlobFactory _blobs;
-        public DataExporter(IContentRepository repository, IBlobFactory blobs) { _repository = repository; _blobs = blobs; }
+        public DataExporter(IContentRepository repository) { _repository = repository; }
 
         public event TransferEventHandler<DataExporterContextEventArgs> Starting;
         public event TransferEventHandler<FileExportingEventArgs> BlobExporting;
@@ -113,13 +108,10 @@ namespace EPiServer.Enterprise
                 {
                     if (property.Name is nameof(IContent.ContentLink) or nameof(IContent.ParentLink) or nameof(IContent.ContentGuid) or nameof(IContent.ContentTypeID)) continue;
                     var value = property.Value;
-                    if (value is Blob blob) { if (ExportBlob(blob) is { } exported) properties[property.Name] = exported; }
-                    else if (value is ContentReference reference) properties[property.Name] = new JsonObject { ["ref"] = GuidOf(reference) };
-                    else if (value is IEnumerable<ContentReference> references) properties[property.Name] = new JsonObject { ["refs"] = new JsonArray(references.Select(r => (JsonNode)GuidOf(r)).ToArray()) };
+                    if (value is ContentReference reference) properties[property.Name] = new JsonObject { ["ref"] = GuidOf(reference) };
                     else if (value is string or int or bool or double or DateTime or IEnumerable<string>) properties[property.Name] = JsonSerializer.SerializeToNode(value);
                 }
                 items.Add(new JsonObject { ["guid"] = content.ContentGuid, ["parent"] = parentGuid, ["type"] = content.GetType().AssemblyQualifiedName, ["properties"] = properties });
-                result.Content.Add(content.ContentGuid);
                 // The files of the media the content references go with it.
                 foreach (var link in SoftLinkIndexer.GetLinks(content))
                     if (_repository.TryGet(link.ReferencedContentLink, out IContentMedia media))
@@ -141,8 +133,7 @@ namespace EPiServer.Enterprise
     {
         private readonly IContentRepository _repository;
         private readonly IContentTypeRepository _types;
-        private readonly IBlobFactory _blobs;
-        public DataImporter(IContentRepository repository, IContentTypeRepository types, IBlobFactory blobs) { _repository = repository; _types = types; _blobs = blobs; }
+        public DataImporter(IContentRepository repository, IContentTypeRepository types) { _repository = repository; _types = types; }
 
         public event TransferEventHandler<ContentImportingEventArgs> ContentImporting;
 
@@ -150,8 +141,7 @@ namespace EPiServer.Enterprise
         {
             var items = JsonNode.Parse(stream)["content"].AsArray().Select(n => n.AsObject()).ToList();
             var context = new TransferContext { KeepIdentity = keepIdentity };
-            var referenced = items.SelectMany(i => i["properties"].AsObject().Select(p => p.Value as JsonObject).Where(v => v != null)
-                .SelectMany(v => v["ref"] != null ? new[] { v["ref"] } : v["refs"]?.AsArray().ToArray() ?? Array.Empty<JsonNode>()))
+            var referenced = items.SelectMany(i => i["properties"].AsObject().Select(p => (p.Value as JsonObject)?["ref"]))
                 .Where(n => n != null).Select(n => Guid.Parse((string)n));
             foreach (var guid in items.Select(i => (Guid)i["guid"]).Concat(referenced).Distinct())
                 context.LinkGuidMap[guid] = keepIdentity ? guid : Guid.NewGuid();
@@ -161,7 +151,7 @@ namespace EPiServer.Enterprise
             foreach (var item in items)
             {
                 var guid = (Guid)item["guid"];
-                ContentImporting?.Invoke(context, new ContentImportingEventArgs(guid));
+                ContentImporting?.Invoke(context, new ContentImportingEventArgs());
                 if (result.Aborted = context.IsAborting) return result;
                 var type = Type.GetType((string)item["type"]);
                 var parent = created.TryGetValue((Guid)item["parent"], out var p) ? p : destinationRoot;
@@ -171,14 +161,7 @@ namespace EPiServer.Enterprise
                 {
                     var property = content.Property[name];
                     if (property == null || value == null) continue;
-                    if (value is JsonObject o && o["blob"] != null)
-                    {
-                        var blob = _blobs.CreateBlob(((IBinaryStorable)content).BinaryDataContainer, (string)o["ext"]);
-                        blob.Write(new MemoryStream(Convert.FromBase64String((string)o["blob"])));
-                        property.Value = blob;
-                    }
-                    else if (value is JsonObject r && r.ContainsKey("ref")) property.Value = Resolve(context, r["ref"]);
-                    else if (value is JsonObject l && l["refs"] != null) property.Value = l["refs"].AsArray().Select(n => Resolve(context, n)).ToList();
+                    if (value is JsonObject r && r.ContainsKey("ref")) property.Value = Resolve(context, r["ref"]);
                     else property.Value = value.Deserialize(property.PropertyValueType);
                 }
                 created[guid] = _repository.Save(content, SaveAction.Publish, AccessLevel.NoAccess);
