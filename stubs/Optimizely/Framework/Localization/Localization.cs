@@ -15,10 +15,7 @@ namespace EPiServer.Framework.Localization
 
         public virtual CultureInfo FallbackCulture { get; set; } = new CultureInfo("en");
 
-        public string GetStringByCulture(string resourceKey, CultureInfo culture) =>
-            GetStringByCulture(resourceKey, $"[Missing text '{resourceKey}' for '{(culture ?? FallbackCulture).EnglishName}']", culture);
-
-        public string GetStringByCulture(string resourceKey, string fallback, CultureInfo culture)
+        public string GetStringByCulture(string resourceKey, CultureInfo culture)
         {
             for (var c = culture ?? FallbackCulture; ; c = c.Parent)
             {
@@ -26,7 +23,7 @@ namespace EPiServer.Framework.Localization
                 if (value != null) return value;
                 if (c.Equals(CultureInfo.InvariantCulture)) break;
             }
-            return LoadString(resourceKey, FallbackCulture) ?? fallback;
+            return LoadString(resourceKey, FallbackCulture) ?? $"[Missing text '{resourceKey}' for '{(culture ?? FallbackCulture).EnglishName}']";
         }
 
         protected abstract string LoadString(string resourceKey, CultureInfo culture);
@@ -36,17 +33,14 @@ namespace EPiServer.Framework.Localization
     {
         public string Name { get; set; }
         public abstract string GetString(string originalKey, string[] normalizedKey, CultureInfo culture);
-        public abstract IEnumerable<CultureInfo> AvailableLanguages { get; }
     }
 
     /// <summary>Asks its providers in order; the first that knows the key answers.</summary>
     public class ProviderBasedLocalizationService : LocalizationService
     {
         private readonly List<LocalizationProvider> _providers = new List<LocalizationProvider>();
-        public IEnumerable<LocalizationProvider> Providers => _providers;
 
         public void AddProvider(LocalizationProvider provider) { lock (_providers) _providers.Add(provider); }
-        public void InsertProvider(LocalizationProvider provider) { lock (_providers) _providers.Insert(0, provider); }
 
         protected override string LoadString(string resourceKey, CultureInfo culture)
         {
@@ -73,8 +67,6 @@ namespace EPiServer.Framework.Localization.XmlResources
     public class XmlLocalizationProvider : LocalizationProvider
     {
         private readonly Dictionary<string, Dictionary<string, string>> _strings = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
-
-        public override IEnumerable<CultureInfo> AvailableLanguages => _strings.Keys.Select(k => new CultureInfo(k));
 
         public virtual void Load(Stream stream)
         {
