@@ -75,8 +75,5 @@ namespace Brivenia.BatchUpdate.Models
 
     public class BatchUpdateResponse
     {
-        public int ItemId { get; set; }
-        public bool Success { get; set; }
-        public string Error { get; set; }
     }
 }

@@ -9,7 +9,6 @@ using Brivenia.Metadata;
 using Brivenia.Models;
 using Brivenia.Models.Search;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace Brivenia
 {
@@ -27,7 +26,6 @@ namespace Brivenia
         public static IServiceCollection AddBrivenia(this IServiceCollection services, BriveniaConnection connection)
         {
             services.AddSingleton(connection ?? new BriveniaConnection());
-            services.TryAddSingleton(typeof(Logging.ILogger<>), typeof(Logging.ConsoleLogger<>));
             services.AddSingleton<DamHttp>();
             services.AddSingleton<IDamAuthenticationService, DamAuthenticationService>();
             services.AddSingleton<ISearchService, SearchService>();
@@ -86,9 +84,7 @@ namespace Brivenia
             var bytes = buffer.ToArray();
             var path = "briveniacore/uploadservice/api/upload?fileName=" + System.Uri.EscapeDataString(fileName ?? "unknown")
                        + "&computerName=" + System.Uri.EscapeDataString(computerName ?? string.Empty);
-            var response = await http.SendJsonAsync<UploadResponse>(HttpMethod.Post, path, null, () => new ByteArrayContent(bytes));
-            listener?.ReportProgress(bytes.Length, bytes.Length);
-            return response;
+            return await http.SendJsonAsync<UploadResponse>(HttpMethod.Post, path, null, () => new ByteArrayContent(bytes));
         }
     }
 }
@@ -98,12 +94,10 @@ namespace Brivenia.Models
     public class UploadResponse
     {
         public int ItemId { get; set; }
-        public int AssetId { get; set; }
     }
 
     public interface IUploadProgressListener
     {
-        void ReportProgress(long bytesSent, long totalBytes);
     }
 }
 

@@ -16,8 +16,7 @@ namespace Brivenia.HttpAbstraction
     public enum ServiceType
     {
         AdminService,
-        JobService,
-        SearchService
+        JobService
     }
 
     /// <summary>Hands out a client and a request for a path of one of the DAM's services.</summary>
@@ -34,7 +33,7 @@ namespace Brivenia.HttpAbstraction
         }
 
         public (ServiceHttpClient client, ServiceHttpRequest request) GetSearchServiceClient() =>
-            GetClientAndRequest(ServiceType.SearchService, "SearchService.js");
+            GetClientAndRequest(ServiceType.JobService, "SearchService.js");
     }
 
     public class ServiceHttpRequest
@@ -45,7 +44,6 @@ namespace Brivenia.HttpAbstraction
         public ServiceHttpRequest(string url) => this.url = url;
 
         internal string AccessKey { get; set; }
-        internal object Body { get; private set; }
 
         internal string Url => query.Count == 0 ? url :
             url + (url.Contains('?') ? "&" : "?") + string.Join("&", query.Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value)));
@@ -56,18 +54,13 @@ namespace Brivenia.HttpAbstraction
             return this;
         }
 
-        public ServiceHttpRequest AddJsonBody(object body)
-        {
-            Body = body;
-            return this;
-        }
+        public ServiceHttpRequest AddJsonBody(object body) => this;
     }
 
     public class ServiceHttpResponse<T>
     {
         public T Data { get; set; }
         public bool IsSuccessful { get; set; }
-        public HttpStatusCode StatusCode { get; set; }
         public Exception Exception { get; set; }
     }
 
@@ -87,10 +80,8 @@ namespace Brivenia.HttpAbstraction
             var result = new ServiceHttpResponse<T>();
             try
             {
-                var content = request.Body == null ? null : (Func<HttpContent>)(() => SdkJson.Content(request.Body));
-                using var response = await http.SendAsync(method, request.Url, content, request.AccessKey);
+                using var response = await http.SendAsync(method, request.Url, null, request.AccessKey);
                 var text = await response.Content.ReadAsStringAsync();
-                result.StatusCode = response.StatusCode;
                 if (text.Length > 0 && (text[0] == '{' || text[0] == '[')) result.Data = JsonSerializer.Deserialize<T>(text, SdkJson.Options);
                 result.IsSuccessful = response.IsSuccessStatusCode;
                 if (!result.IsSuccessful) result.Exception = new HttpRequestException($"{method} {request.Url} answered {(int)response.StatusCode}: {text}", null, response.StatusCode);
@@ -121,11 +112,7 @@ namespace Brivenia.HttpAbstraction
 
         internal ILogger<DamHttp> Logger { get; }
 
-        internal string Url(string path)
-        {
-            if (string.IsNullOrEmpty(connection?.BaseUrl)) throw new InvalidOperationException("No Brivenia connection BaseUrl is configured.");
-            return connection.BaseUrl.TrimEnd('/') + "/" + path;
-        }
+        internal string Url(string path) => connection.BaseUrl.TrimEnd('/') + "/" + path;
 
         internal async Task<string> GetAccessKeyAsync(string staleKey = null)
         {
@@ -187,12 +174,11 @@ namespace Brivenia.Extensions
 
 namespace Brivenia.Helpers
 {
-    /// <summary>The JSON form of the SDK's requests and answers: names as written, fields included, enums by name.</summary>
+    /// <summary>The JSON form of the SDK's requests and answers: names as written, enums by name.</summary>
     internal static class SdkJson
     {
         public static readonly JsonSerializerOptions Options = new()
         {
-            IncludeFields = true,
             Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() }
         };
 

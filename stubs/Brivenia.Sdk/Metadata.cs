@@ -77,12 +77,12 @@ namespace Brivenia.Models.Metadata
 {
     public enum MetaFieldDataType
     {
-        String = 2,
-        Note = 3,
-        Boolean = 4,
-        DateTime = 5,
-        MultiSelection = 7,
-        Tree = 8
+        String,
+        Note,
+        Boolean,
+        DateTime,
+        MultiSelection,
+        Tree
     }
 }
 
