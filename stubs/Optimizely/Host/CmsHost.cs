@@ -40,7 +40,6 @@ namespace Microsoft.Extensions.DependencyInjection
         {
             var assemblies = CmsAssemblies.Find();
             services.AddHttpContextAccessor();
-            services.AddMemoryCache();
             services.AddSingleton<IContentProviderManager, DefaultContentProviderManager>();
             services.AddSingleton<DefaultContentTypeRepository>();
             services.AddSingleton<IContentTypeRepository>(sp => sp.GetRequiredService<DefaultContentTypeRepository>());
@@ -54,7 +53,6 @@ namespace Microsoft.Extensions.DependencyInjection
             services.AddSingleton<IContentEvents>(sp => sp.GetRequiredService<DefaultContentRepository>());
             services.AddSingleton<MemoryObjectInstanceCache>();
             services.AddSingleton<ISynchronizedObjectInstanceCache>(sp => sp.GetRequiredService<MemoryObjectInstanceCache>());
-            services.AddSingleton<IObjectInstanceCache>(sp => sp.GetRequiredService<MemoryObjectInstanceCache>());
             services.AddSingleton<IBlobFactory, DefaultBlobFactory>();
             services.AddBlobProvider<FileBlobProvider>(Blob.DefaultProvider);
             services.AddSingleton<ProviderBasedLocalizationService>();
@@ -83,7 +81,6 @@ namespace Microsoft.Extensions.DependencyInjection
             services.AddSingleton<IContentUrlCache, ContentUrlCache>();
             services.AddSingleton<PropertyResolver>();
             services.AddSingleton<ContentAssetHelper>();
-            services.AddSingleton<IdentityMappingService>();
             services.AddSingleton<IStatusTransitionEvaluator, StatusTransitionEvaluator>();
             services.AddSingleton<IPropertyDefinitionRepository, PropertyDefinitionRepository>();
             services.AddSingleton<IValidationService, ValidationService>();

@@ -18,8 +18,6 @@ namespace Microsoft.Extensions.DependencyInjection
         /// <summary>The shell's registries and services; defaults a [ServiceConfiguration] class may replace are added with TryAdd.</summary>
         internal static void AddCmsShell(this IServiceCollection services)
         {
-            services.AddHttpContextAccessor();
-            services.AddOptions();
             services.TryAddSingleton<IModuleResourceResolver, ModuleResourceResolver>();
             services.TryAddSingleton<UIDescriptorRegistry>();
             services.TryAddSingleton<ComponentRegistry>();
