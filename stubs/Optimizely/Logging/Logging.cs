@@ -22,9 +22,8 @@ namespace EPiServer.Logging
 
     public static class LogManager
     {
-        public static ILogger GetLogger(Type type) => GetLogger(type.FullName);
-        public static ILogger GetLogger() => GetLogger(new StackFrame(1).GetMethod()?.DeclaringType?.FullName ?? "EPiServer");
-        public static ILogger GetLogger(string name) => new Logger(name);
+        public static ILogger GetLogger(Type type) => new Logger(type.FullName);
+        public static ILogger GetLogger() => new Logger(new StackFrame(1).GetMethod()?.DeclaringType?.FullName ?? "EPiServer");
 
         private sealed class Logger : ILogger
         {

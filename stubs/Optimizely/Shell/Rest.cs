@@ -72,8 +72,7 @@ namespace EPiServer.Shell.Services.Rest
 
     public class RestStatusCodeResult : RestResultBase
     {
-        public RestStatusCodeResult(HttpStatusCode statusCode) : this((int)statusCode) { }
-        public RestStatusCodeResult(int statusCode) { StatusCode = statusCode; }
+        public RestStatusCodeResult(HttpStatusCode statusCode) { StatusCode = (int)statusCode; }
         public int StatusCode { get; }
 
         public override Task ExecuteResultAsync(ActionContext context)
