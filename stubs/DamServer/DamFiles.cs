@@ -8,16 +8,12 @@ public static class DamFiles
     private static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
     private static readonly byte[] Jpg = Convert.FromBase64String("/9j/4AAQSkZJRgABAQAAAQABAAD/2wBDABALDA4MChAODQ4SERATGCgaGBYWGDEjJR0oOjM9PDkzODdASFxOQERXRTc4UG1RV19iZ2hnPk1xeXBkeFxlZ2P/wAALCAABAAEBAREA/8QAFAABAAAAAAAAAAAAAAAAAAAABv/EABQQAQAAAAAAAAAAAAAAAAAAAAD/2gAIAQEAAD8ATP/Z");
 
-    /// <summary>A tiny file of the kind the extension names.</summary>
+    /// <summary>A tiny file of the kind the extension names (an image or a PDF a browser can show), else a line of text.</summary>
     public static byte[] Placeholder(string extension, string title) => extension.ToLowerInvariant() switch
     {
         ".png" => Png,
-        ".jpg" or ".jpeg" => Jpg,
-        ".gif" => Convert.FromBase64String("R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7"),
-        ".svg" => Encoding.UTF8.GetBytes("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"1\" height=\"1\"/>"),
+        ".jpg" => Jpg,
         ".pdf" => Pdf(),
-        ".mp4" or ".mov" => Convert.FromBase64String("AAAAGGZ0eXBpc29tAAACAGlzb21tcDQx"), // an "ftyp" box
-        ".docx" or ".xlsx" or ".pptx" or ".zip" => Convert.FromBase64String("UEsFBgAAAAAAAAAAAAAAAAAAAAAAAA=="), // an empty zip
         _ => Encoding.UTF8.GetBytes("Brivenia DAM stand-in placeholder: " + title)
     };
 

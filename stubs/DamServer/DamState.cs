@@ -6,7 +6,6 @@ using System.Text.Json.Nodes;
 namespace DamServer;
 
 public sealed class DamUser { public string Username { get; set; } = ""; public string Password { get; set; } = ""; }
-public sealed class MetafieldLabel { public int LabelId { get; set; } public string Text { get; set; } = ""; }
 
 public sealed class Metafield
 {
@@ -14,9 +13,9 @@ public sealed class Metafield
     public Guid Guid { get; set; }
     public string JsonId { get; set; } = "";
     public string Type { get; set; } = "String";
-    public int GroupId { get; set; }
     public bool Localized { get; set; }
-    public Dictionary<int, MetafieldLabel> Labels { get; set; } = new();
+    /// <summary>Label id by language id.</summary>
+    public Dictionary<int, int> Labels { get; set; } = new();
 }
 
 public sealed class Folder { public int Id { get; set; } public int? ParentId { get; set; } public Dictionary<int, string> Labels { get; set; } = new(); }
@@ -42,7 +41,6 @@ public sealed class Asset
 
 public sealed class Endpoint
 {
-    public int Id { get; set; }
     public string Name { get; set; } = "";
     public string Url { get; set; } = "";
     public List<int> Subscriptions { get; set; } = new();
@@ -90,7 +88,7 @@ public sealed class DamState
     public Metafield FolderField => Seed.Metafields.First(f => f.MetafieldId == ConfigInt("PortalMenuMetafieldId"));
 
     public (Metafield field, int language)? FieldByLabel(int labelId) =>
-        Seed.Metafields.SelectMany(f => f.Labels.Where(l => l.Value.LabelId == labelId).Select(l => ((Metafield, int)?)(f, l.Key))).FirstOrDefault();
+        Seed.Metafields.SelectMany(f => f.Labels.Where(l => l.Value == labelId).Select(l => ((Metafield, int)?)(f, l.Key))).FirstOrDefault();
 
     public JsonNode? Value(Asset a, Metafield f, int language) =>
         f.Localized ? a.Values.GetValueOrDefault($"{f.MetafieldId}:{language}") ?? a.Values.GetValueOrDefault($"{f.MetafieldId}:{Seed.DefaultLanguageId}")
@@ -129,8 +127,8 @@ public sealed class DamState
             if (Value(a, field, language) is { } value) json[field.JsonId] = value.DeepClone();
         var title = Title(a, language);
         json["ItemId"] = a.AssetId; json["AssetId"] = a.AssetId; json["AssetType"] = a.AssetType; json["Name"] = title; json["name"] = title;
-        json["ImportedBy"] = a.ImportedBy; json["ImportDate"] = a.ImportDate; json["LastChangeDate"] = a.LastChangeDate; json["LastPublished"] = a.LastPublished;
-        json["ParentAssetId"] = a.ParentAssetId; json["Folders"] = new JsonArray(Folders(a).Select(i => (JsonNode)i).ToArray()); json["Keywords"] ??= new JsonArray();
+        json["ImportedBy"] = a.ImportedBy; json["ImportDate"] = a.ImportDate; json["LastPublished"] = a.LastPublished;
+        json["ParentAssetId"] = a.ParentAssetId; json["Folders"] = new JsonArray(Folders(a).Select(i => (JsonNode)i).ToArray());
         json["FileSize"] = a.FileSize; json["ImageWidth"] = a.ImageWidth; json["ImageHeight"] = a.ImageHeight;
         json["DownloadSource"] = FileUrl(baseUrl, key, a.AssetId, 0, a.AssetType, true, Path.GetExtension(a.FileName));
         foreach (var (property, formatId) in new[] { ("Thumb", ConfigInt("ThumbFormatId")), ("ImagePreview", ConfigInt("PreviewFormatId")) })
@@ -146,13 +144,12 @@ public sealed class DamState
     {
         var config = new JsonObject
         {
-            ["ItemId"] = ConfigInt("ItemId") + language,
             ["LanguageId"] = language,
             ["DefaultLanguage"] = Seed.Languages.First(l => l["LanguageId"]!.GetValue<int>() == Seed.DefaultLanguageId)["LanguageShort"]!.GetValue<string>(),
             ["Languages"] = new JsonArray(Seed.Languages.Select(l => (JsonNode)l.DeepClone()).ToArray()),
-            ["PortalMenu"] = new JsonObject { ["MetafieldLabelId"] = FolderField.Labels.GetValueOrDefault(language)?.LabelId ?? 0 }
+            ["PortalMenu"] = new JsonObject { ["MetafieldLabelId"] = FolderField.Labels.GetValueOrDefault(language) }
         };
-        foreach (var key in new[] { "MainSearchFolderId", "UploadName", "CropNameMetafieldId", "SortTypes", "SortType", "EditorQualities", "EpiServerUserGroups", "Crops" })
+        foreach (var key in new[] { "MainSearchFolderId", "UploadName", "CropNameMetafieldId", "SortType", "EditorQualities", "EpiServerUserGroups", "Crops" })
             config[key] = Config[key]?.DeepClone();
         return config;
     }
@@ -161,25 +158,19 @@ public sealed class DamState
     {
         var found = FieldByLabel(labelId);
         if (found is not { } f || f.field.Type != "Tree")
-            return new JsonObject { ["items"] = new JsonArray(), ["errorCode"] = 404, ["errorMessage"] = $"No tree metafield has label {labelId}.", ["hasError"] = true };
-        int Depth(Folder folder) => folder.ParentId is { } p && Seed.Folders.FirstOrDefault(x => x.Id == p) is { } parent ? Depth(parent) + 1 : 0;
+            return new JsonObject { ["items"] = new JsonArray(), ["errorMessage"] = $"No tree metafield has label {labelId}.", ["hasError"] = true };
         var items = Seed.Folders.Select(folder => (JsonNode)new JsonObject
         {
-            ["hasChildren"] = Seed.Folders.Any(x => x.ParentId == folder.Id),
             ["label"] = folder.Labels.GetValueOrDefault(f.language) ?? folder.Labels.GetValueOrDefault(Seed.DefaultLanguageId),
             ["id"] = folder.Id,
-            ["parentId"] = folder.ParentId,
-            ["depth"] = Depth(folder),
-            ["optionValue"] = folder.Id.ToString(),
-            ["showCheck"] = true
+            ["parentId"] = folder.ParentId
         }).ToArray();
-        return new JsonObject { ["items"] = new JsonArray(items), ["errorCode"] = 0, ["errorMessage"] = null, ["hasError"] = false };
+        return new JsonObject { ["items"] = new JsonArray(items), ["hasError"] = false };
     }
 
     public JsonArray MetaFields() => new(Seed.Metafields.SelectMany(f => f.Labels.Select(l => (JsonNode)new JsonObject
     {
-        ["MetafieldId"] = f.MetafieldId, ["LabelId"] = l.Value.LabelId, ["LanguageId"] = l.Key, ["Guid"] = f.Guid,
-        ["Type"] = f.Type, ["GroupId"] = f.GroupId, ["Label"] = l.Value.Text, ["JsonId"] = f.JsonId
+        ["MetafieldId"] = f.MetafieldId, ["LabelId"] = l.Value, ["LanguageId"] = l.Key, ["Guid"] = f.Guid, ["Type"] = f.Type
     })).ToArray());
 
     /// <summary>Answers a named search: all matching rows (before paging), or null for an unknown search.</summary>
@@ -218,8 +209,7 @@ public sealed class DamState
                 }
                 return Rows(Sort(assets, p, language));
             case "GetModifiedAssets":
-                var range = p.GetValueOrDefault("lastChangeDate") ?? new List<string>();
-                if (range.Count != 2) return new List<JsonNode>();
+                var range = p["lastChangeDate"];
                 var from = DateTime.Parse(range[0], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
                 var to = DateTime.Parse(range[1], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
                 return Rows(assets.Where(a => Utc(a.LastChangeDate) >= from && Utc(a.LastChangeDate) <= to).OrderBy(a => a.LastChangeDate));
@@ -228,15 +218,13 @@ public sealed class DamState
                 assets = assets.Where(a => a.ChannelFolders.Contains(IntOf("channelFolderId")));
                 if (name.EndsWith("Menu"))
                 {
-                    var tree = Seed.Metafields.FirstOrDefault(f => f.MetafieldId == IntOf("metafieldId")) ?? FolderField;
+                    var tree = Seed.Metafields.First(f => f.MetafieldId == IntOf("metafieldId"));
                     var menuId = IntOf("menuId");
                     assets = assets.Where(a => Ints(Value(a, tree, language)).Contains(menuId));
                 }
                 return Rows(assets.OrderBy(a => a.AssetId));
             case "GetSiblings":
-                if (IntOf("sLayoutFolderId") is var layout and > 0) assets = assets.Where(a => a.ChannelFolders.Contains(layout));
-                var parentId = IntOf("sParentAssetId");
-                return Rows(assets.Where(a => a.ParentAssetId == parentId && parentId != 0).OrderBy(a => a.AssetId));
+                return Rows(assets.Where(a => a.ChannelFolders.Contains(IntOf("sLayoutFolderId")) && a.ParentAssetId == IntOf("sParentAssetId")).OrderBy(a => a.AssetId));
             case "GetMediaFormat":
                 var formatIds = IntsOf("mediaFormatId");
                 return Seed.MediaFormats.Where(f => p.ContainsKey("allMediaFormatIds") || formatIds.Contains(f["MediaFormatId"]!.GetValue<int>()))
@@ -293,17 +281,17 @@ public sealed class DamState
         return asset;
     }
 
-    /// <summary>Crops the source image (area given on a preview of the given size) into a new sibling asset or over the target.</summary>
-    public (bool success, int itemId, string? error) Crop(Func<string, int> q)
+    /// <summary>Crops the source image (area given on a preview of the given size) into a new sibling asset or over the target; its id, 0 when refused.</summary>
+    public int Crop(Func<string, int> q)
     {
         var source = FindAsset(q("sourceAssetId"));
-        if (source == null || source.AssetType != 4) return (false, 0, "The source is not an image asset.");
+        if (source == null || source.AssetType != 4) return 0;
         int previewWidth = q("cropPreviewWidth"), previewHeight = q("cropPreviewHeight"), x = q("cropX"), y = q("cropY"), width = q("cropWidth"), height = q("cropHeight");
         if (previewWidth <= 0 || previewHeight <= 0 || width <= 0 || height <= 0 || x < 0 || y < 0 || x + width > previewWidth || y + height > previewHeight)
-            return (false, 0, "The crop area is outside the preview.");
+            return 0;
         var target = q("targetAssetId") is var targetId and > 0 ? FindAsset(targetId) : null;
         if (q("targetAssetId") > 0 && (target == null || (target.ParentAssetId != source.AssetId && target.AssetId != source.AssetId)))
-            return (false, 0, "The target is neither a crop of the source nor the source.");
+            return 0;
         if (target == null)
         {
             target = new Asset
@@ -321,7 +309,7 @@ public sealed class DamState
         target.ImageHeight = (int)Math.Round(height * (double)sourceHeight / previewHeight);
         target.FileSize = Math.Max(1, source.FileSize * target.ImageWidth * target.ImageHeight / Math.Max(1, (long)sourceWidth * sourceHeight));
         target.LastChangeDate = DateTime.UtcNow;
-        return (true, target.AssetId, null);
+        return target.AssetId;
     }
 
     /// <summary>Checks the metadata updates (all or none apply) and applies them; the errors found otherwise.</summary>
@@ -366,26 +354,20 @@ public sealed class DamState
         return errors;
     }
 
-    /// <summary>Applies a batch of IntList updates of items' metafields (a folder tree field or an int field); one result per item.</summary>
+    /// <summary>Applies a batch of updates of assets' folder tree metafield (id lists by label id); one result per item.</summary>
     public JsonArray? ApplyBatch(JsonObject batch, out string? error)
     {
         error = null;
         var results = new JsonArray();
-        foreach (var part in (batch["Parts"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+        foreach (var part in batch["Parts"]!.AsArray().OfType<JsonObject>())
         {
-            if (part["Target"]?.ToString() != "asset" || part["BatchType"]?.ToString() != "Update")
-            {
-                error = "Only batch updates of assets are supported.";
-                return null;
-            }
             var values = new List<(Metafield field, JsonArray value)>();
-            foreach (var value in (part["Values"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+            foreach (var value in part["Values"]!.AsArray().OfType<JsonObject>())
             {
-                var found = FieldByLabel(value["Properties"]?["LabelId"]?.GetValue<int>() ?? 0);
                 var ids = Ints(value["Values"]);
-                if (value["FieldName"]?.ToString() != "metafield" || value["ValueType"]?.ToString() != "IntList" || found is not { } f || f.field.Type != "Tree")
+                if (FieldByLabel(value["Properties"]?["LabelId"]?.GetValue<int>() ?? 0) is not { } f || f.field.Type != "Tree")
                 {
-                    error = "Only IntList values of a tree metafield (by label id) are supported.";
+                    error = "Only values of a tree metafield (by label id) are supported.";
                     return null;
                 }
                 if (ids.FirstOrDefault(id => Seed.Folders.All(x => x.Id != id)) is var missing and not 0)
@@ -399,7 +381,7 @@ public sealed class DamState
             {
                 var asset = FindAsset(itemId);
                 if (asset != null) values.ForEach(v => SetValue(asset, v.field, Seed.DefaultLanguageId, v.value.DeepClone()));
-                results.Add(new JsonObject { ["ItemId"] = itemId, ["Success"] = asset != null, ["Error"] = asset == null ? $"Item {itemId} does not exist." : null });
+                results.Add(new JsonObject { ["ItemId"] = itemId, ["Success"] = asset != null });
             }
         }
         return results;
@@ -407,7 +389,7 @@ public sealed class DamState
 
     public static JsonObject EndpointJson(Endpoint e) => new()
     {
-        ["id"] = e.Id, ["name"] = e.Name, ["endpointUrl"] = e.Url, ["subscriptions"] = new JsonArray(e.Subscriptions.Select(s => (JsonNode)s).ToArray())
+        ["name"] = e.Name, ["endpointUrl"] = e.Url, ["subscriptions"] = new JsonArray(e.Subscriptions.Select(s => (JsonNode)s).ToArray())
     };
 
     public static DamSeed Load(string path) =>

@@ -13,7 +13,7 @@ public class Program
 
     static void Main(string[] args) => Build(args).Run();
 
-    /// <summary>Builds the DAM stand-in: `--urls http://127.0.0.1:PORT`, optional `--Dam:Version 5.3` and `--Dam:SeedFile path`.</summary>
+    /// <summary>Builds the DAM stand-in: `--urls http://127.0.0.1:PORT`, optional `--Dam:Version 5.3`.</summary>
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
@@ -21,8 +21,7 @@ public class Program
         builder.Configuration.AddCommandLine(args);
         builder.Logging.SetMinimumLevel(LogLevel.Warning).AddFilter("Microsoft.Hosting.Lifetime", LogLevel.Information);
         builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
-        var seedFile = builder.Configuration["Dam:SeedFile"] ?? Path.Combine(AppContext.BaseDirectory, "dam-seed.json");
-        var dam = new DamState(DamState.Load(seedFile), builder.Configuration["Dam:Version"] ?? "5.4.0");
+        var dam = new DamState(DamState.Load(Path.Combine(AppContext.BaseDirectory, "dam-seed.json")), builder.Configuration["Dam:Version"] ?? "5.4.0");
         builder.Services.AddSingleton(dam);
         var app = builder.Build();
 
@@ -94,7 +93,7 @@ public class Program
             var updates = await JsonNode.ParseAsync(context.Request.Body) as JsonArray ?? new JsonArray();
             List<string> errors;
             lock (dam) errors = dam.ApplyMetadata(updates);
-            return Results.Json(new { Success = errors.Count == 0, Updates = updates.Count, Errors = errors }, statusCode: errors.Count == 0 ? 200 : 400);
+            return Results.Json(new { Errors = errors }, statusCode: errors.Count == 0 ? 200 : 400);
         });
 
         app.MapPost("/briveniacore/batchservice/api/batch", async (HttpContext context) =>
@@ -116,7 +115,7 @@ public class Program
             lock (dam)
             {
                 var asset = dam.Upload(fileName, (string)context.Items["user"]!, content.ToArray());
-                return Results.Json(new { ItemId = asset.AssetId, asset.AssetId });
+                return Results.Json(new { ItemId = asset.AssetId });
             }
         });
 
@@ -125,7 +124,7 @@ public class Program
             lock (dam)
                 return context.Request.Query["method"].ToString() switch
                 {
-                    "GetSystemVersion" => Results.Json(new { Success = true, Errors = (object?)null, Result = new { Copyright = "Brivenia DAM stand-in", Product = "Brivenia DAM", dam.Version } }),
+                    "GetSystemVersion" => Results.Json(new { Success = true, Result = new { dam.Version } }),
                     "GetSortFields" => Results.Json(new JsonObject
                     {
                         ["sortfields"] = new JsonArray((dam.Seed.SortFields.GetValueOrDefault(context.Request.Query["searchName"].ToString()) ?? new List<JsonObject>()).Select(s => (JsonNode)s.DeepClone()).ToArray())
@@ -134,14 +133,14 @@ public class Program
                 };
         });
 
-        app.MapMethods("/dmm3bwsv3/JobService.js", new[] { "GET", "POST" }, (HttpContext context) =>
+        app.MapPost("/dmm3bwsv3/JobService.js", (HttpContext context) =>
         {
             if (context.Request.Query["method"] != "CropImageAssetToNewAsset") return Results.Json(new { Success = false, Errors = "Unknown method." }, statusCode: 400);
             int Query(string name) => int.TryParse(context.Request.Query[name], out var value) ? value : 0;
             lock (dam)
             {
-                var (success, itemId, error) = dam.Crop(Query);
-                return Results.Json(new { Success = success, ItemId = itemId, Errors = error });
+                var itemId = dam.Crop(Query);
+                return Results.Json(new { Success = itemId > 0, ItemId = itemId });
             }
         });
 
@@ -171,16 +170,15 @@ public class Program
         app.MapPost("/briveniacore/integrationservice/api/v1/IntegrationEndpoints", async (HttpContext context) =>
         {
             var body = await Body(context);
-            string? name = Get(body, "Name")?.ToString(), url = Get(body, "Url")?.ToString();
-            if (string.IsNullOrEmpty(name) || !Uri.TryCreate(url, UriKind.Absolute, out _)) return Results.Json(new { Error = "Name and an absolute Url are required." }, statusCode: 400);
+            string name = Get(body, "Name")!.ToString(), url = Get(body, "Url")!.ToString();
             lock (dam)
             {
                 if (dam.Endpoints.Any(e => e.Name.Equals(name, StringComparison.OrdinalIgnoreCase))) return Results.Json(new { Error = $"An endpoint named '{name}' exists." }, statusCode: 409);
                 var endpoint = new Endpoint
                 {
-                    Id = dam.Endpoints.Count + 1, Name = name, Url = url!,
+                    Name = name, Url = url,
                     Subscriptions = DamState.Ints(Get(body, "Subscriptions")),
-                    HeaderOptions = (Get(body, "HeaderOptions") as JsonObject ?? new JsonObject()).ToDictionary(h => h.Key, h => h.Value?.ToString() ?? "")
+                    HeaderOptions = Get(body, "HeaderOptions")!.AsObject().ToDictionary(h => h.Key, h => h.Value?.ToString() ?? "")
                 };
                 dam.Endpoints.Add(endpoint);
                 return Results.Json(DamState.EndpointJson(endpoint), statusCode: 201);
@@ -207,11 +205,11 @@ public class Program
                 try
                 {
                     using var response = await Webhooks.SendAsync(message);
-                    notified.Add(new JsonObject { ["EndpointId"] = endpoint.Id, ["Status"] = (int)response.StatusCode });
+                    notified.Add(new JsonObject { ["Status"] = (int)response.StatusCode });
                 }
                 catch (Exception ex)
                 {
-                    notified.Add(new JsonObject { ["EndpointId"] = endpoint.Id, ["Error"] = ex.Message });
+                    notified.Add(new JsonObject { ["Error"] = ex.Message });
                 }
             }
             return Results.Json(new JsonObject { ["AssetId"] = id, ["Notified"] = notified });
@@ -222,8 +220,7 @@ public class Program
 
     private static string BaseUrl(HttpContext context) => $"{context.Request.Scheme}://{context.Request.Host}/";
 
-    private static async Task<JsonObject> Body(HttpContext context) =>
-        context.Request.ContentLength == 0 ? new JsonObject() : await JsonNode.ParseAsync(context.Request.Body) as JsonObject ?? new JsonObject();
+    private static async Task<JsonObject> Body(HttpContext context) => (await JsonNode.ParseAsync(context.Request.Body))!.AsObject();
 
     private static JsonNode? Get(JsonObject body, string name) => body.FirstOrDefault(p => p.Key.Equals(name, StringComparison.OrdinalIgnoreCase)).Value;
 }
