@@ -80,7 +80,7 @@ namespace Microsoft.AspNetCore.Builder
             }));
 
             host.MapGet("/search/{**area}", (HttpContext context, string area) => Run(() =>
-                Service<SearchProvidersManager>(context).Search(area, new Query(Query(context, "q") ?? "") { MaxResults = int.TryParse(Query(context, "max"), out var max) ? max : 10 }).ToList()));
+                Service<SearchProvidersManager>(context).Search(area, new Query(Query(context, "q") ?? "")).ToList()));
 
             host.MapPost("/upload/{reference}", async (HttpContext context, string reference) =>
             {
@@ -250,7 +250,7 @@ namespace Microsoft.AspNetCore.Builder
             var type = CmsAssemblies.Find().Select(a => a.GetType(name ?? "", false)).FirstOrDefault(t => t != null && typeof(ISelectionFactory).IsAssignableFrom(t))
                 ?? throw new ArgumentException($"No selection factory '{name}'.");
             var factory = (ISelectionFactory)ActivatorUtilities.CreateInstance(context.RequestServices, type);
-            return factory.GetSelections(new ExtendedMetadata { PropertyName = Query(context, "property") }).ToList();
+            return factory.GetSelections(new ExtendedMetadata()).ToList();
         }
     }
 }

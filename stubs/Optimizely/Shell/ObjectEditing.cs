@@ -15,11 +15,8 @@ namespace EPiServer.Shell.ObjectEditing
         public object Value { get; set; }
     }
 
-    /// <summary>The metadata of the property being edited; plain: the property's name.</summary>
-    public class ExtendedMetadata
-    {
-        public string PropertyName { get; set; }
-    }
+    /// <summary>The metadata of the property being edited (plain: nothing here reads it).</summary>
+    public class ExtendedMetadata { }
 
     public interface ISelectionFactory
     {
