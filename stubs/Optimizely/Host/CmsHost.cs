@@ -152,9 +152,9 @@ namespace Microsoft.Extensions.DependencyInjection
             {
                 var marker = $"/modules/_protected/{module.Name}/Views/";
                 var roots = feature.ViewDescriptors.Select(v => v.RelativePath).Where(p => p.Contains(marker, StringComparison.OrdinalIgnoreCase))
-                    .Select(p => p.Substring(0, p.IndexOf(marker, StringComparison.OrdinalIgnoreCase) + marker.Length)).Append(marker).Distinct(StringComparer.OrdinalIgnoreCase);
+                    .Select(p => p.Substring(0, p.IndexOf(marker, StringComparison.OrdinalIgnoreCase) + marker.Length)).Distinct(StringComparer.OrdinalIgnoreCase);
                 foreach (var root in roots)
-                    foreach (var format in new[] { "{1}/{0}.cshtml", "{0}.cshtml", "Shared/{0}.cshtml" })
+                    foreach (var format in new[] { "{1}/{0}.cshtml", "{0}.cshtml" })
                         options.ViewLocationFormats.Add(root + format);
             }
         }
