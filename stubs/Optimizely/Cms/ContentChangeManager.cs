@@ -1,6 +1,5 @@
-// Stand-in for Optimizely CMS 12 (EPiServer.Cms.Shell.UI.Rest, EPiServer.Cms.Shell.Service): the edit UI's content changes, where folder and media names are made unique.
+// Stand-in for Optimizely CMS 12 (EPiServer.Cms.Shell.UI.Rest, EPiServer.Cms.Shell.Service): the edit UI's content changes, where folder and media names lose their dots.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using EPiServer.Cms.Shell.Service;
@@ -27,7 +26,7 @@ namespace EPiServer.Cms.Shell.UI.Rest
 
     public interface IContentChangeManager
     {
-        /// <summary>Saves content as the edit UI does: the name of a folder or media is first made unique among its siblings.</summary>
+        /// <summary>Saves content as the edit UI does: the name of a folder or media is first made plain (no dots; a media keeps its extension).</summary>
         ContentReference Save(IContent content, SaveAction action);
     }
 
@@ -48,7 +47,7 @@ namespace EPiServer.Cms.Shell.UI.Rest
 
         public virtual ContentReference Save(IContent content, SaveAction action)
         {
-            if (EnsureUniqueName(content, out var baseType)) content.Name = GetUniqueName(content, baseType);
+            if (EnsureUniqueName(content, out _)) content.Name = GetUniqueName(content);
             return _contentRepository.Save(content, action);
         }
 
@@ -58,20 +57,12 @@ namespace EPiServer.Cms.Shell.UI.Rest
             return baseType != null;
         }
 
-        /// <summary>The name without dots (a media keeps its extension), numbered when a sibling of the base type has it.</summary>
-        private string GetUniqueName(IContent content, Type baseType)
+        /// <summary>The name without dots (a media keeps its extension).</summary>
+        private static string GetUniqueName(IContent content)
         {
             var name = content.Name ?? "";
             var extension = content is IContentMedia ? Path.GetExtension(name) : "";
-            var stem = name.Substring(0, name.Length - extension.Length).Replace(".", "");
-            var taken = ContentReference.IsNullOrEmpty(content.ParentLink)
-                ? new HashSet<string>()
-                : _contentRepository.GetChildren<IContent>(content.ParentLink)
-                    .Where(c => baseType.IsInstanceOfType(c) && !c.ContentLink.CompareToIgnoreWorkID(content.ContentLink))
-                    .Select(c => c.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            var unique = stem + extension;
-            for (var n = 1; taken.Contains(unique); n++) unique = $"{stem}({n}){extension}";
-            return unique;
+            return name.Substring(0, name.Length - extension.Length).Replace(".", "") + extension;
         }
     }
 }
