@@ -98,8 +98,7 @@ namespace EPiServer.Framework.Blobs
         public override void Delete(Uri id)
         {
             var target = ((FileBlob)GetBlob(id)).FilePath;
-            if (id.Segments.Length <= 2 && Directory.Exists(target)) Directory.Delete(target, true);
-            else if (File.Exists(target)) File.Delete(target);
+            if (File.Exists(target)) File.Delete(target);
         }
     }
 }
