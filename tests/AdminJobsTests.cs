@@ -35,8 +35,7 @@ public class AdminJobsTests(SiteFixture site)
         var key = (string)(await (await dam.PostAsJsonAsync("briveniacore/authservice/api/login", new { Username = "admin", Password = "admin" })).Content.ReadFromJsonAsync<JsonNode>())!["AccessKey"];
         var deleted = await (await dam.DeleteAsync("api/assets/1008?accesskey=" + key)).Content.ReadFromJsonAsync<JsonNode>();
         Assert.Equal(200, (int)deleted!["Notified"]![0]!["Status"]!);
-        for (var i = 0; i < 50 && !Gone(); i++) await Task.Delay(100);
-        Assert.True(Gone());
+        await SiteFixture.Eventually(Gone);
         var notifications = await site.Json(site.Client(), "/host/notifications");
         Assert.Contains(notifications.AsArray(), n => ((string)n!["content"]).Contains("The asset 1008 has been deleted") && ((string)n["content"]).Contains("Uses1008"));
         Assert.Equal(HttpStatusCode.NotFound, (await site.Client().GetAsync("/host/content/1008__DIGI")).StatusCode);

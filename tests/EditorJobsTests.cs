@@ -40,13 +40,6 @@ public class EditorJobsTests(SiteFixture site)
     private async Task<int> Notified(string subject) =>
         (await site.Json(editor, "/host/notifications")).AsArray().Count(n => (string)n!["subject"] == subject);
 
-    /// <summary>The connector does not await its metadata and folder updates.</summary>
-    private static async Task Eventually(Func<bool> condition)
-    {
-        for (var i = 0; i < 50 && !condition(); i++) await Task.Delay(100);
-        Assert.True(condition());
-    }
-
     private static List<string> Ids(params int[] ids) => ids.Select(i => i + "__DIGI").ToList();
 
     [Fact]
@@ -166,7 +159,7 @@ public class EditorJobsTests(SiteFixture site)
         Assert.Equal("1003__DIGI", (string)published["contentLink"]);
         Assert.Equal(folders + 1, await Notified(FoldersDropped));
         var asset = Dam.FindAsset(1003)!;
-        await Eventually(() => Dam.Title(asset, 3) == title);
+        await SiteFixture.Eventually(() => Dam.Title(asset, 3) == title);
         Assert.Equal("Draft text", (string)Dam.Value(asset, Dam.Field("Description")!, 3));
         Assert.Equal(new[] { "product", "steel" }, Dam.Value(asset, Dam.Field("Keywords")!, 3)!.AsArray().Select(k => (string)k));
         Assert.Equal(new[] { 105, 106 }, Dam.Folders(asset).OrderBy(f => f));
@@ -186,7 +179,7 @@ public class EditorJobsTests(SiteFixture site)
         var asset = Dam.FindAsset(1003)!;
         var expiry = new DateTime(2030, 1, 2, 3, 4, 5);
         Assert.True(Client.SaveAsset(new ApprovedImage { ItemId = 1003, Folders = new List<ContentReference> { new(-105, "DIGI") }, Approved = true, ExpiryDate = expiry }));
-        await Eventually(() => Dam.Value(asset, Dam.Field("ExpiryDate")!, 3) != null);
+        await SiteFixture.Eventually(() => Dam.Value(asset, Dam.Field("ExpiryDate")!, 3) != null);
         Assert.True((bool)Dam.Value(asset, Dam.Field("Approved")!, 3));
         Assert.Equal(expiry, DateTime.Parse((string)Dam.Value(asset, Dam.Field("ExpiryDate")!, 3)));
     }
@@ -206,7 +199,7 @@ public class EditorJobsTests(SiteFixture site)
         (await Upload("-106__DIGI", name, "%PDF-1.4 test"u8.ToArray())).EnsureSuccessStatusCode();
         var asset = Dam.Seed.Assets.Single(a => a.FileName == name);
         Assert.Equal("%PDF-1.4 test"u8.ToArray(), asset.Content);
-        await Eventually(() => Dam.Folders(asset).SequenceEqual(new[] { 106 }));
+        await SiteFixture.Eventually(() => Dam.Folders(asset).SequenceEqual(new[] { 106 }));
         Assert.Equal(done + 1, await Notified("Brivenia upload completed"));
     }
 
@@ -225,7 +218,7 @@ public class EditorJobsTests(SiteFixture site)
     public async Task CopyIntoADamFolderAddsTheFolder()
     {
         Assert.Equal("1007__DIGI", (string)(await site.Json(editor, "/host/content/1007__DIGI/copy?to=-104__DIGI", ""))["contentLink"]);
-        await Eventually(() => Dam.Folders(Dam.FindAsset(1007)!).Intersect(new[] { 104, 106 }).Count() == 2);
+        await SiteFixture.Eventually(() => Dam.Folders(Dam.FindAsset(1007)!).Intersect(new[] { 104, 106 }).Count() == 2);
     }
 
     [Fact]

@@ -39,15 +39,7 @@ public class MediaJobsTests(SiteFixture site)
     }
 
     /// <summary>The crop's metadata reaches the DAM after PerformCrop answers (the wrapper does not wait for it).</summary>
-    private async Task<bool> AtDam(Func<DamState, bool> check)
-    {
-        for (var tries = 0; tries < 50; tries++)
-        {
-            lock (Dam) if (check(Dam)) return true;
-            await Task.Delay(100);
-        }
-        return false;
-    }
+    private Task AtDam(Func<DamState, bool> check) => SiteFixture.Eventually(() => { lock (Dam) return check(Dam); });
 
     private static string CropName(DamState dam, Asset asset) => dam.Value(asset, dam.Field("Crop_name")!, 3)?.ToString();
 
@@ -73,7 +65,7 @@ public class MediaJobsTests(SiteFixture site)
         Assert.Contains("name=\"Crops[2].CropName\" value=\"Portrait\"", view);
 
         Assert.Equal(Success, await PerformCrop(1004, "Square", 100));
-        Assert.True(await AtDam(d => d.Seed.Assets.Any(a => a.ParentAssetId == 1004 && CropName(d, a) == "Square" && d.Title(a, 3) == "Team photo-Square")));
+        await AtDam(d => d.Seed.Assets.Any(a => a.ParentAssetId == 1004 && CropName(d, a) == "Square" && d.Title(a, 3) == "Team photo-Square"));
         Assert.Contains("crops are being made", await LastNotification());
     }
 
@@ -88,7 +80,7 @@ public class MediaJobsTests(SiteFixture site)
         {
             Assert.Equal(Success, await PerformCrop(1001, "Wide", 160)); // 1005 is 1001's "Wide"
             Assert.Equal(Success, await PerformCrop(1004, "Banner", 50, original: true));
-            Assert.True(await AtDam(d => CropName(d, original) == "Banner"));
+            await AtDam(d => CropName(d, original) == "Banner");
             lock (Dam) Assert.Equal((count, 3200, 600), (Dam.Seed.Assets.Count, crop.ImageWidth, original.ImageWidth));
         }
         finally { lock (Dam) (original.LastChangeDate, crop.LastChangeDate) = (changed[0], changed[1]); }

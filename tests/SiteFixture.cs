@@ -84,6 +84,13 @@ public sealed class SiteFixture : IAsyncLifetime
         return JsonNode.Parse(text);
     }
 
+    /// <summary>Waits up to 5 s for what the connector sends without waiting for the answer (the DAM's updates, the webhook's work), then asserts it.</summary>
+    public static async Task Eventually(Func<bool> condition)
+    {
+        for (var i = 0; i < 50 && !condition(); i++) await Task.Delay(100);
+        Assert.True(condition());
+    }
+
     private static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
