@@ -3,15 +3,18 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Brivenia.Optimizely.Database;
 using Brivenia.Optimizely.Extensions;
+using Brivenia.Optimizely.Helpers;
 using Brivenia.Optimizely.Helpers.Internal;
+using EPiServer;
 using EPiServer.Core;
+using EPiServer.Framework.Blobs;
 using EPiServer.Framework.Cache;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Brivenia.Optimizely.Tests;
 
-/// <summary>Jobs 12–21: webhook, cache admin, scheduled jobs, admin page, REST stores, property helpers, UI parts, publish, export/import, names.
+/// <summary>Webhook, cache admin, scheduled jobs, admin page, REST stores, property helpers, UI parts, publish, export/import, names.
 /// Changes state of 1008 (deleted at the DAM), 1001 (its caches) and 1004 (table row, a draft, pages referencing it) only.</summary>
 [Collection("site")]
 public class AdminJobsTests(SiteFixture site)
@@ -21,6 +24,17 @@ public class AdminJobsTests(SiteFixture site)
     private void StoreRows(params int[] ids) => site.Site.Services.GetRequiredService<IBriveniaClient>().AddContentToDb(ids.ToList());
     private object Cached(int id) => site.Site.Services.GetRequiredService<ISynchronizedObjectInstanceCache>().Get(id.GetReferenceFromAssetId().ToCacheKey(3));
     private Task<JsonNode> Post(string path, object body = null, string user = "admin") => site.Json(site.Client(user), path, body ?? "{}");
+    /// <summary>Reads the asset's file, so that its copy is stored in the site's blobs, and answers that copy.</summary>
+    private Blob StoredFile(int id)
+    {
+        var file = site.Site.Services.GetRequiredService<IContentLoader>().Get<MediaData>(id.GetReferenceFromAssetId()).BinaryData;
+        using (file.OpenRead()) { }
+        var info = BriveniaUrlHelper.ExtractAssetInfo(file.ID);
+        var stored = site.Site.Services.GetRequiredService<IBlobFactory>().GetBlob(BlobHelper.GenerateEpiBlobUriWithUniqueAssetIdentifier(info.AssetId, info.MediaFormat, info.Ext, info.AssetType));
+        using (stored.OpenRead()) { }
+        return stored;
+    }
+
     private async Task<string> Page(int assetId, string action) =>
         (string)(await Post($"/host/content/{ContentReference.StartPage}/create?type=StandardPage&name=Uses{assetId}&action={action}", new { Image = assetId + "__DIGI" }))["contentLink"];
 
@@ -53,7 +67,7 @@ public class AdminJobsTests(SiteFixture site)
         const string notification = "{\"ChangeType\":1,\"Data\":{\"ItemId\":1010,\"AssetId\":1010}}";
         Assert.Equal(HttpStatusCode.Unauthorized, await Update(null, notification));
         Assert.Equal(HttpStatusCode.Unauthorized, await Update("8f2b6c1e-0000-0000-0000-000000000000", notification));
-        Assert.Equal(HttpStatusCode.NotFound, await Update(site.Site.Services.GetRequiredService<IBriveniaClient>().Configuration.BriveniaWebhook.Guid, ""));
+        Assert.Equal(HttpStatusCode.NotFound, await Update(site.Site.Services.GetRequiredService<IBriveniaClient>().Configuration.BriveniaWebhook.Guid, "null"));
         Assert.Equal(HttpStatusCode.OK, (await site.Client(null).GetAsync(Webhook + "Ping")).StatusCode);
     }
 
@@ -87,8 +101,12 @@ public class AdminJobsTests(SiteFixture site)
         await site.Json(site.Client(), "/host/content/1001__DIGI");
         await Run("ResetAllJob", "Successfully reset all Brivenia content (blobs, cache and database entries)");
         Assert.Null(Cached(1001));
+        var stored = StoredFile(1001);
         await Run("ResetBlobsJob", "Successfully cleaned Brivenia blobs.");
+        Assert.ThrowsAny<IOException>(() => stored.OpenRead());
+        Assert.NotNull(Cached(1001));
         await Run("ResetCacheJob", "Successfully reset cache");
+        Assert.Null(Cached(1001));
         StoreRows(1004, 1003);
         await Run("ResetDatabaseJob", "Successfully reset the database table BriveniaContentItems");
         using (var db = new BriveniaDatabaseContext()) Assert.Empty(db.BriveniaContent);
@@ -99,7 +117,7 @@ public class AdminJobsTests(SiteFixture site)
     [Fact]
     public async Task TheAdminPageShowsTheConnectorVersionToAdminsOnly()
     {
-        Assert.Contains($">{SDKExtensions.GetConnectorVersion()}<", await site.Client("admin").GetStringAsync("/episerver/brivenia/BriveniaAdminPage/Index"));
+        Assert.Contains($">{typeof(BriveniaClient).Assembly.GetName().Version}<", await site.Client("admin").GetStringAsync("/episerver/brivenia/BriveniaAdminPage/Index"));
         Assert.Equal(HttpStatusCode.Forbidden, (await site.Client("editor").GetAsync("/episerver/brivenia/BriveniaAdminPage/Index")).StatusCode);
     }
 

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Brivenia.Optimizely.Tests;
 
-/// <summary>JOBS.md 3–8 and 22: browse, load, search, edit and publish, upload, copy, client API.</summary>
+/// <summary>Browse, load, search, edit and publish, upload, copy, client API.</summary>
 [Collection("site")]
 public class EditorJobsTests(SiteFixture site)
 {
@@ -107,7 +107,8 @@ public class EditorJobsTests(SiteFixture site)
         table.AddBriveniaContent(stored);
         Assert.Equal("From the table", (string)(await site.Json(editor, "/host/content/1009__DIGI?lang=da"))["name"]);
         Client.RemoveCachedContent(Asset(1009));
-        table.DeleteBriveniaContent(1009, 0);
+        Client.DeleteDatabaseEntry(1009);
+        Assert.Null(table.GetBriveniaContentByBaseIdAndType(1009, 0, 1));
     }
 
     [Fact]

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Brivenia.Optimizely.Tests;
 
-/// <summary>Jobs 9–11: crops, media serving, preview markup. Changes state of 1004 (crops of it, its stored copies) and 1005 only.</summary>
+/// <summary>Crops, media serving, preview markup. Changes state of 1004 (crops of it, its stored copies) and 1005 only.</summary>
 [Collection("site")]
 public class MediaJobsTests(SiteFixture site)
 {

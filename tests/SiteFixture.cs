@@ -19,7 +19,8 @@ public sealed class SiteFixture : IAsyncLifetime
 {
     public WebApplication Dam { get; private set; }
     public WebApplicationFactory<Program> Site { get; private set; }
-    public string DamUrl { get; private set; }
+    /// <summary>The DAM's address; a site started without a DAM points at this run's own DAM port, where nothing listens.</summary>
+    public string DamUrl { get; private set; } = $"http://127.0.0.1:{DamPort}/";
     public string SiteUrl { get; private set; }
 
     /// <summary>One DAM port for the whole run: the connector's webhook helper keeps the first DAM address it is given.</summary>

@@ -1,4 +1,4 @@
-// Jobs 1 (set-up) and 2 (start-up): what the example site's start did, read from its container, the host and the DAM.
+// Set-up and start-up: what the example site's start did, read from its container, the host and the DAM.
 using Brivenia.Optimizely.BlobHandling;
 using Brivenia.Optimizely.Configuration;
 using Brivenia.Optimizely.Extensions;
@@ -28,7 +28,6 @@ public class StartupTests(SiteFixture site)
         Assert.Equal((true, "Brivenia", "8f2b6c1e-4d3a-4e5f-9a8b-7c6d5e4f3a2b", site.SiteUrl, 2), (options.AutoAttach, options.AutoAttachName, options.BriveniaWebhook.Guid, options.BriveniaWebhook.SiteUrl, options.RoleMappings.Count));
         Assert.Equal((site.DamUrl, "admin"), (Get<BriveniaConnection>().BaseUrl, Get<BriveniaConnection>().Username));
         Assert.Same(Get<IBriveniaClient>(), Assert.IsType<BriveniaClient>(Get<IBriveniaClient>()));
-        Assert.NotNull((Get<BriveniaServiceWrapper>(), Get<BriveniaClientConfiguration>(), Get<BriveniaBlobHttpHandler>(), Get<Logging.ILogger<StartupTests>>()));
         Assert.Equal(typeof(BriveniaBlobProvider), Get<IOptions<BlobProviderOptions>>().Value.Providers["brivenia"]);
         var tinyMce = Get<IOptions<TinyMceConfiguration>>().Value.Default();
         Assert.True(tinyMce.ExternalPlugins.ContainsKey("digi-image-tools") && tinyMce.Toolbar.Contains("digi-image-tools"));

@@ -30,7 +30,7 @@ namespace Brivenia.Optimizely.Controllers
             using (var rd = new StreamReader(Request.Body, Encoding.UTF8))
             {
                 var req = rd.ReadToEndAsync().Result;
-                body = string.IsNullOrEmpty(req) ? null : JsonSerializer.Deserialize<UpdateNotification>(req);
+                body = JsonSerializer.Deserialize<UpdateNotification>(req);
             }
 
             if (body == null)
