@@ -1,9 +1,10 @@
-// The connector's own code against the DAM and the database: the webhook helper as the client uses it, and the EF6
-// table's migration as the database initializer applies it.
+// The connector's own code against the DAM and the database: the webhook helper as the client uses it, the service
+// wrapper's metadata calls as site code makes them, and the EF6 table's migration as the database initializer applies it.
 using Brivenia.Optimizely.Database;
 using Brivenia.Optimizely.Database.Repositories;
 using Brivenia.Optimizely.Helpers;
 using Brivenia.Optimizely.Helpers.Internal;
+using Brivenia.Optimizely.Models;
 using Brivenia.Optimizely.Models.Internal;
 using EPiServer.Core;
 using Microsoft.Extensions.DependencyInjection;
@@ -27,6 +28,22 @@ public class DamAndDatabaseTests(SiteFixture site)
         Assert.Equal(site.SiteUrl + "episerver/brivenia/BriveniaWebhook/Update", endpoint.EndpointUrl);
         Assert.Equal(new[] { 1 }, endpoint.Subscriptions);
         Assert.Null(BriveniaWebhookHelper.GetAllEndpoints(Client, "no-such-key"));
+    }
+
+    [Fact]
+    public async Task SiteCodeReadsTheMetadataOfAssetsAndTheMetafieldsOfAGroupThroughTheWrapper()
+    {
+        var wrapper = Get<BriveniaServiceWrapper>();
+        var metadata = await wrapper.GetMetagroups(new MetadataRequest
+        {
+            ItemIds = { "1001", "1007" }, fieldItemIds = { "50100" }, fieldItemGuids = { "6afe78b7-3f24-49f3-bf95-24890ea62696" }, languages = { 3 }
+        });
+        Assert.Equal(new[] { "Text", "Classification" }, metadata.metaGroups.Select(g => g.name));
+        Assert.Equal(new[] { (50100, 50101, 1), (50120, 50121, 2) }, metadata.MetafieldDefs.Select(d => (d.metafieldId, d.labelId, d.groupId)));
+        Assert.Contains(metadata.MetafieldValues, v => (v.itemId, v.labelId, v.value) == (1001, 50101, "Harbour at dawn"));
+        Assert.Contains(metadata.MetafieldValues, v => v.itemId == 1007 && v.labelId == 50121 && v.value.Contains("manual"));
+        Assert.DoesNotContain(metadata.MetafieldValues, v => v.labelId == 50102);
+        Assert.Equal(new[] { 50210, 50220 }, wrapper.GetMetafieldsByGroupId(3).Select(f => f.MetafieldId).Distinct());
     }
 
     [Fact]

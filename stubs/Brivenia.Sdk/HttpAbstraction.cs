@@ -54,7 +54,13 @@ namespace Brivenia.HttpAbstraction
             return this;
         }
 
-        public ServiceHttpRequest AddJsonBody(object body) => this;
+        internal object Body { get; private set; }
+
+        public ServiceHttpRequest AddJsonBody(object body)
+        {
+            Body = body;
+            return this;
+        }
     }
 
     public class ServiceHttpResponse<T>
@@ -80,7 +86,7 @@ namespace Brivenia.HttpAbstraction
             var result = new ServiceHttpResponse<T>();
             try
             {
-                using var response = await http.SendAsync(method, request.Url, null, request.AccessKey);
+                using var response = await http.SendAsync(method, request.Url, request.Body == null ? null : () => SdkJson.Content(request.Body), request.AccessKey);
                 var text = await response.Content.ReadAsStringAsync();
                 if (text.Length > 0 && (text[0] == '{' || text[0] == '[')) result.Data = JsonSerializer.Deserialize<T>(text, SdkJson.Options);
                 result.IsSuccessful = response.IsSuccessStatusCode;
@@ -174,11 +180,12 @@ namespace Brivenia.Extensions
 
 namespace Brivenia.Helpers
 {
-    /// <summary>The JSON form of the SDK's requests and answers: names as written, enums by name.</summary>
+    /// <summary>The JSON form of the SDK's requests and answers: names as written, public fields too, enums by name.</summary>
     internal static class SdkJson
     {
         public static readonly JsonSerializerOptions Options = new()
         {
+            IncludeFields = true,
             Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() }
         };
 

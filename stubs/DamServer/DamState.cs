@@ -14,6 +14,7 @@ public sealed class Metafield
     public string JsonId { get; set; } = "";
     public string Type { get; set; } = "String";
     public bool Localized { get; set; }
+    public int GroupId { get; set; }
     /// <summary>Label id by language id.</summary>
     public Dictionary<int, int> Labels { get; set; } = new();
 }
@@ -54,6 +55,8 @@ public sealed class DamSeed
     public List<JsonObject> Languages { get; set; } = new();
     public JsonObject SystemConfig { get; set; } = new();
     public List<Metafield> Metafields { get; set; } = new();
+    /// <summary>The metafield groups, as the editor metadata answers them (groupId, name, sortIndex).</summary>
+    public List<JsonObject> MetafieldGroups { get; set; } = new();
     public List<Folder> Folders { get; set; } = new();
     public List<JsonObject> MediaFormats { get; set; } = new();
     public Dictionary<string, List<JsonObject>> SortFields { get; set; } = new();
@@ -170,8 +173,31 @@ public sealed class DamState
 
     public JsonArray MetaFields() => new(Seed.Metafields.SelectMany(f => f.Labels.Select(l => (JsonNode)new JsonObject
     {
-        ["MetafieldId"] = f.MetafieldId, ["LabelId"] = l.Value, ["LanguageId"] = l.Key, ["Guid"] = f.Guid, ["Type"] = f.Type
+        ["MetafieldId"] = f.MetafieldId, ["LabelId"] = l.Value, ["LanguageId"] = l.Key, ["Guid"] = f.Guid, ["Type"] = f.Type, ["GroupId"] = f.GroupId
     })).ToArray());
+
+    /// <summary>The editor metadata of the asked items and fields (by id or guid) in the asked languages: their groups, values and definitions.</summary>
+    public JsonObject EditorMetadata(JsonObject request)
+    {
+        List<string> Asked(string name) => (request[name] as JsonArray ?? new JsonArray()).Select(n => n!.ToString()).ToList();
+        List<string> ids = Asked("fieldItemIds"), guids = Asked("fieldItemGuids");
+        var fields = Seed.Metafields.Where(f => ids.Contains(f.MetafieldId.ToString()) || guids.Any(g => Guid.TryParse(g, out var guid) && guid == f.Guid)).ToList();
+        var labels = fields.SelectMany(f => Asked("languages").Select(int.Parse).Where(f.Labels.ContainsKey).Select(language => (field: f, language, labelId: f.Labels[language]))).ToList();
+        var assets = Asked("ItemIds").Select(id => int.TryParse(id, out var assetId) ? FindAsset(assetId) : null).OfType<Asset>();
+        return new JsonObject
+        {
+            ["metaGroups"] = new JsonArray(Seed.MetafieldGroups.Where(g => fields.Any(f => f.GroupId == (int)g["groupId"]!)).Select(g => g.DeepClone()).ToArray()),
+            ["MetafieldValues"] = new JsonArray(assets.SelectMany(a => labels.Where(l => Value(a, l.field, l.language) != null).Select(l => (JsonNode)new JsonObject
+            {
+                ["value"] = Value(a, l.field, l.language)!.ToString(), ["itemId"] = a.AssetId, ["labelId"] = l.labelId
+            })).ToArray()),
+            ["MetafieldDefs"] = new JsonArray(labels.Select(l => (JsonNode)new JsonObject
+            {
+                ["metafieldId"] = l.field.MetafieldId, ["labelId"] = l.labelId, ["languageId"] = l.language, ["label"] = l.field.JsonId,
+                ["groupId"] = l.field.GroupId, ["guid"] = l.field.Guid.ToString()
+            }).ToArray())
+        };
+    }
 
     /// <summary>Answers a named search: all matching rows (before paging), or null for an unknown search.</summary>
     public List<JsonNode>? Search(string name, Dictionary<string, List<string>> p, string baseUrl, string key)

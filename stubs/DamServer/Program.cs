@@ -79,6 +79,12 @@ public class Program
 
         app.MapGet("/briveniacore/adminservice/api/metafields", () => { lock (dam) return Results.Json(dam.MetaFields()); });
 
+        app.MapPost("/briveniacore/adminservice/api/metadata/editor", async (HttpContext context) =>
+        {
+            var request = await Body(context);
+            lock (dam) return Results.Json(dam.EditorMetadata(request));
+        });
+
         app.MapGet("/briveniacore/adminservice/api/tree/nodes/labelId/{labelId:int}", (int labelId) =>
         {
             lock (dam)
