@@ -19,8 +19,8 @@ public sealed class SiteFixture : IAsyncLifetime
 {
     public WebApplication Dam { get; private set; }
     public WebApplicationFactory<Program> Site { get; private set; }
-    /// <summary>The DAM's address; a site started without a DAM points at this run's own DAM port, where nothing listens.</summary>
-    public string DamUrl { get; private set; } = $"http://127.0.0.1:{DamPort}/";
+    /// <summary>The address of every DAM of the run; a site started without a DAM points here, where nothing listens.</summary>
+    public string DamUrl { get; } = $"http://127.0.0.1:{DamPort}/";
     public string SiteUrl { get; private set; }
 
     /// <summary>One DAM port for the whole run: the connector's webhook helper keeps the first DAM address it is given.</summary>
@@ -35,7 +35,6 @@ public sealed class SiteFixture : IAsyncLifetime
     /// <summary>Starts a DAM stand-in on <see cref="DamPort"/> (extra arguments such as "--Dam:Version", "5.3.0").</summary>
     public async Task<WebApplication> StartDam(params string[] args)
     {
-        DamUrl = $"http://127.0.0.1:{DamPort}/";
         var dam = DamServer.Program.Build(new[] { "--urls", DamUrl }.Concat(args).ToArray());
         await dam.StartAsync();
         return dam;

@@ -182,14 +182,15 @@ public sealed class DamState
         List<string> Asked(string name) => (request[name] as JsonArray ?? new JsonArray()).Select(n => n!.ToString()).ToList();
         List<string> ids = Asked("fieldItemIds"), guids = Asked("fieldItemGuids");
         var fields = Seed.Metafields.Where(f => ids.Contains(f.MetafieldId.ToString()) || guids.Any(g => Guid.TryParse(g, out var guid) && guid == f.Guid)).ToList();
-        var labels = fields.SelectMany(f => Asked("languages").Select(int.Parse).Where(f.Labels.ContainsKey).Select(language => (field: f, language, labelId: f.Labels[language]))).ToList();
+        var languages = Asked("languages").Select(int.Parse).ToList();
+        var labels = fields.SelectMany(f => languages.Where(f.Labels.ContainsKey).Select(language => (field: f, language, labelId: f.Labels[language]))).ToList();
         var assets = Asked("ItemIds").Select(id => int.TryParse(id, out var assetId) ? FindAsset(assetId) : null).OfType<Asset>();
         return new JsonObject
         {
             ["metaGroups"] = new JsonArray(Seed.MetafieldGroups.Where(g => fields.Any(f => f.GroupId == (int)g["groupId"]!)).Select(g => g.DeepClone()).ToArray()),
-            ["MetafieldValues"] = new JsonArray(assets.SelectMany(a => labels.Where(l => Value(a, l.field, l.language) != null).Select(l => (JsonNode)new JsonObject
+            ["MetafieldValues"] = new JsonArray(assets.SelectMany(a => labels.Select(l => (l.labelId, value: Value(a, l.field, l.language))).Where(v => v.value != null).Select(v => (JsonNode)new JsonObject
             {
-                ["value"] = Value(a, l.field, l.language)!.ToString(), ["itemId"] = a.AssetId, ["labelId"] = l.labelId
+                ["value"] = v.value!.ToString(), ["itemId"] = a.AssetId, ["labelId"] = v.labelId
             })).ToArray()),
             ["MetafieldDefs"] = new JsonArray(labels.Select(l => (JsonNode)new JsonObject
             {
