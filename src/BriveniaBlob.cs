@@ -152,11 +152,11 @@ namespace Brivenia.Optimizely.Models
 
                 string briveniaUrl = BriveniaUrlHelper.GenerateAssetUrl(client, assetInfo.AssetId, assetInfo.AssetType, assetInfo.MediaFormat, assetInfo.Ext);
 
-                Task<HttpResponseMessage> msg = _httpClient.GetAsync(briveniaUrl);
+                using HttpResponseMessage msg = _httpClient.GetAsync(briveniaUrl).Result;
 
-                if (msg.Result.IsSuccessStatusCode && msg.Result.Content.Headers.ContentLength > 0)
+                if (msg.IsSuccessStatusCode && msg.Content.Headers.ContentLength > 0)
                 {
-                    blob!.Write(msg.Result.Content.ReadAsStreamAsync().Result);
+                    blob!.Write(msg.Content.ReadAsStreamAsync().Result);
                     return blob.OpenRead();
                 }
 

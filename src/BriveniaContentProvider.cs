@@ -96,12 +96,13 @@ namespace Brivenia.Optimizely
                     }
                 }
 
-                return _Client.Folders[cacheKey];
+                return _Client.Folders.TryGetValue(cacheKey, out var folder) ? folder : null;
             }
             
             if (contentLink.WorkID != 0)
             {
-                var content = _draftContent.FirstOrDefault(p => p.ContentLink.ID.Equals(contentLink.ID));
+                IBriveniaContent content;
+                lock (_draftContent) content = _draftContent.FirstOrDefault(p => p.ContentLink.ID.Equals(contentLink.ID));
                 if (content != null)
                 {
                     return content;
@@ -202,8 +203,8 @@ namespace Brivenia.Optimizely
 
             foreach (ContentReference cr in folderReferences)
             {
-                
-                yield return _Client.Folders[cr.ToCacheKey(language.LanguageId)];
+                if (_Client.Folders.TryGetValue(cr.ToCacheKey(language.LanguageId), out var folder))
+                    yield return folder;
             }
 
             var assetReferences = contentReferences.Where(cr => cr.ID >= 0).ToList();
@@ -304,7 +305,7 @@ namespace Brivenia.Optimizely
                 {
                     digicontent.Status = VersionStatus.CheckedOut;
                     digicontent.ContentLink.WorkID = 1;
-                    _draftContent.Add(digicontent);
+                    lock (_draftContent) _draftContent.Add(digicontent);
                     
                     this._Client.NotifyEditor(
                         _localizationService.UITranslate("/brivenia/messages/notification/type/brivenianotification"),
@@ -327,7 +328,7 @@ namespace Brivenia.Optimizely
                     digicontent.ContentLink.WorkID = 0;
                     digicontent.Status = VersionStatus.Published;
                         
-                    _draftContent.RemoveAll(x => x.ContentLink.ID.Equals(digicontent.ContentLink.ID));
+                    lock (_draftContent) _draftContent.RemoveAll(x => x.ContentLink.ID.Equals(digicontent.ContentLink.ID));
                         
                     _Client.RemoveAsset(digicontent.ContentLink, true);
                     LogManager.GetLogger(GetType()).Debug($"BriveniaContentProvider::Save: Asset {digicontent.ContentLink.ID} has been removed from cache");

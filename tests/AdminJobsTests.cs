@@ -5,10 +5,12 @@ using Brivenia.Optimizely.Database;
 using Brivenia.Optimizely.Extensions;
 using Brivenia.Optimizely.Helpers;
 using Brivenia.Optimizely.Helpers.Internal;
+using Brivenia.Optimizely.Jobs;
 using EPiServer;
 using EPiServer.Core;
 using EPiServer.Framework.Blobs;
 using EPiServer.Framework.Cache;
+using EPiServer.Scheduler;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -115,6 +117,22 @@ public class AdminJobsTests(SiteFixture site)
     }
 
     [Fact]
+    public async Task AStoppedResetJobDeletesNoMoreBlobsCacheOrRows()
+    {
+        await site.Json(site.Client(), "/host/content/1001__DIGI");
+        StoreRows(1001);
+        var stored = StoredFile(1001);
+        foreach (var job in new ScheduledJobBase[] { new ResetBlobsJob(), new ResetAllJob() })
+        {
+            job.Stop();
+            Assert.Equal("Stop of job was called", job.Execute());
+        }
+        using (stored.OpenRead()) { }
+        Assert.NotNull(Cached(1001));
+        Assert.NotEmpty(Rows(1001));
+    }
+
+    [Fact]
     public async Task TheAdminPageShowsTheConnectorVersionToAdminsOnly()
     {
         Assert.Contains($">{typeof(BriveniaClient).Assembly.GetName().Version}<", await site.Client("admin").GetStringAsync("/episerver/brivenia/BriveniaAdminPage/Index"));
@@ -185,7 +203,9 @@ public class AdminJobsTests(SiteFixture site)
         var page = await Page(1004, "Publish");
         var export = await site.Client("admin").PostAsync($"/host/export/{page}", null);
         Assert.Matches("^0 exported, [1-9]", export.Headers.GetValues("X-Export-Blobs").Single());
-        var imported = await Post("/host/import", await export.Content.ReadAsStringAsync());
+        var package = JsonNode.Parse(await export.Content.ReadAsStringAsync());
+        package!["content"]![0]!["guid"] = Guid.NewGuid(); // a page this site does not have, as from another site
+        var imported = await Post("/host/import", package.ToJsonString());
         var copy = await site.Json(site.Client(), "/host/content/" + (string)imported["imported"][0]);
         Assert.Equal("1004__DIGI", (string)copy["properties"]["Image"]);
     }

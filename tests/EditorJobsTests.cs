@@ -138,6 +138,7 @@ public class EditorJobsTests(SiteFixture site)
         Assert.DoesNotContain("1007__DIGI", await Search("type=4"));
         Assert.Equal(Ids(1005), await Search("crop=wide"));
         Assert.Equal(Ids(1007), await Search("Keywords=manual"));
+        Assert.Equal(Ids(1001), await Search("type=image harbour-at-dawn"));
         var query = new AssetQueryParameters("Keywords=manual").CacheFor(TimeSpan.FromMinutes(1));
         Assert.Equal(Ids(1007), Client.Search(query).Select(c => c.ContentLink.ToString()).ToList());
         var cache = site.Site.Services.GetRequiredService<ISynchronizedObjectInstanceCache>();
@@ -160,7 +161,7 @@ public class EditorJobsTests(SiteFixture site)
         Assert.Equal("1003__DIGI", (string)published["contentLink"]);
         Assert.Equal(folders + 1, await Notified(FoldersDropped));
         var asset = Dam.FindAsset(1003)!;
-        await SiteFixture.Eventually(() => Dam.Title(asset, 3) == title);
+        Assert.Equal(title, Dam.Title(asset, 3));
         Assert.Equal("Draft text", (string)Dam.Value(asset, Dam.Field("Description")!, 3));
         Assert.Equal(new[] { "product", "steel" }, Dam.Value(asset, Dam.Field("Keywords")!, 3)!.AsArray().Select(k => (string)k));
         Assert.Equal(new[] { 105, 106 }, Dam.Folders(asset).OrderBy(f => f));
@@ -175,12 +176,11 @@ public class EditorJobsTests(SiteFixture site)
     }
 
     [Fact]
-    public async Task PublishWritesYesNoAndDateMetafields()
+    public void PublishWritesYesNoAndDateMetafields()
     {
         var asset = Dam.FindAsset(1003)!;
         var expiry = new DateTime(2030, 1, 2, 3, 4, 5);
         Assert.True(Client.SaveAsset(new ApprovedImage { ItemId = 1003, Folders = new List<ContentReference> { new(-105, "DIGI") }, Approved = true, ExpiryDate = expiry }));
-        await SiteFixture.Eventually(() => Dam.Value(asset, Dam.Field("ExpiryDate")!, 3) != null);
         Assert.True((bool)Dam.Value(asset, Dam.Field("Approved")!, 3));
         Assert.Equal(expiry, DateTime.Parse((string)Dam.Value(asset, Dam.Field("ExpiryDate")!, 3)));
     }
@@ -200,7 +200,7 @@ public class EditorJobsTests(SiteFixture site)
         (await Upload("-106__DIGI", name, "%PDF-1.4 test"u8.ToArray())).EnsureSuccessStatusCode();
         var asset = Dam.Seed.Assets.Single(a => a.FileName == name);
         Assert.Equal("%PDF-1.4 test"u8.ToArray(), asset.Content);
-        await SiteFixture.Eventually(() => Dam.Folders(asset).SequenceEqual(new[] { 106 }));
+        Assert.Equal(new[] { 106 }, Dam.Folders(asset));
         Assert.Equal(done + 1, await Notified("Brivenia upload completed"));
     }
 
@@ -219,7 +219,7 @@ public class EditorJobsTests(SiteFixture site)
     public async Task CopyIntoADamFolderAddsTheFolder()
     {
         Assert.Equal("1007__DIGI", (string)(await site.Json(editor, "/host/content/1007__DIGI/copy?to=-104__DIGI", ""))["contentLink"]);
-        await SiteFixture.Eventually(() => Dam.Folders(Dam.FindAsset(1007)!).Intersect(new[] { 104, 106 }).Count() == 2);
+        Assert.Equal(2, Dam.Folders(Dam.FindAsset(1007)!).Intersect(new[] { 104, 106 }).Count());
     }
 
     [Fact]

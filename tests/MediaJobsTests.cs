@@ -38,8 +38,8 @@ public class MediaJobsTests(SiteFixture site)
         return await response.Content.ReadAsStringAsync();
     }
 
-    /// <summary>The crop's metadata reaches the DAM after PerformCrop answers (the wrapper does not wait for it).</summary>
-    private Task AtDam(Func<DamState, bool> check) => SiteFixture.Eventually(() => { lock (Dam) return check(Dam); });
+    /// <summary>Checks the DAM's state under its lock (the crop's metadata is there when PerformCrop answers).</summary>
+    private bool AtDam(Func<DamState, bool> check) { lock (Dam) return check(Dam); }
 
     private static string CropName(DamState dam, Asset asset) => dam.Value(asset, dam.Field("Crop_name")!, 3)?.ToString();
 
@@ -65,7 +65,7 @@ public class MediaJobsTests(SiteFixture site)
         Assert.Contains("name=\"Crops[2].CropName\" value=\"Portrait\"", view);
 
         Assert.Equal(Success, await PerformCrop(1004, "Square", 100));
-        await AtDam(d => d.Seed.Assets.Any(a => a.ParentAssetId == 1004 && CropName(d, a) == "Square" && d.Title(a, 3) == "Team photo-Square"));
+        Assert.True(AtDam(d => d.Seed.Assets.Any(a => a.ParentAssetId == 1004 && CropName(d, a) == "Square" && d.Title(a, 3) == "Team photo-Square")));
         Assert.Contains("crops are being made", await LastNotification());
     }
 
@@ -80,7 +80,7 @@ public class MediaJobsTests(SiteFixture site)
         {
             Assert.Equal(Success, await PerformCrop(1001, "Wide", 160)); // 1005 is 1001's "Wide"
             Assert.Equal(Success, await PerformCrop(1004, "Banner", 50, original: true));
-            await AtDam(d => CropName(d, original) == "Banner");
+            Assert.True(AtDam(d => CropName(d, original) == "Banner"));
             lock (Dam) Assert.Equal((count, 3200, 600), (Dam.Seed.Assets.Count, crop.ImageWidth, original.ImageWidth));
         }
         finally { lock (Dam) (original.LastChangeDate, crop.LastChangeDate) = (changed[0], changed[1]); }
@@ -179,6 +179,7 @@ public class MediaJobsTests(SiteFixture site)
         var preview = BriveniaUrlHelper.ExtractAssetInfo(video.Preview.ID);
         Assert.Equal(("1006", "1", "50038", ".jpg", false), (preview.AssetId, preview.AssetType, preview.MediaFormat, preview.Ext, preview.Download));
         Assert.True(BriveniaUrlHelper.ExtractAssetInfo(video.Source.ID).Download);
+        Assert.Equal("4", BriveniaUrlHelper.ExtractAssetInfo(new Uri(site.DamUrl + "Img/Images.aspx?AssetID=1001&MediaFormatID=50040&AssetType=4")).AssetType);
         var segment = Service<IMediaUrlSegmentProvider>().GetAssetPropertiesFromUrlSegment("1001-da-havn-ved-daggry.jpg", "en");
         Assert.Equal((1001, "da"), (segment.AssetId, segment.SelectedLanguage.Name));
     }
@@ -188,6 +189,6 @@ public class MediaJobsTests(SiteFixture site)
     {
         Assert.Equal($"<img alt=\"Harbour at dawn\" src=\"{Url1001}/Thumbnail\"></img>", Load(1001).RenderThumbnail());
         Assert.Equal("<video controls=\"\" poster=\"/globalassets/brivenia/1006-en-product-film.mp4/Preview\"><source src=\"/globalassets/brivenia/1006-en-product-film.mp4\" type=\"video/mp4\"></source></video>", Load(1006).RenderPreview());
-        Assert.Equal("<image alt=\"Kettle manual\" src=\"/globalassets/brivenia/1007-en-kettle-manual.pdf/Preview\"></image>", Load(1007).RenderPreview());
+        Assert.Equal("<img alt=\"Kettle manual\" src=\"/globalassets/brivenia/1007-en-kettle-manual.pdf/Preview\"></img>", Load(1007).RenderPreview());
     }
 }

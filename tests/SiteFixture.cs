@@ -84,7 +84,7 @@ public sealed class SiteFixture : IAsyncLifetime
         return JsonNode.Parse(text);
     }
 
-    /// <summary>Waits up to 5 s for what the connector sends without waiting for the answer (the DAM's updates, the webhook's work), then asserts it.</summary>
+    /// <summary>Waits up to 5 s for what the connector does without waiting for it (the webhook's work), then asserts it.</summary>
     public static async Task Eventually(Func<bool> condition)
     {
         for (var i = 0; i < 50 && !condition(); i++) await Task.Delay(100);

@@ -126,6 +126,8 @@ namespace Brivenia.Optimizely
             catch (Exception ex)
             {
                 LogManager.GetLogger(GetType()).Error($"BriveniaClient::Initialize: Cannot connect to Brivenia System to initialize search services, Error: {ex.Message}");
+                ConnectionStatus = false;
+                ConnectionDownLastChecked = DateTime.Now;
             }
         }
 
@@ -207,7 +209,7 @@ namespace Brivenia.Optimizely
                 IContent briveniaContent = BuildContentFromAsset(contentRef, Parent, asset);
                 content.Add(briveniaContent);
             }
-            return new ContentRange(content, new ItemRange() { Start = Page - 1, End = Page * Limit, Total = response.Total });
+            return new ContentRange(content, new ItemRange() { Start = (Page - 1) * Limit, End = Page * Limit, Total = response.Total });
         }
 
         /// <summary>
@@ -724,7 +726,7 @@ namespace Brivenia.Optimizely
 
                 if (requests.Any())
                 {
-                    _wrapper.UpdateMetadata(requests);
+                    _wrapper.UpdateMetadata(requests).Wait();
                 }
             }
 
@@ -744,7 +746,7 @@ namespace Brivenia.Optimizely
                 cacheKey = folderReference.ToCacheKey(languageId);
                 if (!Folders.ContainsKey(cacheKey))
                 {
-                    break; //The user does not have access to this folder :)
+                    continue; //The user does not have access to this folder :)
                 }
 
                 ContentFolder folder = Folders[cacheKey];
@@ -796,7 +798,7 @@ namespace Brivenia.Optimizely
 
             if (writes.Any())
             {
-                _wrapper.UpdateMetadata(writes);
+                _wrapper.UpdateMetadata(writes).Wait();
                 return true;
             }
 
@@ -817,7 +819,7 @@ namespace Brivenia.Optimizely
                 //This means that languages folders might be wrong .. we need the correct metafield for this language
                 var portalFolderMetadataLabelId = languageId.HasValue ? _clientConfiguration.DAMLanguageConfigurations.Find(lc => lc.LanguageId == languageId)
                                                                         .PortalMenu.MetafieldLabelId : _clientConfiguration.RemoteConfig.PortalMenu.MetafieldLabelId;
-                _wrapper.UpdateAssetFolders(asset.ID, portalFolderMetadataLabelId, new List<int> { folder.GetFolderIdFromReference() });
+                _wrapper.UpdateAssetFolders(asset.ID, portalFolderMetadataLabelId, new List<int> { folder.GetFolderIdFromReference() }).Wait();
                 return;
             }
 
@@ -829,7 +831,7 @@ namespace Brivenia.Optimizely
                 return;
 
             parentFolders.Add(affectingFolderId);
-            _wrapper.UpdateAssetFolders(asset.ID, _clientConfiguration.RemoteConfig.PortalMenu.MetafieldLabelId, parentFolders);
+            _wrapper.UpdateAssetFolders(asset.ID, _clientConfiguration.RemoteConfig.PortalMenu.MetafieldLabelId, parentFolders).Wait();
         }
 
         public void RemoveAsset(ContentReference assetReference, bool bothParent = true)
@@ -937,9 +939,9 @@ namespace Brivenia.Optimizely
         public void NotifyAdminIfAssetHasBeenDeletedFromDAM(int assetId)
         {
             // Check for asset in the API
-            if (GetAssetFromId(assetId, 0) != null)
+            if (GetAssetFromId(assetId, 0) != null || !ConnectionStatus)
             {
-                // The asset is still found in the system, don't notify admin
+                // The asset is still found in the system (or the system can't be reached), don't notify admin
                 return;
             }
 
@@ -1132,11 +1134,11 @@ namespace Brivenia.Optimizely
             if (content is IBriveniaVideo)
             {
                 // Initiate the download of the preview, called this way to do nothing with the result.
-                (content as IBriveniaVideo).Preview.OpenRead();
+                (content as IBriveniaVideo).Preview.OpenRead()?.Dispose();
             }
             else if (content is IBriveniaImage)
             {
-                (content as IBriveniaImage).Thumbnail.OpenRead();
+                (content as IBriveniaImage).Thumbnail.OpenRead()?.Dispose();
             }
         }
 
@@ -1317,7 +1319,7 @@ namespace Brivenia.Optimizely
         private MediaFormat GetMediaformatFromPropertyInfo(PropertyInfo pi)
         {
             // Check if we already have the properites in cache
-            if (briveniaMediaFormatAttributes.TryGetValue(pi.Name, out MediaFormat cachedAttribute))
+            if (briveniaMediaFormatAttributes.TryGetValue(pi.DeclaringType + "." + pi.Name, out MediaFormat cachedAttribute))
             {
                 // Found properties, return them instead of refetching
                 return cachedAttribute;
@@ -1327,7 +1329,7 @@ namespace Brivenia.Optimizely
             cachedAttribute = pi.BriveniaMediaFormat();
 
             // Add to cache
-            briveniaMediaFormatAttributes.TryAdd(pi.Name, cachedAttribute);
+            briveniaMediaFormatAttributes.TryAdd(pi.DeclaringType + "." + pi.Name, cachedAttribute);
 
             return cachedAttribute;
         }
@@ -1340,7 +1342,7 @@ namespace Brivenia.Optimizely
         private BriveniaMetafieldAttribute GetBriveniaAttribute(PropertyInfo pi)
         {
             // Check if we already have the properites in cache
-            if (briveniaPropertyAttributes.TryGetValue(pi.Name, out BriveniaMetafieldAttribute cachedAttribute))
+            if (briveniaPropertyAttributes.TryGetValue(pi.DeclaringType + "." + pi.Name, out BriveniaMetafieldAttribute cachedAttribute))
             {
                 // Found properties, return them instead of refetching
                 return cachedAttribute;
@@ -1350,7 +1352,7 @@ namespace Brivenia.Optimizely
             cachedAttribute = pi.GetCustomAttribute<BriveniaMetafieldAttribute>(true);
 
             // Add to cache
-            briveniaPropertyAttributes.TryAdd(pi.Name, cachedAttribute);
+            briveniaPropertyAttributes.TryAdd(pi.DeclaringType + "." + pi.Name, cachedAttribute);
 
             return cachedAttribute;
         }

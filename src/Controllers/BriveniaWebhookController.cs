@@ -24,7 +24,7 @@ namespace Brivenia.Optimizely.Controllers
         [HttpPost]
         [AllowAnonymous]
         [BriveniaIntegrationAuthorizedFilter]
-        public HttpResponseMessage Update()
+        public IActionResult Update()
         {
             UpdateNotification body;
             using (var rd = new StreamReader(Request.Body, Encoding.UTF8))
@@ -35,34 +35,41 @@ namespace Brivenia.Optimizely.Controllers
 
             if (body == null)
             {
-                return new HttpResponseMessage(HttpStatusCode.NotFound);
+                return NotFound();
             }
 
             //Raise event
             Task.Run(() =>
             {
-                //Delete not valid cache/db for asset
-                switch (body.ChangeType)
+                try
                 {
-                    case ChangeType.Delete:
-                        BriveniaClient.Service.NotifyAdminIfAssetHasBeenDeletedFromDAM(body.Data.BaseId);
-                        BriveniaClient.Service.DeleteBlobs(body.Data.BaseId);
-                        BriveniaClient.Service.DeleteDatabaseEntry(body.Data.BaseId);
-                        break;
+                    //Delete not valid cache/db for asset
+                    switch (body.ChangeType)
+                    {
+                        case ChangeType.Delete:
+                            BriveniaClient.Service.NotifyAdminIfAssetHasBeenDeletedFromDAM(body.Data.BaseId);
+                            BriveniaClient.Service.DeleteBlobs(body.Data.BaseId);
+                            BriveniaClient.Service.DeleteDatabaseEntry(body.Data.BaseId);
+                            break;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    LogManager.GetLogger(GetType()).Error($"Update: BriveniaWebhook Event, AssetId:{body.Data.BaseId} could not be cleaned up: {ex.Message}", ex);
                 }
                 EventHelper.RaiseBriveniaWebhookEvent(body);
             });
 
             LogManager.GetLogger(GetType()).Information($"Update: BriveniaWebhook Event, Type:{body.ChangeType} ItemId:{body.Data.ItemId} AssetId:{body.Data.BaseId}");
 
-            return new HttpResponseMessage(HttpStatusCode.OK);
+            return Ok();
         }
 
         [HttpGet]
         [AllowAnonymous]
-        public HttpResponseMessage Ping()
+        public IActionResult Ping()
         {
-            return new HttpResponseMessage(HttpStatusCode.OK);
+            return Ok();
         }
     }
 }

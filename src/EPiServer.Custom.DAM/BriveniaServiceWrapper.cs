@@ -241,7 +241,8 @@ namespace Brivenia.Optimizely
         {
             var parameters = new SearchParameters("BriveNia_System_Configs", 1, 12, null);
             if (languageId.HasValue) parameters.Add("language", languageId.Value);
-            var config = searchService.Search<EpiserverConfig>(parameters).Result.Items?.First();
+            var config = searchService.Search<EpiserverConfig>(parameters).Result.Items?.FirstOrDefault();
+            if (config == null) return null;
 
             config.Formats = GetMediaFormats<MediaFormat>(config.EditorQualities, -1, -1).Result.Items?.ToList();
             config.MetaFieldItems = GetMetafieldsAndLabels().Result;
@@ -255,7 +256,7 @@ namespace Brivenia.Optimizely
             parameters.Add("language", languageId);
 
             var response = await searchService.Search<EpiserverConfig>(parameters);
-            return response.Items?.First();
+            return response.Items?.FirstOrDefault();
         }
 
         public async Task<List<BatchUpdateResponse>> UpdateAssetFolders(int itemId, int metafieldLabelId, List<int> values)
@@ -279,7 +280,7 @@ namespace Brivenia.Optimizely
 
         #region Helper Functions
 
-        public async void UpdateMetadata(List<MetadataUpdate> metadataUpdateList)
+        public async Task UpdateMetadata(List<MetadataUpdate> metadataUpdateList)
         {
             await metadataValueServieService.ApplyUpdate(metadataUpdateList);
         }

@@ -39,7 +39,7 @@ namespace Brivenia.Optimizely
             if (assetProperties.Count > 0)
             {
                 // First input will always be the asset ID
-                int.TryParse(assetProperties[0], out assetId);
+                if (!int.TryParse(assetProperties[0], out assetId)) assetId = -1;
 
                 // This is a fail safe for cases where someone has done something to the request
                 if (assetProperties.Count > 1)
@@ -75,7 +75,7 @@ namespace Brivenia.Optimizely
         public AssetProperties(int assetId, string twoLetterISOLanguageName)
         {
             AssetId = assetId;
-            SelectedLanguage = new CultureInfo(twoLetterISOLanguageName);
+            SelectedLanguage = twoLetterISOLanguageName != null ? new CultureInfo(twoLetterISOLanguageName) : null;
         }
 
         public int AssetId { get; }

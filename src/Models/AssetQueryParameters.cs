@@ -126,8 +126,13 @@ namespace Brivenia.Optimizely.Models
                     else
                     {
                         if (this.OptionalFilters == null) { this.OptionalFilters = new Dictionary<string, string>(); }
-                        this.OptionalFilters.Add(filterKey, val);
+                        this.OptionalFilters[filterKey] = val;
                     }
+                }
+
+                if (!string.IsNullOrWhiteSpace(Query))
+                {
+                    this.FreeText = Query;
                 }
             }
             else

@@ -30,7 +30,7 @@ namespace Brivenia.Optimizely.Factories
 		/// <inheritdoc />
 		public string RenderThumbnailMainView(IBriveniaContent briveniaContent, string url)
 		{
-			var tag = new TagBuilder("image");
+			var tag = new TagBuilder("img");
 			tag.MergeAttribute("src", url);
 			tag.MergeAttribute("alt", briveniaContent.Name);
 			return tag.ToHtmlString();

@@ -34,12 +34,13 @@ namespace Brivenia.Optimizely.Jobs
 
             foreach (var digiAsset in assetIds)
             {
+                if (_stopSignaled) break;
                 digiSdk.DeleteBlobs(digiAsset.AssetId);
                 digiSdk.RemoveCachedContent(ConversionHelper.GetReferenceFromAssetId(digiAsset.AssetId), true);
             }
 
             // Clean database
-            digiSdk.TruncateDatabase();
+            if (!_stopSignaled) digiSdk.TruncateDatabase();
 
             return _stopSignaled ? "Stop of job was called" : "Successfully reset all Brivenia content (blobs, cache and database entries)";
         }

@@ -34,6 +34,7 @@ namespace Brivenia.Optimizely.Jobs
 
             foreach (var digiAsset in assetIds)
             {
+                if (_stopSignaled) break;
                 digiSdk.RemoveCachedContent(ConversionHelper.GetReferenceFromAssetId(digiAsset.AssetId), true);
             }
 

@@ -236,7 +236,7 @@ namespace Brivenia.Optimizely.Helpers
         public static string ExtensionKey = "extension";
         public static string AssetIdKey = "assetid";
         public static string AccessKeyKey = "accesskey";
-        public static string AssetTypeKey = "assetype";
+        public static string AssetTypeKey = "assettype";
         public static string DestinationKey = "destinationid";
         public static string DownloadKey = "download";
         public static string AssetOutputIdentKey = "assetoutputident";

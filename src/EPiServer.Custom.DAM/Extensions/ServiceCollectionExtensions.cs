@@ -37,7 +37,6 @@ namespace Brivenia.Optimizely.Extensions
             services.AddSingleton(typeof(BriveniaClientConfiguration));
             services.AddSingleton(typeof(BriveniaServiceWrapper));
             services.AddSingleton(typeof(IBriveniaClient), typeof(BriveniaClient));
-            services.AddBlobProvider<Optimizely.BlobHandling.BriveniaBlobProvider>(name: "brivenia");
 
             services.AddSingleton(typeof(Logging.ILogger<>), typeof(Logging.ConsoleLogger<>));
 

@@ -119,27 +119,30 @@ namespace Brivenia.Optimizely.Helpers.Internal
                 }; 
             }
 
-            _httpClient.DefaultRequestHeaders.Accept.Clear();
-            _httpClient.DefaultRequestHeaders.Clear();
-            _httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/x-www-form-urlencoded"));
-            _httpClient.DefaultRequestHeaders.Add("Authorization", "AccessKey " + accessKey);
-
-            switch (webRequestMethod)
+            lock (_httpClient)
             {
-                case WebRequestMethod.Get:
-                    var getResponse = _httpClient.GetAsync(method);
+                _httpClient.DefaultRequestHeaders.Accept.Clear();
+                _httpClient.DefaultRequestHeaders.Clear();
+                _httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                _httpClient.DefaultRequestHeaders.Add("Authorization", "AccessKey " + accessKey);
 
-                    return getResponse.Result;
-                case WebRequestMethod.Post:
-                    var postResponse = _httpClient.PostAsync(method, content);
+                switch (webRequestMethod)
+                {
+                    case WebRequestMethod.Get:
+                        var getResponse = _httpClient.GetAsync(method);
 
-                    return postResponse.Result;
-                case WebRequestMethod.Delete:
-                    var deleteResponse = _httpClient.DeleteAsync(method);
+                        return getResponse.Result;
+                    case WebRequestMethod.Post:
+                        var postResponse = _httpClient.PostAsync(method, content);
 
-                    return deleteResponse.Result;
+                        return postResponse.Result;
+                    case WebRequestMethod.Delete:
+                        var deleteResponse = _httpClient.DeleteAsync(method);
+
+                        return deleteResponse.Result;
+                }
+                return null;
             }
-            return null;
         }
 
     }

@@ -24,6 +24,7 @@ namespace Brivenia.Optimizely.Helpers.Internal
         public static void Uninitialize(InitializationEngine context)
         {
             _eventRegistry.Get(GlobalConstants.ContentEventRegistry.UpdateContentChangesEventId).Raised -= BriveniaContentEvent_Raised;
+            _eventRegistry.Get(GlobalConstants.ContentEventRegistry.BriveniaAssetChangeEventId).Raised -= BriveniaWebhookEvent_Raised;
         }
         static void BriveniaContentEvent_Raised(object? sender, EPiServer.Events.EventNotificationEventArgs e)
         {

@@ -78,6 +78,13 @@ namespace EPiServer.Core
             return Cast<T>(found, new ContentReference());
         }
 
+        public bool TryGet<T>(Guid contentGuid, out T content) where T : IContentData
+        {
+            try { content = Get<T>(contentGuid); }
+            catch (Exception) { content = default; }
+            return content != null;
+        }
+
         public bool TryGet<T>(ContentReference contentLink, out T content) where T : IContentData => TryGet(contentLink, null, out content);
 
         public bool TryGet<T>(ContentReference contentLink, ILanguageSelector selector, out T content) where T : IContentData

@@ -103,7 +103,7 @@ namespace Microsoft.Extensions.DependencyInjection
 
             services.AddAuthentication(BasicSignInHandler.SchemeName).AddScheme<Microsoft.AspNetCore.Authentication.AuthenticationSchemeOptions, BasicSignInHandler>(BasicSignInHandler.SchemeName, null);
             services.AddAuthorization();
-            var mvc = services.AddControllersWithViews(o => o.OutputFormatters.Insert(0, new Microsoft.AspNetCore.Mvc.WebApiCompatShim.HttpResponseMessageOutputFormatter()));
+            var mvc = services.AddControllersWithViews();
             foreach (var assembly in assemblies) mvc.PartManager.ApplicationParts.Add(new AssemblyPart(assembly));
             services.AddOptions<RazorViewEngineOptions>().PostConfigure<ApplicationPartManager, IOptions<ProtectedModuleOptions>>(ModuleViews.AddLocations);
             return services;

@@ -12,6 +12,7 @@ namespace EPiServer
         T Get<T>(ContentReference contentLink) where T : IContentData;
         T Get<T>(ContentReference contentLink, ILanguageSelector selector) where T : IContentData;
         T Get<T>(Guid contentGuid) where T : IContentData;
+        bool TryGet<T>(Guid contentGuid, out T content) where T : IContentData;
         bool TryGet<T>(ContentReference contentLink, out T content) where T : IContentData;
         bool TryGet<T>(ContentReference contentLink, ILanguageSelector selector, out T content) where T : IContentData;
         IEnumerable<T> GetChildren<T>(ContentReference contentLink) where T : IContentData;

@@ -23,7 +23,7 @@ namespace Brivenia.Optimizely.Helpers.Internal
             var options = ServiceLocator.Current.GetInstance<IOptions<DAMIntegrationConfiguration>>();
             var guidPrefix = options.Value.BaseGuid;
             
-            return new Guid(System.Security.Cryptography.MD5.Create().ComputeHash(Encoding.UTF8.GetBytes("Asset" + guidPrefix+ assetId + mediaFormatId + extension)));
+            return new Guid(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes("Asset" + guidPrefix+ assetId + mediaFormatId + extension)));
         }
 
         public static Uri GenerateEpiBlobUriWithUniqueAssetIdentifier(string assetId, string mediaFormatId, string extension, string assetType)
