@@ -203,20 +203,20 @@ namespace Brivenia.Optimizely.Models
 
         private Stream? GetCachedFallbackStream(string fallbackIcon)
         {
-            if (!cachedSvgs.TryGetValue(fallbackIcon, out var svgstream))
+            if (!cachedSvgs.TryGetValue(fallbackIcon, out var svgFile))
             {
                 EmbeddedFileProvider embedded = new EmbeddedFileProvider(Assembly.GetExecutingAssembly());
 
-                svgstream = embedded.GetFileInfo(fallbackIcon);
-                cachedSvgs.TryAdd(fallbackIcon, svgstream);
+                svgFile = embedded.GetFileInfo(fallbackIcon);
+                cachedSvgs.TryAdd(fallbackIcon, svgFile);
             }
 
-            if (svgstream == null)
+            if (svgFile == null)
             {
                 return null;
             }
 
-            return svgstream.CreateReadStream();
+            return svgFile.CreateReadStream();
         }
 
         private static HttpClient _httpClient = new HttpClient();

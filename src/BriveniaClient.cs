@@ -337,7 +337,7 @@ namespace Brivenia.Optimizely
                 MakeResilient(() => _wrapper.GetEpiserverAssets<DigiAsset>(
                     assetIds: Query.AssetIds as List<int>,
                     episerverMainSearchFolder: Configuration.RemoteConfig.MainSearchFolderId,
-                    skawMenu: -1,
+                    sCatalogFolderId: -1,
                     sMenu: sMenu,
                     assetType: assetType?.ToList(),
                     freetext: freetext,
@@ -551,7 +551,7 @@ namespace Brivenia.Optimizely
                 MakeResilient(() => _wrapper.GetEpiserverAssets<DigiAsset>(
                     assetIds: queryIds,
                     episerverMainSearchFolder: -1,
-                    skawMenu: -1,
+                    sCatalogFolderId: -1,
                     sMenu: null,
                     assetType: null,
                     freetext: null,
@@ -577,7 +577,7 @@ namespace Brivenia.Optimizely
                 MakeResilient(() => _wrapper.GetEpiserverAssets<DigiAsset>(
                     assetIds: assetIds,
                     episerverMainSearchFolder: -1,
-                    skawMenu: -1,
+                    sCatalogFolderId: -1,
                     sMenu: null,
                     assetType: null,
                     freetext: null,
@@ -1067,7 +1067,7 @@ namespace Brivenia.Optimizely
         protected DigiAsset GetAssetFromId(int id, int languageId)
         {
             SearchResponse<DigiAsset> wrapperResponse =
-                MakeResilient(() => _wrapper.GetEpiserverAssets<DigiAsset>(assetIds: new[] { id }.ToList(), episerverMainSearchFolder: _clientConfiguration.RemoteConfig?.MainSearchFolderId ?? 0, skawMenu: -1, sMenu: null, assetType: null, freetext: null, sort: null, cropname: null, page: 1, limit: 1, optionalFilters: null, addAdditionalFields: true, languageId: languageId).Result, null);
+                MakeResilient(() => _wrapper.GetEpiserverAssets<DigiAsset>(assetIds: new[] { id }.ToList(), episerverMainSearchFolder: _clientConfiguration.RemoteConfig?.MainSearchFolderId ?? 0, sCatalogFolderId: -1, sMenu: null, assetType: null, freetext: null, sort: null, cropname: null, page: 1, limit: 1, optionalFilters: null, addAdditionalFields: true, languageId: languageId).Result, null);
             if (wrapperResponse == null)
             {
                 LogManager.GetLogger(GetType()).Error($"BriveniaClient::GetAssetFromId: Unable to load episerver asset {id}");
@@ -1145,14 +1145,14 @@ namespace Brivenia.Optimizely
         /// <summary>
         /// This method generates an email report of the urls that are using this asset.
         /// </summary>
-        /// <param name="strList">A list of all content that is using the asset being deleted.</param>
+        /// <param name="contents">A list of all content that is using the asset being deleted.</param>
         /// <returns>A string value of the email body to be sent to the admins</returns>
-        private string GetUsedOnUrlsBlock(IEnumerable<IContent> strList)
+        private string GetUsedOnUrlsBlock(IEnumerable<IContent> contents)
         {
             var sb = new StringBuilder(BriveniaExtensions.UITranslate(_localizationService, "/brivenia/messages/notification/subject/deletedassetaffectedpages"));
-            foreach (IContent output in strList)
+            foreach (IContent content in contents)
             {
-                sb.Append(string.Format(BriveniaExtensions.UITranslate(_localizationService, "/brivenia/messages/notification/content/deletedassetaffectedpages"), PageEditing.GetEditUrl(output.ContentLink), output.Name));
+                sb.Append(string.Format(BriveniaExtensions.UITranslate(_localizationService, "/brivenia/messages/notification/content/deletedassetaffectedpages"), PageEditing.GetEditUrl(content.ContentLink), content.Name));
             }
             return sb.ToString();
         }
@@ -1267,8 +1267,8 @@ namespace Brivenia.Optimizely
                     switch (jsonProperty.ValueKind)
                     {
                         case JsonValueKind.Array:
-                            List<string> loy = asset.OverflowData[attribute.JsonId].EnumerateArray().Select(o => o.GetString()).ToList();
-                            propInfo.SetValue(fc, loy);
+                            List<string> values = asset.OverflowData[attribute.JsonId].EnumerateArray().Select(o => o.GetString()).ToList();
+                            propInfo.SetValue(fc, values);
                             break;
 
                         case JsonValueKind.String:

@@ -18,6 +18,7 @@ using EPiServer.DataAccess;
 using EPiServer.Web.Routing;
 using EPiServer.Framework.Localization;
 
+using Brivenia.Optimizely.Constants;
 using Brivenia.Optimizely.Helpers.Internal;
 using Brivenia.Optimizely.Configuration;
 using Brivenia.Optimizely.Extensions;
@@ -211,18 +212,18 @@ namespace Brivenia.Optimizely
 
             if (assetReferences.Any())
             {
-                var batchSize = 400;
-                var chuncksLeft = 0;
+                var batchSize = GlobalConstants.Content.MAX_QUERY_CONTENT_COUNT;
+                var requestedCount = 0;
                 var contentAssets = new List<IContent>();
                 var cursorPosition = 0;
 
                 if (assetReferences.Count > batchSize)
                 {
-                    while (chuncksLeft < assetReferences.Count)
+                    while (requestedCount < assetReferences.Count)
                     {
                         contentAssets.AddRange(_Client.GetContentAssets(assetReferences.Skip(cursorPosition*batchSize).Take(batchSize).ToList(), EntryPoint, language.LanguageId));
                         cursorPosition++;
-                        chuncksLeft = chuncksLeft + batchSize;
+                        requestedCount = requestedCount + batchSize;
                     }
                 }
                 else
@@ -264,9 +265,9 @@ namespace Brivenia.Optimizely
         {
             if (content is UploadFile uploadFile)
             {
-                if (uploadFile.BinaryData is BriveniaBlob digiBlogFile)
+                if (uploadFile.BinaryData is BriveniaBlob briveniaBlob)
                 {
-                    var uploadId = digiBlogFile.UploadItemId;
+                    var uploadId = briveniaBlob.UploadItemId;
 
                     this._Client.AddAssetToFolder(ConversionHelper.GetReferenceFromAssetId(uploadId), content.ParentLink, true, this._Client.CurrentLanguage.LanguageId);
 

@@ -22,7 +22,7 @@ namespace Brivenia.Optimizely
     {
         private readonly IDamAuthenticationService authService;
         private readonly IBatchUpdateClient batchUpdateClient;
-        private readonly IMetadataValueService metadataValueServieService;
+        private readonly IMetadataValueService metadataValueService;
         private readonly IMetaFieldService metaFieldService;
         private readonly ISearchService searchService;
         private readonly ServiceHttpWrapper serviceHttpWrapper;
@@ -43,7 +43,7 @@ namespace Brivenia.Optimizely
             this.serviceHttpWrapper = serviceHttpWrapper;
             this.uploadService = uploadService;
             this.batchUpdateClient = batchUpdateClient;
-            this.metadataValueServieService = metadataValueService;
+            this.metadataValueService = metadataValueService;
         }
 
         public string AccessKey
@@ -59,7 +59,7 @@ namespace Brivenia.Optimizely
             var response = await client.PostAsync<MetadataResponse>(request);
             return response.Data;
         }
-        public async Task<SearchResponse<T>?> GetEpiserverAssets<T>(List<int>? assetIds = null, int episerverMainSearchFolder = -1, int skawMenu = -1,
+        public async Task<SearchResponse<T>?> GetEpiserverAssets<T>(List<int>? assetIds = null, int episerverMainSearchFolder = -1, int sCatalogFolderId = -1,
             List<int>? sMenu = null, List<int>? assetType = null, string? freetext = null, string? sort = null,
             string cropname = null, int page = -1, int limit = -1, Dictionary<string, string> optionalFilters = null,
             bool addAdditionalFields = false, int? languageId = null)
@@ -69,7 +69,7 @@ namespace Brivenia.Optimizely
             parameters.Add("sAssetId", assetIds ?? new List<int>());
             if (languageId.HasValue) parameters.Add("language", languageId.Value);
             parameters.Add("sChannelFolderId", episerverMainSearchFolder > -1 ? episerverMainSearchFolder.ToString() : null);
-            parameters.Add("sCatalogFolderId", skawMenu > -1 ? skawMenu.ToString() : null);
+            parameters.Add("sCatalogFolderId", sCatalogFolderId > -1 ? sCatalogFolderId.ToString() : null);
 
             if (assetType != null && assetType.Any()) parameters.Add("sAssetType", assetType);
             if (optionalFilters != null)
@@ -282,7 +282,7 @@ namespace Brivenia.Optimizely
 
         public async Task UpdateMetadata(List<MetadataUpdate> metadataUpdateList)
         {
-            await metadataValueServieService.ApplyUpdate(metadataUpdateList);
+            await metadataValueService.ApplyUpdate(metadataUpdateList);
         }
         #endregion
 

@@ -30,8 +30,8 @@ namespace Brivenia.Optimizely.Extensions
             services.AddBlobProvider<BriveniaBlobProvider>(name: "brivenia");
             services.AddTransient<BriveniaBlobHttpHandler>();
 
-            var client = services.BuildServiceProvider().GetService<IOptions<DAMIntegrationConfiguration>>();
-            var result = services.AddBrivenia(client.Value.Connection);
+            var settingsOptions = services.BuildServiceProvider().GetService<IOptions<DAMIntegrationConfiguration>>();
+            var result = services.AddBrivenia(settingsOptions.Value.Connection);
 
             services.AddSingleton(sp => sp.GetRequiredService<IOptions<DAMIntegrationConfiguration>>().Value);
             services.AddSingleton(typeof(BriveniaClientConfiguration));

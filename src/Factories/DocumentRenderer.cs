@@ -18,17 +18,17 @@ namespace Brivenia.Optimizely.Factories
 		/// <inheritdoc />
 		public string RenderThumbnail(IBriveniaContent briveniaContent)
 		{
-			return this.RenderThumbnailMainView(briveniaContent, BriveniaUrlHelper.GetThumbnailLink(briveniaContent));
+			return this.RenderMainView(briveniaContent, BriveniaUrlHelper.GetThumbnailLink(briveniaContent));
 		}
 
 		/// <inheritdoc />
 		public string RenderPreview(IBriveniaContent briveniaContent)
 		{
-			return this.RenderThumbnailMainView(briveniaContent, BriveniaUrlHelper.GetPreviewLink(briveniaContent));
+			return this.RenderMainView(briveniaContent, BriveniaUrlHelper.GetPreviewLink(briveniaContent));
 		}
 
 		/// <inheritdoc />
-		public string RenderThumbnailMainView(IBriveniaContent briveniaContent, string url)
+		public string RenderMainView(IBriveniaContent briveniaContent, string url)
 		{
 			var tag = new TagBuilder("img");
 			tag.MergeAttribute("src", url);

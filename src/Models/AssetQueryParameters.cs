@@ -75,15 +75,15 @@ namespace Brivenia.Optimizely.Models
             Query = FormatQueryInput(Query);
             var client = ServiceLocator.Current.GetInstance<IBriveniaClient>();
 
-            var regex = System.Text.RegularExpressions.Regex.Matches(Query, @"([^ ][a-zA-Z0-9 ]+)\=([a-zA-Z,0-9 ]+)( )");
+            var matches = System.Text.RegularExpressions.Regex.Matches(Query, @"([^ ][a-zA-Z0-9 ]+)\=([a-zA-Z,0-9 ]+)( )");
 
-            if (regex.Count > 0)
+            if (matches.Count > 0)
             {
-                foreach (System.Text.RegularExpressions.Match fk in regex)
+                foreach (System.Text.RegularExpressions.Match match in matches)
                 {
-                    var filterKey = fk.Groups[1].Value;
-                    var val = fk.Groups[2].Value;
-                    Query = Query.Replace(fk.Value, "");
+                    var filterKey = match.Groups[1].Value;
+                    var val = match.Groups[2].Value;
+                    Query = Query.Replace(match.Value, "");
                     var values = val.Split(',').Select(s => s.ToLower()).ToList();
 
                     if (filterKey.ToLower() == "crop")

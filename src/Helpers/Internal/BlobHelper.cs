@@ -65,13 +65,13 @@ namespace Brivenia.Optimizely.Helpers.Internal
             var options = ServiceLocator.Current.GetInstance<IOptions<DAMIntegrationConfiguration>>();
             var guidPrefix = options.Value.BaseGuid;
             
-            var guidPrefixGuPrefixGuid = new Guid(guidPrefix);
-            byte[] byte1 = guidPrefixGuPrefixGuid.ToByteArray();
-            byte[] byte2 = g.ToByteArray();
+            var baseGuid = new Guid(guidPrefix);
+            byte[] baseGuidBytes = baseGuid.ToByteArray();
+            byte[] guidBytes = g.ToByteArray();
 
-            for (int i = 8; i < byte1.Length; i++)
+            for (int i = 8; i < baseGuidBytes.Length; i++)
             {
-                if (byte1[i] != byte2[i])
+                if (baseGuidBytes[i] != guidBytes[i])
                     return false;
             }
 
@@ -84,15 +84,15 @@ namespace Brivenia.Optimizely.Helpers.Internal
             var guidPrefix = options.Value.BaseGuid;
             
             Guid guid = new Guid(guidPrefix);
-            byte[] antLayers = guid.ToByteArray();
-            byte[] antRable = BitConverter.GetBytes(Id);
+            byte[] guidBytes = guid.ToByteArray();
+            byte[] idBytes = BitConverter.GetBytes(Id);
 
-            for (int i = 0; i < antRable.Length; i++)
+            for (int i = 0; i < idBytes.Length; i++)
             {
-                antLayers[i] = antRable[i];
+                guidBytes[i] = idBytes[i];
             }
 
-            return new Guid(antLayers);
+            return new Guid(guidBytes);
         }
 
         public static Guid GuidFromIdLanguageId(int Id, int languageId)
@@ -100,18 +100,18 @@ namespace Brivenia.Optimizely.Helpers.Internal
             var options = ServiceLocator.Current.GetInstance<IOptions<DAMIntegrationConfiguration>>();
             var guidPrefix = options.Value.BaseGuid;
             var guid = new Guid(guidPrefix);
-            var antLayersGuid = guid.ToByteArray();
-            var antRable = BitConverter.GetBytes(Id);
+            var guidBytes = guid.ToByteArray();
+            var idBytes = BitConverter.GetBytes(Id);
             var languageArray = BitConverter.GetBytes(languageId);
-            for (var i = 0; i < antRable.Length; i++)
+            for (var i = 0; i < idBytes.Length; i++)
             {
-                antLayersGuid[i] = antRable[i];
+                guidBytes[i] = idBytes[i];
             }
-            for (var i = 0; i < antRable.Length; i++)
+            for (var i = 0; i < idBytes.Length; i++)
             {
-                antLayersGuid[antRable.Length + i] = languageArray[i];
+                guidBytes[idBytes.Length + i] = languageArray[i];
             }
-            return new Guid(antLayersGuid);
+            return new Guid(guidBytes);
         }
         
         public static Brivenia.Metadata.RequestModels.UpdateModels.MetadataUpdate GetMetadataValueByTypeId(this object value, MetaFieldDataType metaFieldDataType)
