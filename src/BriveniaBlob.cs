@@ -61,7 +61,7 @@ namespace Brivenia.Optimizely.Models
 
             if (config == null)
             {
-                config = client.Configuration.RemoteConfig as EpiserverConfig;
+                config = client.Configuration.RemoteConfig;
             }
         }
 

@@ -23,7 +23,7 @@ namespace Brivenia.Optimizely
             try
             {
                 var recipients = (_clientConfiguration.RemoteConfig?.EpiServerUserGroups ?? new List<string>())
-                    .Select(group => (INotificationUser)new NotificationUser(group)).ToList();
+                    .Select(group => new NotificationUser(group)).ToList();
 
                 ServiceLocator.Current.GetInstance<INotifier>().PostNotificationAsync(new NotificationMessage
                 {

@@ -333,8 +333,7 @@ namespace Brivenia.Optimizely
                 page = 1;   // If page isnt set it will often be zero which is wrong
             }
 
-            SearchResponse<DigiAsset> response =
-                MakeResilient(() => _wrapper.GetEpiserverAssets<DigiAsset>(
+            return MakeResilient(() => _wrapper.GetEpiserverAssets<DigiAsset>(
                     assetIds: Query.AssetIds as List<int>,
                     episerverMainSearchFolder: Configuration.RemoteConfig.MainSearchFolderId,
                     sCatalogFolderId: -1,
@@ -348,7 +347,6 @@ namespace Brivenia.Optimizely
                     optionalFilters: Query.OptionalFilters,
                     addAdditionalFields: false,
                     languageId: CurrentLanguage.LanguageId).Result, null);
-            return response;
         }
 
         /// <summary>
@@ -631,7 +629,7 @@ namespace Brivenia.Optimizely
             fc.Folders = new ContentReference[] { entryPoint };
             fc.RouteSegment = "fakeasset";
 
-            ((IReadOnly)fc).MakeReadOnly();
+            fc.MakeReadOnly();
 
             return fc;
         }
@@ -668,8 +666,7 @@ namespace Brivenia.Optimizely
                 return null;
             }
 
-            var response = MakeResilient(() => _wrapper.GetBriveniaSystemVersion().Result, null);
-            return response;
+            return MakeResilient(() => _wrapper.GetBriveniaSystemVersion().Result, null);
         }
 
         /// <summary>
@@ -1193,10 +1190,10 @@ namespace Brivenia.Optimizely
         {
             if (fc is IBriveniaDocument)
             {
-                if ((fc as IBriveniaDocument).Thumbnail == null)
+                if (fc.Thumbnail == null)
                 {
                     var url = BriveniaUrlHelper.GenerateAssetUrl(this, "-1", asset.AssetType.ToString(), "0", asset.GetExtension());
-                    (fc as IBriveniaDocument).Thumbnail = _blobFactory.GetBlob(BriveniaBlobProvider.GenerateBlobId(url, true, false));
+                    fc.Thumbnail = _blobFactory.GetBlob(BriveniaBlobProvider.GenerateBlobId(url, true, false));
                 }
 
                 if (fc.Preview == null)

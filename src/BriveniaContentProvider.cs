@@ -74,9 +74,7 @@ namespace Brivenia.Optimizely
 
             if (contentLink.ID == int.MaxValue)
             {
-                var x = _Client.CreateFakeAsset(contentLink, EntryPoint);
-
-                return x;
+                return _Client.CreateFakeAsset(contentLink, EntryPoint);
             }
 
             if (contentLink.ID < 0)
@@ -110,9 +108,7 @@ namespace Brivenia.Optimizely
                 }   
             }
 
-            var asset = _Client.GetContentAsset(contentLink, EntryPoint, languageId);
-
-            return asset;
+            return _Client.GetContentAsset(contentLink, EntryPoint, languageId);
         }
 
         protected override void SetCacheSettings(ContentReference contentReference, IEnumerable<GetChildrenReferenceResult> children, CacheSettings cacheSettings)
@@ -176,16 +172,14 @@ namespace Brivenia.Optimizely
 
             if (EntryPoint.CompareToIgnoreWorkID(contentLink))
             {
-                var results = _Client.GetChildrenReferences(ContentReference.EmptyReference);
-                retList.AddRange(results);
+                retList.AddRange(_Client.GetChildrenReferences(ContentReference.EmptyReference));
 
                 return retList;
             }
 
             if (contentLink.ID < 0)
             {
-                var caches = _Client.GetChildrenReferences(contentLink);
-                retList.AddRange(caches);
+                retList.AddRange(_Client.GetChildrenReferences(contentLink));
             }
 
             return retList;

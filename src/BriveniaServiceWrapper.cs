@@ -55,7 +55,7 @@ namespace Brivenia.Optimizely
         {
             var (client, request) = serviceHttpWrapper.GetClientAndRequest(ServiceType.AdminService, "/api/metadata/editor");
 
-            request.AddAccessKey(AccessKey).AddJsonBody(metadataRequest); ;
+            request.AddAccessKey(AccessKey).AddJsonBody(metadataRequest);
             var response = await client.PostAsync<MetadataResponse>(request);
             return response.Data;
         }
@@ -261,7 +261,7 @@ namespace Brivenia.Optimizely
 
         public async Task<List<BatchUpdateResponse>> UpdateAssetFolders(int itemId, int metafieldLabelId, List<int> values)
         {
-            var Batch = new Batch(new BatchPart
+            var batch = new Batch(new BatchPart
             {
                 ItemIds = { itemId }, // Asset Id
                 Target = "asset",
@@ -273,9 +273,7 @@ namespace Brivenia.Optimizely
                 }
             });
 
-            var response = await batchUpdateClient.ApplyBatch(Batch);
-
-            return response;
+            return await batchUpdateClient.ApplyBatch(batch);
         }
 
         #region Helper Functions

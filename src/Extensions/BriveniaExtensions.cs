@@ -107,9 +107,7 @@ public static class BriveniaExtensions
             //APPLIES FOR SIMPLE NUMERIC REFERENCE For example 92
             if (int.TryParse(paramaterEntry, out var formatId))
             {
-                var mf = client.Configuration.MediaFormats.Any(mf => mf.MediaFormatId == formatId);
-
-                if (mf)
+                if (client.Configuration.MediaFormats.Any(mf => mf.MediaFormatId == formatId))
                 {
                     return formatId.ToString();
                 }
@@ -120,7 +118,7 @@ public static class BriveniaExtensions
             if (!string.IsNullOrEmpty(mediaFormatId)) return mediaFormatId;
 
             //APPLIES FOR CONTENT PROPERTY RELATING TO BLOB
-            var tagType = ((IBriveniaContent)content).GetType().GetProperty(paramaterEntry)?.PropertyType;
+            var tagType = content.GetType().GetProperty(paramaterEntry)?.PropertyType;
             if (tagType != null && tagType == typeof(Blob))
             {
                 return paramaterEntry;
@@ -218,7 +216,7 @@ public static class BriveniaExtensions
         this IBriveniaContent content)
     {
         var briveniaTypeProperty = new ConcurrentDictionary<string, PropertyInfo>();
-        var matchingProps = ((object)content).GetType().GetPropertiesWithBriveniaAttribute();
+        var matchingProps = content.GetType().GetPropertiesWithBriveniaAttribute();
 
         matchingProps.ToList().ForEach(pi =>
         {
@@ -251,10 +249,8 @@ public static class BriveniaExtensions
             }
         }
 
-        var formatByID =
-            briveniaClient.Configuration.MediaFormats.FirstOrDefault(mf =>
+        return briveniaClient.Configuration.MediaFormats.FirstOrDefault(mf =>
                 mf.MediaFormatId == attributeInstance.MediaFormatId);
-        return formatByID;
     }
 
     public static bool IsDownloadingRequest(this HttpContext httpContext)

@@ -36,8 +36,7 @@ namespace Brivenia.Optimizely.Helpers
                 ForceAbsolute = false,
                 ContextMode = ContextMode.Default
             });
-            var numberCheck = int.TryParse(formatName, out var number);
-            if (numberCheck)
+            if (int.TryParse(formatName, out var number))
             {
                 if (number == 0)
                 {
@@ -67,11 +66,10 @@ namespace Brivenia.Optimizely.Helpers
         {
             var urlResolver = EPiServer.Web.Routing.UrlResolver.Current;
 
-            var tmp =  urlResolver.GetUrl(asset.ContentLink, null, new VirtualPathArguments
+            return urlResolver.GetUrl(asset.ContentLink, null, new VirtualPathArguments
             {
                 ContextMode = ContextMode.Default,
             }).Split(',')[0];
-            return tmp;
         }
 
         public static string GetVideoLink(this IBriveniaVideo asset, int mediaFormat = 0)
@@ -79,9 +77,8 @@ namespace Brivenia.Optimizely.Helpers
             var client = ServiceLocator.Current.GetInstance<IBriveniaClient>();
             if(mediaFormat == 0)
                 mediaFormat = client.Configuration.DefaultVideoMediaformat;
-            var returnString = client.GenerateAssetUrl(ConversionHelper.GetAssetIdFromReference(asset.ContentLink).ToString(), asset.AssetType.ToString(),
+            return client.GenerateAssetUrl(ConversionHelper.GetAssetIdFromReference(asset.ContentLink).ToString(), asset.AssetType.ToString(),
                 mediaFormat.ToString());
-            return returnString;
         }
 
         public static string GenerateAssetUrl(this IBriveniaClient client, string assetid, string assettype,
@@ -191,7 +188,7 @@ namespace Brivenia.Optimizely.Helpers
                     assetInfo.MediaFormat = fileNamePart[1];
 
                     // 0.png
-                    assetInfo.Download = fileNamePart[2][0] == '1' ? true : false;
+                    assetInfo.Download = fileNamePart[2][0] == '1';
                     assetInfo.Ext = fileNamePart[2].Substring(1);
                 }
                 else

@@ -167,7 +167,7 @@ public class BriveniaProviderInit : IInitializableModule
                  transferContext.LinkGuidMap.Where(l =>
                      l.Key != l.Value)) // Enter only when it's necessary to remap
         {
-            if (loader.TryGet(new Guid(link.Key.ToString()), out IContent content) && content is IBriveniaContent)
+            if (loader.TryGet(link.Key, out IContent content) && content is IBriveniaContent)
             {
                 newLinkMaps.Add(link.Key, link.Key);
             }

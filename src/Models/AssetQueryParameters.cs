@@ -49,7 +49,7 @@ namespace Brivenia.Optimizely.Models
         {
             query = query.EndsWith(' ') ? query : query + " ";
 
-            var chars = query.ToArray().Select(s => s.ToString()).ToArray();
+            var chars = query.Select(s => s.ToString()).ToArray();
             int cnt = 0;
             foreach (var c in chars)
             {

@@ -4,7 +4,7 @@ namespace Brivenia.Optimizely.Extensions
     {
         public CacheKeyStructure(string cachedKey)
         {
-            if (string.IsNullOrEmpty(cachedKey) || string.IsNullOrWhiteSpace(cachedKey)) return;
+            if (string.IsNullOrWhiteSpace(cachedKey)) return;
 
             // This key is on the form contentKey_AssetId_ProviderName_LanguageId_AdditionalKey
             var parts = cachedKey.Split('_');

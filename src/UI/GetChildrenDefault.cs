@@ -20,14 +20,14 @@ namespace Brivenia.Optimizely.UI
     {
         private readonly IBriveniaClient _client;
         private readonly ContentReference _root;
-        private readonly HttpContextAccessor _httpContextAccessor;
+        private readonly IHttpContextAccessor _httpContextAccessor;
 
         public override int Rank => 10;
         public GetChildrenDefault(IContentQueryHelper queryHelper, IContentRepository contentRepository, LanguageSelectorFactory languageSelectorFactory, IHttpContextAccessor httpContextAccessor) : base(queryHelper, contentRepository, languageSelectorFactory)
         {
             _client = ServiceLocator.Current.GetInstance<IBriveniaClient>();
             _root = BriveniaContentProvider.GetEntryPoint();
-            _httpContextAccessor = (HttpContextAccessor) httpContextAccessor;
+            _httpContextAccessor = httpContextAccessor;
         }
 
         public override QueryRange<IContent> ExecuteQuery(IQueryParameters queryParams)
@@ -45,7 +45,7 @@ namespace Brivenia.Optimizely.UI
 
             var types = parameters?.AllParameters.GetValues("typeIdentifiers");
 
-            if (parameters?.ReferenceId != null && parameters.ReferenceId != null && parameters.ReferenceId.ID != _root.ID)
+            if (parameters?.ReferenceId != null && parameters.ReferenceId.ID != _root.ID)
             {
                 if (types != null && types.Contains("episerver.core.contentfolder"))
                 {
@@ -83,7 +83,7 @@ namespace Brivenia.Optimizely.UI
             var queryRangeStart = parameters?.Range?.End + 1 ?? limit;
 
             // Convert optimizely pagination to brivenia pagination
-            var page = (int) Ceiling((double) queryRangeStart / (double) limit);
+            var page = (int) Ceiling((double) queryRangeStart / limit);
 
             // Parameters for the current page that should be shown
             return _client.NavigationFilteredQuery(

@@ -32,7 +32,7 @@ namespace Brivenia.Optimizely.UI
                 if (newCrop != null)
                 {
                     newCrop.Name = newCrop.CropName;
-                    return newCrop as IBriveniaImage;
+                    return newCrop;
                 }
 
                 return null;

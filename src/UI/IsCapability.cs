@@ -28,7 +28,6 @@ namespace Brivenia.Optimizely.UI
                 return false;
             }
 
-            var client = ServiceLocator.Current.GetInstance<IBriveniaClient>();
             return !((content as IBriveniaContent)?.IsReadOnly ?? false);
         }
 

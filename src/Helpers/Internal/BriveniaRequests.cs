@@ -129,17 +129,11 @@ namespace Brivenia.Optimizely.Helpers.Internal
                 switch (webRequestMethod)
                 {
                     case WebRequestMethod.Get:
-                        var getResponse = _httpClient.GetAsync(method);
-
-                        return getResponse.Result;
+                        return _httpClient.GetAsync(method).Result;
                     case WebRequestMethod.Post:
-                        var postResponse = _httpClient.PostAsync(method, content);
-
-                        return postResponse.Result;
+                        return _httpClient.PostAsync(method, content).Result;
                     case WebRequestMethod.Delete:
-                        var deleteResponse = _httpClient.DeleteAsync(method);
-
-                        return deleteResponse.Result;
+                        return _httpClient.DeleteAsync(method).Result;
                 }
                 return null;
             }
