@@ -609,7 +609,7 @@ namespace Brivenia.Optimizely
         /// <param name="entryPoint">The parent folder of the asset</param>
         public IContent CreateFakeAsset(ContentReference contentLink, ContentReference entryPoint)
         {
-            ContentType typ = _typeRepo.Load(GetTypeFromAssetType(4));
+            ContentType typ = _typeRepo.Load(GetTypeFromAssetType(GlobalConstants.AssetTypes.Image));
             IBriveniaContent fc = _contentFactory.CreateContent(typ, new BuildingContext(typ)
             {
                 Parent = _contentRepo.Get<ContentFolder>(entryPoint)
@@ -625,7 +625,7 @@ namespace Brivenia.Optimizely
             fc.CreatedBy = "System";
             fc.Description = "Fake asset item";
             fc.Created = DateTime.Now;
-            fc.AssetType = 4;
+            fc.AssetType = GlobalConstants.AssetTypes.Image;
             fc.Folders = new ContentReference[] { entryPoint };
             fc.RouteSegment = "fakeasset";
 

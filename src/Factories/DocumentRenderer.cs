@@ -1,3 +1,4 @@
+using Brivenia.Optimizely.Constants;
 using Brivenia.Optimizely.Extensions;
 using Brivenia.Optimizely.Helpers;
 using Brivenia.Optimizely.Models.Media;
@@ -12,7 +13,7 @@ namespace Brivenia.Optimizely.Factories
 		/// <inheritdoc />
 		public bool IsSatisfied(IBriveniaContent briveniaContent)
 		{
-			return briveniaContent != null && briveniaContent.AssetType != 4 && briveniaContent.AssetType != 1;
+			return briveniaContent != null && briveniaContent.AssetType != GlobalConstants.AssetTypes.Image && briveniaContent.AssetType != GlobalConstants.AssetTypes.Video;
 		}
 
 		/// <inheritdoc />

@@ -1,5 +1,6 @@
 using Brivenia.Metadata.ResponseModels.ReturnModels.ColumnValueListModels;
 using Brivenia.Models.Metadata;
+using Brivenia.Optimizely.Constants;
 using Brivenia.Optimizely.Constants.Enums;
 using Brivenia.Optimizely.Factories;
 using Brivenia.Optimizely.Helpers.Internal;
@@ -85,7 +86,7 @@ namespace Brivenia.Optimizely.Helpers
             string mediaformatid, string extension = null)
         {
             StringBuilder url;
-            if (assettype.ToInt(0) == 1 && client.Configuration.VideoPlaybackType == VideoPlaybackType.Cdn && !string.IsNullOrEmpty(client.Configuration.VideoCdnBaseUrl))
+            if (assettype.ToInt(0) == GlobalConstants.AssetTypes.Video && client.Configuration.VideoPlaybackType == VideoPlaybackType.Cdn && !string.IsNullOrEmpty(client.Configuration.VideoCdnBaseUrl))
             {
                 url = new StringBuilder(client.Configuration.VideoCdnBaseUrl +
                                         "dmm3bwsv3/");
@@ -100,7 +101,7 @@ namespace Brivenia.Optimizely.Helpers
             url.Append("_" + mediaformatid);
             url.Append("_" + GetDestinationId(assettype.ToInt(0), mediaformatid.ToInt(0)));
             url.Append("_" + assettype);
-            url.Append("_" + 11.ToString());
+            url.Append("_" + GlobalConstants.OutputIdent.PREVIEW);
             url.Append("_0");
             url.Append("_" + ServiceLocator.Current.GetInstance<BriveniaServiceWrapper>().AccessKey);
             url.Append("_" + false);
@@ -111,7 +112,7 @@ namespace Brivenia.Optimizely.Helpers
 
         public static int GetDestinationId(int assetType, int formatId)
         {
-            return 10010;
+            return GlobalConstants.Destination.FrontendDataSM;
         }
 
 
@@ -122,8 +123,8 @@ namespace Brivenia.Optimizely.Helpers
             var client = ServiceLocator.Current.GetInstance<IBriveniaClient>();
             return assetType switch
             {
-                1 => client.Configuration.DefaultVideoMediaformat.ToString(),
-                4 => client.Configuration.DefaultImageMediaFormat,
+                GlobalConstants.AssetTypes.Video => client.Configuration.DefaultVideoMediaformat.ToString(),
+                GlobalConstants.AssetTypes.Image => client.Configuration.DefaultImageMediaFormat,
                 _ => 0.ToString()
             };
         }

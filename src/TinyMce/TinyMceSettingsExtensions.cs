@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Brivenia.Optimizely.Constants;
 using Brivenia.Optimizely.Models;
 using EPiServer.Cms.TinyMce.Core;
 using EPiServer.Core;
@@ -31,7 +32,7 @@ namespace Brivenia.Optimizely.TinyMce
                 return tinySettings;
             }
 
-            var mediaFormats = client.Configuration.MediaFormats.Where(f => f.AssetTypeIds.Contains(4)).ToList();
+            var mediaFormats = client.Configuration.MediaFormats.Where(f => f.AssetTypeIds.Contains(GlobalConstants.AssetTypes.Image)).ToList();
             var filteredMediaFormats = mediaFormats
                 .Where(imageMediaFormat => client.Configuration.RemoteConfig!.EditorQualities.Contains(imageMediaFormat.MediaFormatId))
                 .ToList();

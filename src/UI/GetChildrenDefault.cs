@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Brivenia.Optimizely.Constants;
 using Brivenia.Optimizely.Models.Media;
 using EPiServer;
 using EPiServer.Cms.Shell.UI.Rest.ContentQuery;
@@ -122,10 +123,10 @@ namespace Brivenia.Optimizely.UI
                     switch (type)
                     {
                         case "episerver.core.icontentimage":
-                            Ids.Add(4);
+                            Ids.Add(GlobalConstants.AssetTypes.Image);
                             break;
                         case "episerver.core.icontentvideo":
-                            Ids.Add(1);
+                            Ids.Add(GlobalConstants.AssetTypes.Video);
                             break;
                     }
                 }

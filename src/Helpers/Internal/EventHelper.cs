@@ -55,7 +55,7 @@ namespace Brivenia.Optimizely.Helpers.Internal
                 return;
 
             var client = ServiceLocator.Current.GetInstance<IBriveniaClient>();
-            if (messageContent.ChangeType == 1)
+            if (messageContent.ChangeType == Models.Internal.BriveniaWebhook.ChangeType.Delete)
             {
                 if (e.RaiserId != GlobalConstants.ContentEventRegistry.BriveniaAssetChangeRaiserId)
                 {
