@@ -149,7 +149,7 @@ public sealed class DamState
         {
             ["LanguageId"] = language,
             ["DefaultLanguage"] = Seed.Languages.First(l => l["LanguageId"]!.GetValue<int>() == Seed.DefaultLanguageId)["LanguageShort"]!.GetValue<string>(),
-            ["Languages"] = new JsonArray(Seed.Languages.Select(l => (JsonNode)l.DeepClone()).ToArray()),
+            ["Languages"] = new JsonArray(Seed.Languages.Select(l => l.DeepClone()).ToArray()),
             ["PortalMenu"] = new JsonObject { ["MetafieldLabelId"] = FolderField.Labels.GetValueOrDefault(language) }
         };
         foreach (var key in new[] { "MainSearchFolderId", "UploadName", "CropNameMetafieldId", "SortType", "EditorQualities", "EpiServerUserGroups", "Crops" })
@@ -159,8 +159,7 @@ public sealed class DamState
 
     public JsonObject TreeNodes(int labelId)
     {
-        var found = FieldByLabel(labelId);
-        if (found is not { } f || f.field.Type != "Tree")
+        if (FieldByLabel(labelId) is not { } f || f.field.Type != "Tree")
             return new JsonObject { ["items"] = new JsonArray(), ["errorMessage"] = $"No tree metafield has label {labelId}.", ["hasError"] = true };
         var items = Seed.Folders.Select(folder => (JsonNode)new JsonObject
         {

@@ -133,7 +133,7 @@ public class Program
                     "GetSystemVersion" => Results.Json(new { Success = true, Result = new { dam.Version } }),
                     "GetSortFields" => Results.Json(new JsonObject
                     {
-                        ["sortfields"] = new JsonArray((dam.Seed.SortFields.GetValueOrDefault(context.Request.Query["searchName"].ToString()) ?? new List<JsonObject>()).Select(s => (JsonNode)s.DeepClone()).ToArray())
+                        ["sortfields"] = new JsonArray((dam.Seed.SortFields.GetValueOrDefault(context.Request.Query["searchName"].ToString()) ?? new List<JsonObject>()).Select(s => s.DeepClone()).ToArray())
                     }),
                     var method => Results.Json(new { Success = false, Errors = $"Unknown method '{method}'." }, statusCode: 400)
                 };

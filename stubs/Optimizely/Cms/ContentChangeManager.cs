@@ -47,7 +47,7 @@ namespace EPiServer.Cms.Shell.UI.Rest
 
         public virtual ContentReference Save(IContent content, SaveAction action)
         {
-            if (EnsureUniqueName(content, out _)) content.Name = GetUniqueName(content);
+            if (EnsureUniqueName(content, out _)) content.Name = GetNameWithoutDots(content);
             return _contentRepository.Save(content, action);
         }
 
@@ -58,7 +58,7 @@ namespace EPiServer.Cms.Shell.UI.Rest
         }
 
         /// <summary>The name without dots (a media keeps its extension).</summary>
-        private static string GetUniqueName(IContent content)
+        private static string GetNameWithoutDots(IContent content)
         {
             var name = content.Name ?? "";
             var extension = content is IContentMedia ? Path.GetExtension(name) : "";

@@ -111,7 +111,7 @@ namespace EPiServer.Core
             clone.IsReadOnly = false;
             clone._property = null;
             if (clone is IContent content && content.ContentLink != null) content.ContentLink = new ContentReference(content.ContentLink.ID, content.ContentLink.WorkID, content.ContentLink.ProviderName);
-            if (clone is IContentSecurable && clone is ContentBase cb) cb.CopySecurityDescriptor();
+            if (clone is ContentBase cb) cb.CopySecurityDescriptor();
             return clone;
         }
     }

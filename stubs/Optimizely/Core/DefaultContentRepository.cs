@@ -65,7 +65,7 @@ namespace EPiServer.Core
             content is T typed ? typed : content == null ? throw new ContentNotFoundException(contentLink)
                 : throw new EPiServerException($"Content with id {contentLink} is of type {content.GetType().Name}, not {typeof(T).Name}");
 
-        public T Get<T>(ContentReference contentLink) where T : IContentData => Get<T>(contentLink, (ILanguageSelector)null);
+        public T Get<T>(ContentReference contentLink) where T : IContentData => Get<T>(contentLink, null);
         public T Get<T>(ContentReference contentLink, ILanguageSelector selector) where T : IContentData => Cast<T>(Load(contentLink, selector), contentLink);
 
         public T Get<T>(Guid contentGuid) where T : IContentData

@@ -1,4 +1,4 @@
-// Stand-in for Optimizely CMS 12 (EPiServer.Core and neighbours): services the connector's classes take in their constructors (plain; no job passes through them).
+// Stand-in for Optimizely CMS 12 (EPiServer.Core and neighbours): services the connector's classes take in their constructors (plain; none of the connector's work passes through them).
 using System.Collections.Generic;
 using EPiServer.Core;
 

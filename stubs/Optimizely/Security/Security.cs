@@ -67,6 +67,6 @@ namespace EPiServer.Security
 
     }
 
-    /// <summary>Permission checks of the CMS (no job passes through it here).</summary>
+    /// <summary>Permission checks of the CMS (plain: the connector only hands it on to its base class).</summary>
     public class PermissionService { }
 }
