@@ -19,7 +19,7 @@ namespace Brivenia.Optimizely.Tests;
 /// <summary>Webhook, cache admin, scheduled jobs, admin page, REST stores, property helpers, UI parts, publish, export/import, names.
 /// Changes state of 1008 (deleted at the DAM), 1001 (its caches) and 1004 (table row, a draft, pages referencing it) only.</summary>
 [Collection("site")]
-public class AdminJobsTests(SiteFixture site)
+public class AdminTests(SiteFixture site)
 {
     private const string Stores = "/episerver/brivenia/stores/", Webhook = "/episerver/brivenia/BriveniaWebhook/";
     private static int[] Rows(int id) { using var db = new BriveniaDatabaseContext(); return db.BriveniaContent.Where(c => c.BaseId == id).Select(c => c.Id).ToArray(); }

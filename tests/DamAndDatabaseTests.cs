@@ -6,6 +6,7 @@ using Brivenia.Optimizely.Helpers;
 using Brivenia.Optimizely.Helpers.Internal;
 using Brivenia.Optimizely.Models;
 using Brivenia.Optimizely.Models.Internal;
+using Brivenia.Optimizely.Models.Internal.BriveniaWebhook;
 using EPiServer.Core;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -18,7 +19,7 @@ public class DamAndDatabaseTests(SiteFixture site)
     private static readonly ContentReference Asset1009 = new(1009, "DIGI");
     private readonly DefaultBriveniaContentRepository<DigiAsset> repository = new();
     private T Get<T>() => site.Site.Services.GetRequiredService<T>();
-    private BriveniaClient Client => (BriveniaClient)Get<IBriveniaClient>();
+    private IBriveniaClient Client => Get<IBriveniaClient>();
 
     [Fact]
     public void TheWebhookHelperListsTheDamsEndpointsOnlyWithAValidAccessKey()
@@ -26,7 +27,7 @@ public class DamAndDatabaseTests(SiteFixture site)
         var endpoints = BriveniaWebhookHelper.GetAllEndpoints(Client, Get<BriveniaServiceWrapper>().AccessKey).ListOfEndpoints;
         var endpoint = Assert.Single(endpoints, e => e.Name == "Episerver-" + Client.Configuration.BriveniaWebhook.Guid);
         Assert.Equal(site.SiteUrl + "episerver/brivenia/BriveniaWebhook/Update", endpoint.EndpointUrl);
-        Assert.Equal(new[] { 1 }, endpoint.Subscriptions);
+        Assert.Equal(new[] { ChangeType.Delete }, endpoint.Subscriptions);
         Assert.Null(BriveniaWebhookHelper.GetAllEndpoints(Client, "no-such-key"));
     }
 

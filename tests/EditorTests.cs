@@ -17,7 +17,7 @@ namespace Brivenia.Optimizely.Tests;
 
 /// <summary>Browse, load, search, edit and publish, upload, copy, client API.</summary>
 [Collection("site")]
-public class EditorJobsTests(SiteFixture site)
+public class EditorTests(SiteFixture site)
 {
     private const string CopyRefused = "Brivenia assets can only be copied into a Brivenia folder.", FoldersDropped = "Only DIGI folders can hold a Brivenia asset: other folders were removed";
     private readonly HttpClient editor = site.Client();

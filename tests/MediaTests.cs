@@ -17,7 +17,7 @@ namespace Brivenia.Optimizely.Tests;
 
 /// <summary>Crops, media serving, preview markup. Changes state of 1004 (crops of it, its stored copies) and 1005 only.</summary>
 [Collection("site")]
-public class MediaJobsTests(SiteFixture site)
+public class MediaTests(SiteFixture site)
 {
     private const string Url1001 = "/globalassets/brivenia/1001-en-harbour-at-dawn.jpg", CropView = "/episerver/Brivenia/BriveniaViewer/Crop?id=";
     private const string Success = "{\"success\":true}", Failure = "{\"success\":false}";
